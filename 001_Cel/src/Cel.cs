@@ -68,5 +68,4 @@ public static bool operator!=(CelValue left,CelValue right)=>!left.Equals(right)
 /// </summary>
 public enum CelKind{Null,Number,Bool,String,List,Map}
 public delegate CelValue CelFunction(IReadOnlyList<CelValue> args);
-public enum CelType{Dyn,Bool,Number,String,List,Map,Null}
 public enum TokenType{Quote,Number,Punctuation,Space,Word,Template}

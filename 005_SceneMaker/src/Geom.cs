@@ -13,6 +13,32 @@ namespace SceneMaker
         public static Vec2 Zero => new Vec2(0, 0);
     }
 
+    /// <summary>3D point or direction; default is the zero vector.</summary>
+    public readonly struct Vec3
+    {
+        public double X { get; }
+        public double Y { get; }
+        public double Z { get; }
+        public Vec3(double x, double y, double z) { X = x; Y = y; Z = z; }
+        public static Vec3 Zero => new Vec3(0, 0, 0);
+        public static Vec3 One => new Vec3(1, 1, 1);
+
+        public double LengthSquared => X * X + Y * Y + Z * Z;
+        public double Length => Math.Sqrt(LengthSquared);
+
+        /// <summary>Unit vector; a zero vector stays zero.</summary>
+        public Vec3 Normalized => Length > 0 ? this * (1.0 / Length) : Zero;
+
+        public static Vec3 Min(Vec3 a, Vec3 b) => new Vec3(Math.Min(a.X, b.X), Math.Min(a.Y, b.Y), Math.Min(a.Z, b.Z));
+        public static Vec3 Max(Vec3 a, Vec3 b) => new Vec3(Math.Max(a.X, b.X), Math.Max(a.Y, b.Y), Math.Max(a.Z, b.Z));
+        public static Vec3 Lerp(Vec3 a, Vec3 b, double t) => a + (b - a) * t;
+        public static double Distance(Vec3 a, Vec3 b) => (a - b).Length;
+
+        public static Vec3 operator +(Vec3 a, Vec3 b) => new Vec3(a.X + b.X, a.Y + b.Y, a.Z + b.Z);
+        public static Vec3 operator -(Vec3 a, Vec3 b) => new Vec3(a.X - b.X, a.Y - b.Y, a.Z - b.Z);
+        public static Vec3 operator *(Vec3 v, double s) => new Vec3(v.X * s, v.Y * s, v.Z * s);
+    }
+
     /// <summary>
     /// Axis-aligned box with segment and ray tests by slab clipping.
     /// </summary>

@@ -8,7 +8,6 @@ namespace SceneMaker.Geometry
     // walk_, col_, seat_, spot_, socket_, hinge_, mark_, zone_, cam_, light_
     //        each followed by the landmark's id;
     // grip   the one contract node with no id.
-    public enum LandmarkKind { Walk, Collider, Seat, Spot, Socket, Hinge, Mark, Zone, Camera, Light, Grip }
 
     public static class Landmarks
     {
