@@ -41,7 +41,7 @@ public static class Cast
     public static string ToDisplayString(CelValue value) => value.Kind switch
     {
         CelKind.String => value.String,
-        CelKind.Number => value.Number.ToString("G17", CultureInfo.InvariantCulture),
+        CelKind.Number => value.Number.ToString("R", CultureInfo.InvariantCulture),
         CelKind.Bool => value.Bool ? "true" : "false",
         CelKind.Null => string.Empty,
         CelKind.List => string.Join(",", value.List.Select(ToDisplayString)),
@@ -56,7 +56,7 @@ public static class Cast
     private static string ToJson(CelValue value) => value.Kind switch
     {
         CelKind.Null => "null",
-        CelKind.Number => value.Number.ToString("G17", CultureInfo.InvariantCulture),
+        CelKind.Number => value.Number.ToString("R", CultureInfo.InvariantCulture),
         CelKind.Bool => value.Bool ? "true" : "false",
         CelKind.String => Quote(value.String),
         CelKind.List => "[" + string.Join(",", value.List.Select(ToJson)) + "]",

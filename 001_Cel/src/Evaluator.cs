@@ -110,8 +110,8 @@ public sealed class Evaluator
             case "add": return CelValue.FromNumber(Num(args, 0) + Num(args, 1));
             case "sub": return CelValue.FromNumber(Num(args, 0) - Num(args, 1));
             case "mul": return CelValue.FromNumber(Num(args, 0) * Num(args, 1));
-            // Division and modulo follow double arithmetic: dividing by zero yields infinity or
-            // NaN rather than an exception.
+            // Division and modulo follow double arithmetic; a zero divisor gives infinity or NaN,
+            // which CelValue.FromNumber refuses with an exception.
             case "div": return CelValue.FromNumber(Num(args, 0) / Num(args, 1));
             case "mod": return CelValue.FromNumber(Num(args, 0) % Num(args, 1));
             case "negate": return CelValue.FromNumber(-Num(args, 0));
@@ -136,7 +136,7 @@ public sealed class Evaluator
     }
 
     /// <summary>
-    /// A number key is formatted with G17, so 1 becomes "1" and indexes a list, while 1.5 becomes
+    /// A number key is formatted as its shortest round-trip text, so 1 becomes "1" and indexes a list, while 1.5 becomes
     /// "1.5" and reads as null.
     /// </summary>
     private static CelValue ReadMember(CelValue value, CelValue key)
