@@ -77,8 +77,8 @@ internal sealed class CartridgeScript {
     public readonly Ordered<PassNode> Passes = new();
     public readonly Ordered<List<DramaLine>> Blocks = new();
     public readonly Ordered<int> BlockAt = new();
-    public readonly List<(string Tag, JsonNode? Value, int Line,
-        int Col, bool Formula)>
+    public readonly List<(string Field, JsonNode? Value, int Line,
+        int Layer, bool Replace)>
         Game = new();
     public string Title = "";
     public readonly List<(int Line, string Message)> Problems = new();

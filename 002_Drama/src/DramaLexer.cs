@@ -158,7 +158,7 @@ internal static class DramaLexer
         void Flush()
         {
             // A quoted empty string still yields an argument; an empty unquoted word does not.
-            if (word.Length > 0 || quoted) args.Add(new DramaArg(quoted ? DramaArgKind.String : DramaArgKind.Reference, word.ToString(), null));
+            if (word.Length > 0 || quoted) args.Add(new DramaArg(quoted ? DramaArgKind.Quoted : DramaArgKind.Token, word.ToString(), null));
             word.Clear();
             quoted = false;
         }
@@ -186,7 +186,7 @@ internal static class DramaLexer
             {
                 // After a bare "=", a bracketed run is kept verbatim as an expression for later
                 // evaluation rather than parsed as a value.
-                if (args.Count > 0 && args[^1].Kind == DramaArgKind.Reference && args[^1].Text == "=")
+                if (args.Count > 0 && args[^1].Kind == DramaArgKind.Token && args[^1].Text == "=")
                 {
                     var end = Balanced(source, i);
                     if (end < 0)
