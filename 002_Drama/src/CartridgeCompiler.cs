@@ -677,7 +677,7 @@ internal sealed class CartridgeCompiler {
         return output;
     }
     static double? Num(JsonObject map, string key) => Num(map[key]);
-    static double? Num(JsonNode? node) => node is JsonValue value && value.TryGetValue<double>(out var number) && double.IsFinite(number) ? number : default;
+    static double? Num(JsonNode? node) => node is JsonValue value && value.TryGetValue<double>(out var number) && double.IsFinite(number) ? number : null;
     static string? Str(JsonObject map, string key) => map[key] is JsonValue value && value.TryGetValue<string>(out var text) && text.Length > 0 ? text : null;
     static string Substitute(string token, IReadOnlyDictionary<string, Role> roles) => roles.TryGetValue(token, out var role) ? role.Text : token;
     static DramaArg Substitute(DramaArg arg, IReadOnlyDictionary<string, Role> roles) => arg.Kind switch { DramaArgKind.Token => new DramaArg(arg.Kind, Substitute(arg.Text, roles), null), DramaArgKind.Value => new DramaArg(arg.Kind, arg.Text, Substitute(arg.Value, roles)), _ => arg };
@@ -857,7 +857,7 @@ internal sealed class CartridgeCompiler {
     /// </summary>
     int LineAt(string path) {
         var line = _s.Paths.TryGetValue(path, out var found) ? found : 0;
-        var best = 0;
+        var best = line > 0 ? path.Length : 0;
         foreach (var pair in _s.Paths) {
             var owner = pair.Key;
             if (path.StartsWith(owner + ".", StringComparison.Ordinal) && owner.Length > best) { line = pair.Value; best = owner.Length; }
