@@ -1,5 +1,6 @@
 using System.Buffers.Binary;
 using System.Text;
+using NLayer;
 using Silk.NET.OpenAL;
 using World;
 
@@ -337,5 +338,27 @@ internal sealed partial class AudioOut : IDisposable {
     }
     // With no data chunk, the load is refused.
     return null;
+  }
+
+  // Decodes MPEG audio through NLayer to 16-bit PCM at the stream's own rate and channel count,
+  // its float samples narrowed as Wav narrows them. Data with no decodable frame refuses the load.
+  private static (byte[] Data, int SampleRate, int Channels)? Mp3(byte[] b) {
+    try {
+      using var mp3 = new MpegFile(new MemoryStream(b, writable: false));
+      using var pcm = new MemoryStream();
+      var samples = new float[4096];
+      var bytes = new byte[samples.Length * 2];
+      int read;
+      while ((read = mp3.ReadSamples(samples, 0, samples.Length)) > 0) {
+        for (var i = 0; i < read; i++)
+          BinaryPrimitives.WriteInt16LittleEndian(bytes.AsSpan(i * 2), (short)Math.Clamp((int)(samples[i] * 32767f), -32768, 32767));
+        pcm.Write(bytes, 0, read * 2);
+      }
+      if (pcm.Length == 0) return null;
+      return (pcm.ToArray(), mp3.SampleRate, mp3.Channels);
+    }
+    // NLayer reports data it cannot parse as InvalidDataException, and a corrupt frame can fail
+    // inside its decoder with IndexOutOfRangeException; LoadClip's filter takes neither.
+    catch (Exception e) when (e is InvalidDataException or IndexOutOfRangeException) { return null; }
   }
 }

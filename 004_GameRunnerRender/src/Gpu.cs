@@ -1115,6 +1115,122 @@ public sealed partial class Gpu : IGpu, IDisposable
         }
     }
 
+    // A scene or window pipeline. Group 0 is the uniform ring; group 1 is a texture for the
+    // kinds that carry uv, unless textured says otherwise, and group1 replaces its layout.
+    private unsafe RenderPipeline* Pipeline(ShaderModule* shader, VertexKind kind, bool blend, DepthMode depth, int samples,
+        TextureFormat format, bool additive, bool? textured, BindGroupLayout* group1)
+    {
+        // Floats per attribute, in shader location order, position first. The strides are the
+        // vertex sizes the draws use: 6, 7, 8, 9, 11 and the quad's 5 floats.
+        int[] sizes = kind switch
+        {
+            VertexKind.Color => [3, 3],
+            VertexKind.Rgba => [3, 4],
+            VertexKind.ColorUv => [3, 3, 2],
+            VertexKind.ToonColor => [3, 3, 3],
+            VertexKind.ToonColorUv => [3, 3, 3, 2],
+            _ => [3, 2]
+        };
+        var attributes = stackalloc VertexAttribute[sizes.Length];
+        var floats = 0;
+        for (var i = 0; i < sizes.Length; i++)
+        {
+            attributes[i] = new VertexAttribute
+            {
+                Format = sizes[i] == 2 ? VertexFormat.Float32x2 : sizes[i] == 3 ? VertexFormat.Float32x3 : VertexFormat.Float32x4,
+                Offset = (ulong)(floats * 4), ShaderLocation = (uint)i
+            };
+            floats += sizes[i];
+        }
+        var buffer = new VertexBufferLayout
+        {
+            ArrayStride = (ulong)(floats * 4), StepMode = VertexStepMode.Vertex,
+            AttributeCount = (nuint)sizes.Length, Attributes = attributes
+        };
+        var groups = stackalloc BindGroupLayout*[2];
+        groups[0] = _uniformBgl;
+        groups[1] = group1 != null ? group1 : _textureBgl;
+        // The sky quad carries uv but samples nothing, so it passes textured: false.
+        var sampled = group1 != null || (textured ?? kind is VertexKind.ColorUv or VertexKind.ToonColorUv or VertexKind.Uv);
+        // The sky is drawn first over the cleared depth and must neither be hidden nor hide.
+        var state = DepthState(depth == DepthMode.ReadWrite, depth == DepthMode.Sky ? CompareFunction.Always : CompareFunction.LessEqual);
+        return Build(shader, &buffer, 1, groups, sampled ? 2 : 1, blend, additive, ColorWriteMask.All,
+            depth == DepthMode.None ? null : &state, samples, format);
+    }
+
+    // Skinned figures read Dyn (position, normal: 24 bytes a vertex) and Stat (colour, four
+    // ushort joints, four weights, height, uv: 48 bytes), with the bone palette as group 1 and
+    // the part's texture as group 2. The depth pass writes depth only; the alpha pass blends
+    // over it and tests LessEqual, so the surfaces it wrote still pass.
+    private unsafe RenderPipeline* FigurePipeline(ShaderModule* shader, FigurePass pass)
+    {
+        var dyn = stackalloc VertexAttribute[2];
+        dyn[0] = new VertexAttribute { Format = VertexFormat.Float32x3, Offset = 0, ShaderLocation = 0 };
+        dyn[1] = new VertexAttribute { Format = VertexFormat.Float32x3, Offset = 12, ShaderLocation = 1 };
+        var stat = stackalloc VertexAttribute[5];
+        stat[0] = new VertexAttribute { Format = VertexFormat.Float32x3, Offset = 0, ShaderLocation = 2 };
+        stat[1] = new VertexAttribute { Format = VertexFormat.Uint16x4, Offset = 12, ShaderLocation = 3 };
+        stat[2] = new VertexAttribute { Format = VertexFormat.Float32x4, Offset = 20, ShaderLocation = 4 };
+        stat[3] = new VertexAttribute { Format = VertexFormat.Float32, Offset = 36, ShaderLocation = 5 };
+        stat[4] = new VertexAttribute { Format = VertexFormat.Float32x2, Offset = 40, ShaderLocation = 6 };
+        var buffers = stackalloc VertexBufferLayout[2];
+        buffers[0] = new VertexBufferLayout { ArrayStride = 24, StepMode = VertexStepMode.Vertex, AttributeCount = 2, Attributes = dyn };
+        buffers[1] = new VertexBufferLayout { ArrayStride = 48, StepMode = VertexStepMode.Vertex, AttributeCount = 5, Attributes = stat };
+        var groups = stackalloc BindGroupLayout*[3];
+        groups[0] = _uniformBgl;
+        groups[1] = _paletteBgl;
+        groups[2] = _textureBgl;
+        var state = DepthState(pass != FigurePass.Alpha, CompareFunction.LessEqual);
+        return Build(shader, buffers, 2, groups, 3, pass == FigurePass.Alpha, false,
+            pass == FigurePass.Depth ? ColorWriteMask.None : ColorWriteMask.All, &state, _msaa, TextureFormat.Rgba8Unorm);
+    }
+
+    // Every depth attachment is Depth24PlusStencil8; the stencil is never used.
+    private static DepthStencilState DepthState(bool write, CompareFunction compare)
+    {
+        var keep = new StencilFaceState { Compare = CompareFunction.Always, FailOp = StencilOperation.Keep, DepthFailOp = StencilOperation.Keep, PassOp = StencilOperation.Keep };
+        return new DepthStencilState
+        {
+            Format = TextureFormat.Depth24PlusStencil8, DepthWriteEnabled = write, DepthCompare = compare,
+            StencilFront = keep, StencilBack = keep
+        };
+    }
+
+    // Shared by Pipeline and FigurePipeline: entry points vs_main and fs_main, triangle lists
+    // with no culling (the shaders darken back faces themselves) and one colour target.
+    private unsafe RenderPipeline* Build(ShaderModule* shader, VertexBufferLayout* buffers, int bufferCount,
+        BindGroupLayout** groups, int groupCount, bool blend, bool additive, ColorWriteMask mask,
+        DepthStencilState* depth, int samples, TextureFormat format)
+    {
+        var layout = _wgpu.DeviceCreatePipelineLayout(_device,
+            new PipelineLayoutDescriptor { BindGroupLayouts = groups, BindGroupLayoutCount = (nuint)groupCount });
+        // Alpha over, or additive colour. Alpha accumulates the same way in both, so an opaque
+        // target stays opaque.
+        var blendState = new BlendState
+        {
+            Color = new BlendComponent
+            {
+                Operation = BlendOperation.Add, SrcFactor = BlendFactor.SrcAlpha,
+                DstFactor = additive ? BlendFactor.One : BlendFactor.OneMinusSrcAlpha
+            },
+            Alpha = new BlendComponent { Operation = BlendOperation.Add, SrcFactor = BlendFactor.One, DstFactor = BlendFactor.OneMinusSrcAlpha }
+        };
+        var target = new ColorTargetState { Format = format, Blend = blend ? &blendState : null, WriteMask = mask };
+        fixed (byte* vs = "vs_main\0"u8, fs = "fs_main\0"u8)
+        {
+            var fragment = new FragmentState { Module = shader, EntryPoint = fs, TargetCount = 1, Targets = &target };
+            return _wgpu.DeviceCreateRenderPipeline(_device, new RenderPipelineDescriptor
+            {
+                Layout = layout,
+                Vertex = new VertexState { Module = shader, EntryPoint = vs, BufferCount = (nuint)bufferCount, Buffers = buffers },
+                Primitive = new PrimitiveState { Topology = PrimitiveTopology.TriangleList, FrontFace = FrontFace.Ccw, CullMode = CullMode.None },
+                DepthStencil = depth,
+                Multisample = new MultisampleState { Count = (uint)samples, Mask = uint.MaxValue },
+                Fragment = &fragment
+            });
+        }
+    }
+
     /// <summary>
     /// mips defaults to 1. Only textures that carry mipmaps pass their level count.
     /// </summary>
@@ -1490,6 +1606,49 @@ public sealed partial class Gpu : IGpu, IDisposable
         _wgpu.RenderPassEncoderSetBindGroup(_pass, 0, _ubg, 1, &slot);
         _wgpu.RenderPassEncoderSetVertexBuffer(_pass, 0, _quad, 0, 6 * 5 * 4);
         _wgpu.RenderPassEncoderDraw(_pass, 6, 1, 0, 0);
+    }
+
+    // Opens the frame: a new encoder and the scene pass into the scene-size target (_low when
+    // upscaled or styled, else the window colour), drawn multisampled and resolved into it when
+    // msaa > 1. EndScene closes it.
+    public unsafe void BeginFrame(in Atmosphere atm)
+    {
+        var target = _low != null ? _lowView : _colorView;
+        BeginScene(_msaa > 1 ? _msColorView : target, _msaa > 1 ? target : null, _depthView, in atm);
+    }
+
+    // The same scene pass into a render target texture, with its own attachments. EndTarget
+    // closes and submits it.
+    public unsafe void BeginTarget(Tex target, in Atmosphere atm)
+    {
+        EnsureTarget(target);
+        BeginScene(_msaa > 1 ? target.MsView : target.View, _msaa > 1 ? target.View : null, target.DepthView, in atm);
+    }
+
+    private unsafe void BeginScene(TextureView* view, TextureView* resolve, TextureView* depth, in Atmosphere atm)
+    {
+        _atm = atm;
+        // Each submit uploads the ring from slot 0, so every encoder fills it afresh.
+        _ucount = 0;
+        _encoder = _wgpu.DeviceCreateCommandEncoder(_device, new CommandEncoderDescriptor());
+        // The sky colours are already sRGB-encoded, as the scene target stores its bytes. A flat
+        // sky is just this clear; a gradient is drawn over it.
+        var color = new RenderPassColorAttachment
+        {
+            View = view, ResolveTarget = resolve, LoadOp = LoadOp.Clear, StoreOp = StoreOp.Store,
+            ClearValue = new Color { R = atm.SkyTop.X, G = atm.SkyTop.Y, B = atm.SkyTop.Z, A = 1 }
+        };
+        // Depth is stored for the finish pass, which reads it.
+        var depthInfo = new RenderPassDepthStencilAttachment
+        {
+            View = depth, DepthLoadOp = LoadOp.Clear, DepthStoreOp = StoreOp.Store, DepthClearValue = 1,
+            StencilLoadOp = LoadOp.Clear, StencilStoreOp = StoreOp.Store
+        };
+        _pass = _wgpu.CommandEncoderBeginRenderPass(_encoder, new RenderPassDescriptor
+        {
+            ColorAttachments = &color, ColorAttachmentCount = 1, DepthStencilAttachment = &depthInfo
+        });
+        DrawSky();
     }
 
     public unsafe void EndTarget()
