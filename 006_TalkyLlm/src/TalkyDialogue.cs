@@ -224,10 +224,6 @@ public sealed class TalkyEchoDialogue : ITalkyDialogue
         var end = text.LastIndexOf('"');
         if (end <= 0)
             return "";
-        if (end == text.Length - 1)
-            end = text.LastIndexOf('"', end - 1);
-        if (end <= 0)
-            return "";
         var start = text.LastIndexOf('"', end - 1);
         return start >= 0 ? text.Substring(start + 1, end - start - 1) : "";
     }
