@@ -362,7 +362,7 @@ public static class Bubbles
     {
         // Example: a 6x6 rect gets 3px chamfers instead of Radius 4.
         var ch = Math.Min(Radius, Math.Min(q.W, q.H) / 2);
-        r.FillPoly(new[]
+        r.FillPoly(new (double X, double Y)[]
         {
             (q.X + ch, (double)q.Y), (q.Right - ch, (double)q.Y), (q.Right - 1.0, q.Y + ch),
             (q.Right - 1.0, q.Bottom - ch), (q.Right - ch, q.Bottom - 1.0),

@@ -1,8 +1,5 @@
 using System.Collections.Generic;
 using System.Text.Json.Nodes;
-using CelCore;
-using GameData;
-using WorldCore;
 
 namespace GameRunner;
 

@@ -2907,6 +2907,25 @@ namespace GameRunner
         }
 
         /// <summary>
+        /// Takes this frame's movement from the keys and the pad: a pad key pressed with the
+        /// pointer stays held until the button is released. Forward and back step while held,
+        /// the turn keys turn once per press, as the arrow keys do.
+        /// </summary>
+        void Navigate(UiInput input, int w, int h)
+        {
+            Turn = input.Turn;
+            Step = input.Step;
+            if (input.Click) _navPress = NavKeyAt(w, h);
+            else if (!input.MouseDown) _navPress = -1;
+            if (_navPress == 0) Step = 1;
+            else if (_navPress == 1) Step = -1;
+            else if (_navPress >= 2 && input.Click) Turn = _navPress == 2 ? 1 : -1;
+            // Whatever moves lights its key, from the pad or the keyboard.
+            if (Step != 0) _navLit[Step > 0 ? 0 : 1] = .15;
+            if (Turn != 0) _navLit[Turn > 0 ? 2 : 3] = .15;
+        }
+
+        /// <summary>
         /// Returns the pad key under the pointer, or -1 when the pad is hidden or missed.
         /// </summary>
         int NavKeyAt(int w, int h)
@@ -3054,7 +3073,7 @@ namespace GameRunner
         /// ignored.
         /// </summary>
         UiControl ActiveTextControl(IReadOnlyList<UiControl> controls) => _focusControl.Length == 0 ? null
-            : controls.FirstOrDefault(c => c.Id == _focusControl && c.Kind != UiControlKind.Action);
+            : controls.FirstOrDefault(c => c.Id == _focusControl && c.Kind != UiControlKind.Button);
 
         bool ActivateControlAt(int w, int h)
         {
@@ -3063,7 +3082,7 @@ namespace GameRunner
             foreach (var slot in ControlLayout(w, h, controls))
                 if (slot.Bounds.Contains(_mx, _my))
                 {
-                    if (slot.Control.Kind == UiControlKind.Action) ActivateControl(slot.Control);
+                    if (slot.Control.Kind == UiControlKind.Button) ActivateControl(slot.Control);
                     else ActivateTextControl(slot.Control, slot.Bounds);
                     return true;
                 }
@@ -3335,7 +3354,7 @@ namespace GameRunner
             foreach (var slot in ControlLayout(w, h, controls))
             {
                 var control = slot.Control;
-                if (control.Kind == UiControlKind.Action) DrawButton(raster, slot.Bounds, control.Label,
+                if (control.Kind == UiControlKind.Button) DrawButton(raster, slot.Bounds, control.Label,
                     true, id: "control." + control.Id);
                 else DrawTextControl(raster, control, slot.Bounds);
             }
@@ -3887,7 +3906,7 @@ namespace GameRunner
                 zones.Add(SayBar(w, h));
             // Action buttons never raise the keyboard. Only text fields and the say bar do.
             foreach (var slot in ControlLayout(w, h, VisibleControls()))
-                if (slot.Control.Kind != UiControlKind.Action) zones.Add(slot.Bounds);
+                if (slot.Control.Kind != UiControlKind.Button) zones.Add(slot.Bounds);
             return zones;
         }
 

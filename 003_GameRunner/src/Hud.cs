@@ -267,7 +267,7 @@ public static class Hud {
         foreach (string line in f.Lines) foreach (string part in Unifont.Wrap(line, cells)) lines.Add(part);
         // The title is measured at scale 1 while the lines use Scale. The title's own padding also
         // keeps the title gap clear of the top border segments.
-        int innerW = f.Title.Length > 0 ? Raster.Measure(f.Title) + 2 * Pad : 0;
+        int innerW = f.Title.Length > 0 ? Raster.Measure(f.Title, 1) + 2 * Pad : 0;
         foreach (string line in lines) innerW = Math.Max(innerW, Raster.Measure(line, Scale));
         innerW = Math.Max(innerW, f.DrawW);
         int titleH = f.Title.Length > 0 ? Raster.LineHeight(1) / 2 + 1 : 0;
@@ -289,7 +289,7 @@ public static class Hud {
         r.Fill(x, y, w, h, Palette.Shade);
         r.Fill(x, y + h - 1, w, 1, Palette.Legend);
         if (f.Title.Length > 0) {
-            int title = Raster.Measure(f.Title);
+            int title = Raster.Measure(f.Title, 1);
             r.Fill(x, y, 6, 1, Palette.Legend);
             // The top border leaves a gap where the title text sits, resuming just after it.
             r.Fill(x + Pad + title + 2, y, Math.Max(0, w - Pad - title - 2), 1, Palette.Legend);

@@ -1,14 +1,9 @@
 using System;
 using System.Collections.Generic;
 using Drama;
-using Drama.Center;
 using SceneMaker;
-using SceneMaker.Language;
-using SceneMaker.Library;
-using SceneMaker.Talk;
 using StbImageSharp;
 using World;
-using World.Logic;
 
 namespace GameRunner
 {
