@@ -16,12 +16,17 @@ public sealed class CanvasSet
         foreach (var def in Canvas.Defs(world))
         {
             var (marks, sig) = Canvas.Frame(world, def);
-            if (_held.TryGetValue(def.Id, out var held) && held.Sig == sig)
+            Raster? raster = null;
+            if (_held.TryGetValue(def.Id, out var held))
             {
-                yield return new CanvasFrame(def, held.Raster, false);
-                continue;
+                if (held.Sig == sig)
+                {
+                    yield return new CanvasFrame(def, held.Raster, false);
+                    continue;
+                }
+                raster = held.Raster;
             }
-            var raster = held.Raster ?? new Raster();
+            raster ??= new Raster();
             raster.Begin(def.W, def.H);
             raster.Fill(0, 0, def.W, def.H, def.Bg);
             DrawOps.Paint(raster, marks);
