@@ -218,7 +218,7 @@ public static class DrawOps
         Site site, double fallback = 0)
         => v?.Kind switch
         {
-            SceneValueKind.Float => v.AsNumber,
+            SceneValueKind.Number => v.AsNumber,
             SceneValueKind.String => Scripting.Score(w, v.AsString, s, site),
             SceneValueKind.Map => Scripting.Score(w, ScriptSource.Text(v), s, site),
             _ => fallback

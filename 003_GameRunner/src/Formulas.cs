@@ -10,7 +10,7 @@ namespace GameRunner;
 public static class Formulas {
     static readonly CelType Id = CelType.String;
     static readonly CelType Num = CelType.Number;
-    static readonly CelType Ref = CelType.Value;
+    static readonly CelType Ref = CelType.Dyn;
 
     public static readonly ScopeProfile Chosen = Profile("action",
         ("actor", Id), ("target", Id), ("object", Id));
@@ -76,14 +76,14 @@ public static class Formulas {
             foreach (var f in AssetMetadata(game, def.Value)) yield return f;
         }
         foreach (var c in game.Controls) {
-            yield return Expr(new Site(c.Id, "control", "cond", -1), c.Cond, Control, CelType.Boolean);
+            yield return Expr(new Site(c.Id, "control", "cond", -1), c.Cond, Control, CelType.Bool);
             yield return Text(new Site(c.Id, "control", "bind", -1), c.Bind, Control);
         }
         foreach (var cue in game.Cues.Values) foreach (var f in Cue(cue)) yield return f;
         foreach (var o in game.Outcomes)
-            yield return Expr(new Site("outcome", o.Id, "when", -1), o.When, Chosen, CelType.Boolean);
+            yield return Expr(new Site("outcome", o.Id, "when", -1), o.When, Chosen, CelType.Bool);
         foreach (var a in game.Arc)
-            yield return Expr(new Site("arc", a.Id, "until", -1), a.Until, Chosen, CelType.Boolean);
+            yield return Expr(new Site("arc", a.Id, "until", -1), a.Until, Chosen, CelType.Bool);
     }
 
     /// <summary>
@@ -206,7 +206,7 @@ public static class Formulas {
     static IEnumerable<Formula> When(string owner, WhenSpec w) {
         // The owner is passed as the sense owner for `when` formulas and their effect templates,
         // so senses resolve against the persona that declares them.
-        yield return Expr(new Site(owner, w.Id, "cond"), w.Cond, WhenScope, CelType.Boolean, owner);
+        yield return Expr(new Site(owner, w.Id, "cond"), w.Cond, WhenScope, CelType.Bool, owner);
         for (int i = 0; i < w.Effects.Count; ++i) {
             for (int v = 0; v < w.Effects[i].Args.Count; ++v)
                 yield return Text(new Site(owner, w.Id, "value", i, v),
@@ -218,12 +218,12 @@ public static class Formulas {
     }
 
     static IEnumerable<Formula> Goal(string owner, GoalSpec g) {
-        yield return Expr(new Site(owner, g.Id, "if"), g.If, Chosen, CelType.Boolean);
+        yield return Expr(new Site(owner, g.Id, "if"), g.If, Chosen, CelType.Bool);
         yield return Expr(new Site(owner, g.Id, "score"), g.Score, Chosen, CelType.Number);
-        yield return Expr(new Site(owner, g.Id, "until"), g.Until, Chosen, CelType.Boolean);
+        yield return Expr(new Site(owner, g.Id, "until"), g.Until, Chosen, CelType.Bool);
         for (int i = 0; i < g.Steps.Count; ++i) {
             if (g.Steps[i] is WaitStep wait)
-                yield return Expr(new Site(owner, g.Id, "wait" + i), wait.Cond, Chosen, CelType.Boolean);
+                yield return Expr(new Site(owner, g.Id, "wait" + i), wait.Cond, Chosen, CelType.Bool);
             if (g.Steps[i] is TellStep tell)
                 yield return Text(new Site(owner, g.Id, "tell", i), tell.Speech.Direction, Directed, owner);
         }
@@ -233,9 +233,9 @@ public static class Formulas {
         // Reactions check their condition against the listener scope, but the score always uses
         // the chosen scope, and effect templates follow the condition's scope.
         var scope = a.IsReaction ? Listener : Chosen;
-        yield return Expr(new Site(owner, a.Id, "cond"), a.Cond, scope, CelType.Boolean);
+        yield return Expr(new Site(owner, a.Id, "cond"), a.Cond, scope, CelType.Bool);
         yield return Expr(new Site(owner, a.Id, "score"), a.Score, Chosen, CelType.Number);
-        yield return Expr(new Site(owner, a.Id, "observable"), a.Observable, Observation, CelType.Boolean);
+        yield return Expr(new Site(owner, a.Id, "observable"), a.Observable, Observation, CelType.Bool);
         // One reaction rule per role in `Subject.Roles`, each named by the role, all typed as
         // numbers in the observation scope.
         foreach (var role in Subject.Roles)
@@ -257,7 +257,7 @@ public static class Formulas {
     /// `if` and `meter` conditions, every plain-text row, and the draw list.
     /// </summary>
     static IEnumerable<Formula> Hud(string owner, IReadOnlyDictionary<string, SceneValue> m) {
-        yield return Expr(new Site(owner, "hud", "cond"), Str(m, "if"), Panel, CelType.Boolean);
+        yield return Expr(new Site(owner, "hud", "cond"), Str(m, "if"), Panel, CelType.Bool);
         // The meter is checked in the iterating scope, so it may read `it` and `i` even though the
         // panel condition may not.
         yield return Expr(new Site(owner, "hud", "meter"), Str(m, "meter"), Iterating(Panel), CelType.Number);
@@ -272,7 +272,7 @@ public static class Formulas {
                 } else if (row.Kind == SceneValueKind.Map) {
                     // `for` names a list whose items the text reads as `it`.
                     string iterated = Str(row.AsMap, "for");
-                    yield return Expr(site.Leaf("for"), iterated, Panel, CelType.Array);
+                    yield return Expr(site.Leaf("for"), iterated, Panel, CelType.List);
                     // The row text only sees `it` and `i` when `for` is non-empty, while the `for`
                     // expression is always emitted, empty or not.
                     yield return Text(site, Str(row.AsMap, "text"),
@@ -284,7 +284,7 @@ public static class Formulas {
 
     /// <summary>A screen canvas: its overlay condition and draw list, if one is declared.</summary>
     static IEnumerable<Formula> Surfaces(string owner, IReadOnlyDictionary<string, SceneValue> m) {
-        yield return Expr(new Site(owner, "canvas", "cond"), Str(m, "if"), Surface, CelType.Boolean);
+        yield return Expr(new Site(owner, "canvas", "cond"), Str(m, "if"), Surface, CelType.Bool);
         foreach (var f in Draw(owner, m, Surface)) yield return f;
     }
 
@@ -305,13 +305,13 @@ public static class Formulas {
             var inner = op.For == null ? scope : Iterating(scope);
             // An op without `for` or `if` still yields a formula with empty source, so every op
             // contributes a `for` and an `if` site whether or not it declares them.
-            yield return Expr(site.Leaf("for"), op.For ?? "", scope, CelType.Array);
-            yield return Expr(site.Leaf("if"), op.If ?? "", inner, CelType.Boolean);
+            yield return Expr(site.Leaf("for"), op.For ?? "", scope, CelType.List);
+            yield return Expr(site.Leaf("if"), op.If ?? "", inner, CelType.Bool);
             foreach (var arg in op.Args) {
                 if (DrawOps.IsText(arg.Key))
                     yield return Text(site.Leaf(arg.Key), ScriptSource.Text(arg.Value), inner);
                 else if (DrawOps.IsBool(arg.Key))
-                    yield return Expr(site.Leaf(arg.Key), ScriptSource.Text(arg.Value), inner, CelType.Boolean);
+                    yield return Expr(site.Leaf(arg.Key), ScriptSource.Text(arg.Value), inner, CelType.Bool);
                 else {
                     // Each numeric argument is flattened and numbered by slot, so an argument `[x,
                     // [y, z]]` yields slots 0, 1 and 2 for x, y and z.

@@ -117,7 +117,7 @@ namespace GameRunner
                 string unknown = fields.Keys.FirstOrDefault(x => x != "state" && x != "profiles");
                 if (unknown != null) throw Contract(pass, id, channel.Key, "has no field '" + unknown + "' (state, profiles)");
                 // The length-6 check rejects a bare "state." with nothing after the prefix.
-                if (!fields.TryGetValue("state", out SceneValue state) || state.Kind != SceneValueKind.Str || !state.AsString.StartsWith("state.", StringComparison.Ordinal) || state.AsString.Length == 6)
+                if (!fields.TryGetValue("state", out SceneValue state) || state.Kind != SceneValueKind.String || !state.AsString.StartsWith("state.", StringComparison.Ordinal) || state.AsString.Length == 6)
                     throw Contract(pass, id, channel.Key, "needs a state path");
                 // Two channels writing the same state path would override each other, so each
                 // target may appear only once per member.
@@ -129,14 +129,14 @@ namespace GameRunner
                 {
                     // Weights must be positive and finite. Zero, negative, NaN or infinite values
                     // would break the cumulative roll in Choose.
-                    if (profile.Value.Kind != SceneValueKind.Num || !double.IsFinite(profile.Value.AsNumber) || profile.Value.AsNumber <= 0.0)
+                    if (profile.Value.Kind != SceneValueKind.Number || !double.IsFinite(profile.Value.AsNumber) || profile.Value.AsNumber <= 0.0)
                         throw Contract(pass, id, channel.Key, "profile '" + profile.Key + "' needs a positive finite weight");
                     weights.Add((profile.Key, profile.Value.AsNumber));
                 }
                 SceneValue current = game.Field(id, state.AsString);
                 // The target's current value must already be one of the profiles, so an override
                 // only ever swaps between authored profiles.
-                if (current == null || current.Kind != SceneValueKind.Str || !profiles.AsMap.ContainsKey(current.AsString))
+                if (current == null || current.Kind != SceneValueKind.String || !profiles.AsMap.ContainsKey(current.AsString))
                     throw Contract(pass, id, channel.Key, "target '" + state.AsString + "' must hold one of its profiles");
                 output.Add(new Choice(channel.Key, state.AsString, weights));
             }

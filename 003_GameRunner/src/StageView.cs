@@ -1,5 +1,3 @@
-namespace GameRunner;
-
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -9,6 +7,8 @@ using GameRunner.Bake;
 using SceneMaker;
 using World;
 using CoreEntity = World.Entity;
+
+namespace GameRunner;
 
 public sealed class StageView : IStageView, IDisposable
 {

@@ -1,3 +1,5 @@
+using System.Text.Json;
+using System.Text.Json.Serialization;
 using SceneMaker;
 
 namespace World;
@@ -6,8 +8,10 @@ namespace World;
 /// One placed prefab: the prefab, the id the instance takes (the prefab's own id when null), the
 /// entity it is parented to, where it stands and faces, its fade-in seconds, and the support it
 /// rests on. Written as text either as a bare prefab name or as a map
-/// <c>{prefab, id, parent, pos, rot, tn, support}</c>, the shape of a cue's <c>add</c>.
+/// <c>{prefab, id, parent, pos, rot, tn, support}</c>, the shape of a cue's <c>add</c>; a snapshot
+/// stores it as that text.
 /// </summary>
+[JsonConverter(typeof(Json))]
 public sealed record SpawnRecord(string Prefab, string? Id, string Parent, Vec3? Pos, Vec3? Rot, float? Tn, string Support)
 {
     /// <summary>Reads the text form; a map without a prefab takes its id as the prefab.</summary>
@@ -44,6 +48,15 @@ public sealed record SpawnRecord(string Prefab, string? Id, string Parent, Vec3?
         if (Tn is { } tn) map["tn"] = SceneValue.Number(tn);
         if (Support.Length > 0) map["support"] = SceneValue.String(Support);
         return DataValues.Encode(SceneValue.Map(map));
+    }
+
+    private sealed class Json : JsonConverter<SpawnRecord>
+    {
+        public override SpawnRecord Read(ref Utf8JsonReader reader, Type type, JsonSerializerOptions options) =>
+            Parse(reader.GetString() ?? "");
+
+        public override void Write(Utf8JsonWriter writer, SpawnRecord value, JsonSerializerOptions options) =>
+            writer.WriteStringValue(value.Encode());
     }
 
     private static string Str(IReadOnlyDictionary<string, SceneValue> map, string key) =>

@@ -49,9 +49,11 @@ public static class Stage
     }
 
     /// <summary>A prefab component: a map of state, wearing or emotions writes each entry; an
-    /// anchor map is the resting place the entity offers; anything else is one field.</summary>
+    /// anchor map is the resting place the entity offers; anything else is one field. A formula or
+    /// template component is left to whoever renders it in its field scope.</summary>
     internal static void Component(World world, Entity e, string key, SceneValue value)
     {
+        if (value.Kind == SceneValueKind.Map && (value.AsMap.ContainsKey("$cel") || value.AsMap.ContainsKey("$template"))) return;
         if (key is "state" or "wearing" or "emotion" && value.Kind == SceneValueKind.Map)
             foreach (var (sub, item) in value.AsMap) Write(world, e, key + "." + sub, item, true);
         else if (key == "anchor" && value.Kind == SceneValueKind.Map)
@@ -113,7 +115,7 @@ public static class Stage
                 break;
             case "emotion" when sub.Length > 0:
                 var words = value.Kind == SceneValueKind.List ? value.AsList.Select(DataValues.Text).ToList() : [DataValues.Text(value)];
-                if (words.Count == 1 && Word(SceneValue.String(words[0])).Length == 0) Feelings.Clear(e, sub);
+                if (words.Count == 1 && Word(words[0]).Length == 0) Feelings.Clear(e, sub);
                 else if (Feelings.TryRead(words, out var level, out var seconds)) Feelings.Feel(e, sub, level, seconds, world.Time);
                 break;
             case "light" when sub.Length > 0:
@@ -135,7 +137,7 @@ public static class Stage
             case "attach":
                 var parts = (value.Kind == SceneValueKind.List ? value.AsList.Select(DataValues.Text) : DataValues.Text(value).Split(' '))
                     .Select(x => x.Trim()).Where(x => x.Length > 0).ToList();
-                var holder = parts.Count > 0 ? Word(SceneValue.String(parts[0])) : "";
+                var holder = parts.Count > 0 ? Word(parts[0]) : "";
                 e.Holder = holder.Length > 0 ? holder : null;
                 e.HeldSocket = holder.Length > 0 && parts.Count > 1 ? parts[1] : null;
                 break;
@@ -146,9 +148,11 @@ public static class Stage
     }
 
     /// <summary>A word value; <c>none</c> and <c>stop</c> mean nothing.</summary>
-    private static string Word(SceneValue value)
+    private static string Word(SceneValue value) => Word(DataValues.Text(value));
+
+    private static string Word(string text)
     {
-        var word = DataValues.Text(value).Trim();
+        var word = text.Trim();
         return word.Equals("none", StringComparison.OrdinalIgnoreCase) || word.Equals("stop", StringComparison.OrdinalIgnoreCase) ? "" : word;
     }
 

@@ -81,7 +81,7 @@ public sealed class World
     /// <summary>Asks an entity to take a turn answering the event <paramref name="seq"/>.</summary>
     public void RequestTurn(Entity entity, int seq, string speaker) => PendingTurns.Add(new TurnRequest(entity.Id, seq, speaker));
 
-    public Clocks Clocks { get; internal set; } = new();
+    public Clocks Clocks { get; } = new();
 
     public ControlCapture CapturedControl { get; set; }
     public bool MovementCaptured => CapturedControl != ControlCapture.Player;
@@ -114,15 +114,14 @@ public sealed class World
     {
         var def = Prefabs.Defs.GetValueOrDefault(record.Prefab);
         var id = record.Id is { Length: > 0 } given ? given : def?.Id ?? record.Prefab;
-        if (Get(id) != null) Remove(id);
         var root = Place(def, id, record.Parent.Length > 0 ? record.Parent : null, record.Pos, record.Rot, record.Tn ?? 0, holdPlayer);
         _spawns.Add(record with { Id = id });
         if (record.Support.Length > 0 && Get(record.Support) is { } seat) Settle(root, seat);
         SpawnSeq++;
     }
 
-    /// <summary>Takes an entity and everything parented under it out of the world, fading over
-    /// <paramref name="seconds"/>.</summary>
+    /// <summary>Takes an entity, everything parented under it and their records out of the world,
+    /// fading over <paramref name="seconds"/>.</summary>
     public void Remove(string id, float seconds = 0)
     {
         if (Get(id) is not { } entity) return;
@@ -136,7 +135,7 @@ public sealed class World
             Departed.Add((e, seconds));
             if (e.Id == PlayerId) PlayerId = null;
         }
-        _spawns.RemoveAll(s => s.Id == id);
+        _spawns.RemoveAll(s => gone.Any(e => e.Id == s.Id));
         SpawnSeq++;
     }
 
@@ -178,6 +177,7 @@ public sealed class World
 
     private Entity Place(EntityDef? def, string id, string? parent, Vec3? pos, Vec3? rot, float seconds, bool holdPlayer)
     {
+        if (Get(id) != null) Remove(id);
         var e = new Entity(id) { ParentId = parent, Position = pos ?? def?.Transform.Position ?? Vec3.Zero, Rotation = rot ?? def?.Transform.Rotation ?? Vec3.Zero };
         if (def != null)
         {
