@@ -250,7 +250,7 @@ public static class Camera
         // Maps the cosine between forward and the flat offset from cos13° to 1 onto 0 to 1;
         // anything outside the cone gives a negative value.
         double within = (Dot(fwd, offset) / distance - flatCone) / (1 - flatCone);
-        return Easing.Apply(Ease.EaseOut, radial) * Easing.Apply(Ease.EaseOut, within);
+        return Easing.Apply(Ease.OutQuad, radial) * Easing.Apply(Ease.OutQuad, within);
     }
 
     /// <summary>A character rides at their own eye height, not the renderer's fixed default.</summary>

@@ -882,7 +882,7 @@ public static class CartridgeLint
             List<LintFinding> findings)
         {
             bool room = set.Of(LandmarkKind.Walk).Count > 0;
-            bool furniture = set.Of(LandmarkKind.Support).Count > 0;
+            bool furniture = set.Of(LandmarkKind.Seat).Count > 0;
             bool pickupable = set.Of(LandmarkKind.Grip).Count > 0;
             // Only assets with walk, support or grip landmarks are held to these rules.
             if (!room && !furniture && !pickupable) return;
@@ -893,18 +893,18 @@ public static class CartridgeLint
             if (!model.RootExtras.ContainsKey("desc"))
                 findings.Add(new LintFinding("", at,
                     $"'{asset}' needs extras.desc on its root", 0));
-            if (room && set.Of(LandmarkKind.Block).Count == 0)
+            if (room && set.Of(LandmarkKind.Collider).Count == 0)
                 findings.Add(new LintFinding("", at,
                     $"room asset '{asset}' needs col_* boundaries around its walk_* floor", 0));
             foreach (Landmark landmark in set.Of(LandmarkKind.Walk))
                 if (landmark.Bounds is null)
                     findings.Add(new LintFinding("", at,
                         $"'{landmark.Node}' needs a floor mesh whose bounds define walkable space", 0));
-            foreach (Landmark landmark in set.Of(LandmarkKind.Block))
+            foreach (Landmark landmark in set.Of(LandmarkKind.Collider))
                 if (landmark.Bounds is null)
                     findings.Add(new LintFinding("", at,
                         $"'{landmark.Node}' needs a boundary mesh whose bounds block movement", 0));
-            foreach (Landmark landmark in set.Of(LandmarkKind.Support))
+            foreach (Landmark landmark in set.Of(LandmarkKind.Seat))
             {
                 // A support with no pose is treated as "seated".
                 string pose = landmark.Text("pose", "seated");

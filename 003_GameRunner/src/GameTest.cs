@@ -202,10 +202,10 @@ public static class GameTest
                 return ok;
             }
         }
-        // A JSON null expects an undefined value. Bool is tried before number, and numbers compare
+        // A JSON null expects a null value. Bool is tried before number, and numbers compare
         // within 1e-6, so 0.1 + 0.2 matches 0.3.
         bool same = expected switch {
-            null => actual.Kind == SceneValueKind.Undefined,
+            null => actual.Kind == SceneValueKind.Null,
             JsonValue v when v.TryGetValue<bool>(out bool b) => actual.Kind == SceneValueKind.Bool && actual.AsBool == b,
             JsonValue v when v.TryGetValue<double>(out double n) => actual.Kind == SceneValueKind.Number && Math.Abs(actual.AsNumber - n) < 1e-6,
             JsonValue v when v.TryGetValue<string>(out string? s) => actual.Kind == SceneValueKind.String && actual.AsString == s,

@@ -1,4 +1,5 @@
 using SceneMaker;
+using Drama;
 
 namespace GameRunner;
 

@@ -572,7 +572,7 @@ public sealed class StageView : IStageView, IDisposable
 		var center = V3(_world.WorldPosition(e));
 		// Up mode tilts the card with the camera; otherwise it stays upright along world Y and
 		// only turns to face the eye.
-		var upV = s.Billboard == BillboardMode.Up ? V3(up) : Vector3.UnitY;
+		var upV = s.Billboard == BillboardMode.Full ? V3(up) : Vector3.UnitY;
 		// Four corners, face toward the eye (back faces are culled).
 		var p0 = center - rightV * s.HalfW - upV * s.HalfH;
 		var p1 = center + rightV * s.HalfW - upV * s.HalfH;

@@ -229,7 +229,7 @@ public sealed class VisualPlan
     public static VisualPlan Build(World.World world,SceneMaker.MeshInstance mesh,bool canvas,RenderConfig? render=null)
     {
         var owner=world.Get(mesh.EntityId);
-        bool sprite=mesh.Billboard!=SceneMaker.Billboard.None;
+        bool sprite=mesh.Billboard!=SceneMaker.BillboardMode.None;
         bool figure=sprite&&owner is{Animate:true};
         var size=mesh.WorldBounds;
         // Billboards are never treated as moving. Anything else moves if it is driven, can be

@@ -126,9 +126,9 @@ internal sealed partial class AudioOut : IDisposable {
   /// sources out over FadeOut.</summary>
   public void Apply(StageAudioCue cue) {
     if (_al is null) return;
-    if (cue.Op == StageAudioOp.Unload) { Stop(cue); return; }
+    if (cue.Op == StageAudioOp.Stop) { Stop(cue); return; }
     // Other ops, or a Load with an empty asset name, are ignored.
-    if (cue.Op != StageAudioOp.Load || cue.Asset.Length == 0) return;
+    if (cue.Op != StageAudioOp.Play || cue.Asset.Length == 0) return;
     var clip = LoadClip(cue);
     if (clip is null) return;                    // unreadable cue asset → silence, never a crash
     var source = _al.GenSource();

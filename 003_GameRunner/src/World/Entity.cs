@@ -72,6 +72,15 @@ public sealed class Entity(string id)
     /// <summary>Authored story state: typed scalars, lists and maps by name.</summary>
     public IReadOnlyDictionary<string, SceneValue> State => Data;
 
+    private SceneValue? _actionSource;
+    private IReadOnlyList<ActionSpec>? _actions;
+
+    /// <summary>The prefab's <c>actions</c> component, kept so a snapshot restores the actions.</summary>
+    internal SceneValue? ActionSource { get => _actionSource; set { _actionSource = value; _actions = null; } }
+
+    /// <summary>The actions the entity's prefab declares on it.</summary>
+    public IReadOnlyList<ActionSpec> Actions => _actions ??= _actionSource is { } source ? ActionJson.List(source) : [];
+
     /// <summary>Emotion strokes by emotion name, in the order the names were first felt.</summary>
     internal List<(string Name, List<EmotionStroke> Strokes)> Emotions { get; } = new();
 }

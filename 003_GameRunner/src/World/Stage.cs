@@ -48,14 +48,16 @@ public static class Stage
         }
     }
 
-    /// <summary>A prefab component: a map of state, wearing or emotions writes each entry; an
-    /// anchor map is the resting place the entity offers; anything else is one field. A formula or
+    /// <summary>A prefab component: a map of state, wearing or emotions writes each entry; actions
+    /// are the entity's own; an anchor map is the resting place the entity offers; anything else is
+    /// one field. A formula or
     /// template component is left to whoever renders it in its field scope.</summary>
     internal static void Component(World world, Entity e, string key, SceneValue value)
     {
         if (value.Kind == SceneValueKind.Map && (value.AsMap.ContainsKey("$cel") || value.AsMap.ContainsKey("$template"))) return;
         if (key is "state" or "wearing" or "emotion" && value.Kind == SceneValueKind.Map)
             foreach (var (sub, item) in value.AsMap) Write(world, e, key + "." + sub, item, true);
+        else if (key == "actions") e.ActionSource = value;
         else if (key == "anchor" && value.Kind == SceneValueKind.Map)
             e.Anchor = new Anchor(Text(value.AsMap, "pose"), Text(value.AsMap, "facing"), Text(value.AsMap, "watch"));
         else Write(world, e, key, value, true);

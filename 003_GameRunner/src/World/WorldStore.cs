@@ -71,6 +71,7 @@ public static class WorldStore
         Controller = e.Controller, Anchor = e.Anchor, Support = e.Support, Watch = e.Watch?.Target, Seek = e.Seek,
         State = e.Data.ToDictionary(kv => kv.Key, kv => DataValues.Encode(kv.Value), StringComparer.Ordinal),
         Emotions = e.Emotions.Select(x => new EmotionDto { Name = x.Name, Strokes = x.Strokes.ToList() }).ToList(),
+        Actions = e.ActionSource is { } actions ? DataValues.Encode(actions) : null,
     };
 
     private static Entity Restore(EntityDto d)
@@ -88,6 +89,7 @@ public static class WorldStore
             Doing = d.Doing, Gesture = d.Gesture, GestureSeq = d.GestureSeq, Speaking = d.Speaking, Light = d.Light,
             Camera = d.Camera, Controller = d.Controller, Anchor = d.Anchor, Support = d.Support,
             Watch = d.Watch is { } watched ? new Watch(watched) : null, Seek = d.Seek,
+            ActionSource = d.Actions is { } actions ? DataValues.Decode(actions) : null,
         };
         foreach (var (name, local) in d.Sockets) e.Sockets[name] = new EntitySocket(name, Vector(local));
         foreach (var (slot, worn) in d.Wearing) e.Worn[slot] = worn;
@@ -173,6 +175,8 @@ public sealed class EntityDto
     public Seek? Seek { get; set; }
     public Dictionary<string, string> State { get; set; } = new(StringComparer.Ordinal);
     public List<EmotionDto> Emotions { get; set; } = new();
+    /// <summary>The prefab's actions component as encoded data, or null.</summary>
+    public string? Actions { get; set; }
 }
 
 /// <summary>One emotion's strokes.</summary>

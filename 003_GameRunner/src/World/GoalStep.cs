@@ -1,0 +1,4 @@
+namespace World;
+
+/// <summary>One step of a goal.</summary>
+public abstract record GoalStep;

@@ -1,0 +1,9 @@
+namespace World;
+
+/// <summary>What a stage audio cue does: nothing, start a clip, or stop clips.</summary>
+public enum StageAudioOp
+{
+    None,
+    Play,
+    Stop,
+}
