@@ -202,7 +202,7 @@ public static class CueJson
                     SceneMaker.Parsing.JsonAudit.Current?.Handled(mount);
                     line.MountSurface = Scalar(Get(mount, "surface")).Trim();
                     line.MountCueValue = SceneMaker.Parsing.SceneJson.Value(Get(mount, "cue"));
-                    if (line.MountSurface.Length == 0 || line.MountCueValue is null) throw new System.FormatException("stage mount needs surface and cue");
+                    if (line.MountSurface.Length == 0 || line.MountCueValue.Kind == SceneMaker.SceneValueKind.Null) throw new System.FormatException("stage mount needs surface and cue");
                     break;
                 case "cut": line.Cut = Scalar(p.Value); line.HasCut = true; break;
                 // An empty or truthy value selects the "mixed" mode; any other text passes through
