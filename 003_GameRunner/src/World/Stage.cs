@@ -26,15 +26,27 @@ public static class Stage
         return DataValues.Encode(SceneValue.Map(map));
     }
 
-    /// <summary>Makes a recorded event so. Verbs that change no world state leave it as it is.</summary>
+    /// <summary>Makes a recorded event so: a Direct writes its fields (<c>environment.*</c> to the
+    /// world's atmosphere), a Move puts its actor at the position it carries, a Turn turns it to the
+    /// yaw it carries, a built-in action is done again. Verbs that change no world state leave it
+    /// as it is.</summary>
     public static void Apply(World world, WorldEvent e)
     {
         switch (e.Verb)
         {
             case "Direct":
                 var fields = DataValues.Decode(e.Value);
-                if (fields.Kind == SceneValueKind.Map && world.Get(e.Actor) is { } target)
-                    foreach (var (field, value) in fields.AsMap) Write(world, target, field, value, false);
+                if (fields.Kind != SceneValueKind.Map) break;
+                var target = world.Get(e.Actor);
+                foreach (var (field, value) in fields.AsMap)
+                    if (field.StartsWith("environment.", StringComparison.Ordinal)) world.Environment.Set(field["environment.".Length..], value);
+                    else if (target != null) Write(world, target, field, value, false);
+                break;
+            case "Move" when world.Get(e.Actor) is { } mover:
+                Write(world, mover, "pos", DataValues.Decode(e.Value), false);
+                break;
+            case "Turn" when world.Get(e.Actor) is { } turner:
+                Write(world, turner, "rot", DataValues.Decode(e.Value), false);
                 break;
             case "Outcome":
                 world.Outcome = e.Value;
@@ -44,6 +56,9 @@ public static class Stage
                 break;
             case "Say":
                 world.Clocks.Spoke(e.Actor, e.Seq);
+                break;
+            case var verb when WorldActions.IsBuiltin(verb) && e.Target is { } thing:
+                WorldActions.ApplyBuiltin(world, e.Actor, verb, thing, e.Object);
                 break;
         }
     }

@@ -91,7 +91,8 @@ public sealed class World
     public CameraShot? Shot { get; set; }
     public CameraFollow? CameraFollow { get; set; }
     public CinematicCue? Cinematic { get; set; }
-    public EnvironmentState? Environment { get; set; }
+    /// <summary>The atmosphere as the story moved it; all leaves unset until a Direct writes one.</summary>
+    public EnvironmentState Environment { get; set; } = new();
     /// <summary>Running visual effects by instance id.</summary>
     public Dictionary<string, VisualEffectCue> VisualEffects { get; } = new(StringComparer.Ordinal);
 
