@@ -428,10 +428,3 @@ public static class Camera
     private static Vec3 Flat(Vec3 v) => Normalize(new Vec3(v.X, 0, v.Z));
 
 }
-public sealed class DrawOp(string kind, string? forExpr, string? cond, IReadOnlyDictionary<string, SceneValue> args)
-{
-    public string Kind { get; } = kind;
-    public string? For { get; } = forExpr;
-    public string? If { get; } = cond;
-    public IReadOnlyDictionary<string, SceneValue> Args { get; } = args;
-}

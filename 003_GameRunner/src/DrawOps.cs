@@ -313,3 +313,11 @@ public static class DrawOps
 
     private static int Px(double v) => (int)Math.Round(v);
 }
+
+public sealed class DrawOp(string kind, string? forExpr, string? cond, IReadOnlyDictionary<string, SceneValue> args)
+{
+    public string Kind { get; } = kind;
+    public string? For { get; } = forExpr;
+    public string? If { get; } = cond;
+    public IReadOnlyDictionary<string, SceneValue> Args { get; } = args;
+}

@@ -1,4 +1,3 @@
-using Camera;
 using SceneMaker;
 namespace GameRunner;
 
@@ -17,7 +16,7 @@ public sealed class StageTreeView : StageTree<StageView>
         _atm = Atmosphere.Resolve(game.Environment);
     }
 
-    protected override void DrawChild(StageView parent, StageView child, StageInstance stage, CanvasDef def, Rig camera)
+    protected override void DrawChild(StageView parent, StageView child, StageInstance stage, CanvasDef def, Camera.Rig camera)
     {
         // Skipped when the parent holds no canvas for this stage id, so the child is not drawn
         // that frame.

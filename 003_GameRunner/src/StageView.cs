@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Numerics;
-using GameRunner.Bake;
 using SceneMaker;
 using World;
 using CoreEntity = World.Entity;
@@ -95,7 +94,7 @@ public sealed class StageView : IStageView, IDisposable
 			var e = _world.Get(actor.EntityId);
 			if (e is null) continue;
 			// A false result means the rig has nothing new to upload this frame.
-			if (!Rigs.Tick(rig, _world, e, dt, animated: true, _game.Render.Blink)) continue;
+			if (!Rigs.Tick(rig, _world, e, dt, liveness: true, _game.Render.Blink)) continue;
 			if (rig.PaletteDirty)
 			{
 				_gpu.UpdateFigurePalette(figure, rig.Gpu.Palette);

@@ -214,7 +214,7 @@ public sealed class VisualPlan
     }
     public SceneMaker.MeshInstance Mesh{get;}public SceneMaker.ColorDef Color{get;}public bool Figure{get;}public bool Sprite{get;}
     public bool Moves{get;}public bool Canvas{get;}public double HalfW{get;}public double HalfH{get;}public int Bands{get;}
-    public static (Func<Vec3,Vec3> point,Func<Vec3,Vec3> normal)Transforms(World.World world,SceneMaker.MeshInstance mesh,bool moves)
+    public static (Func<Vec3,Vec3> Pos,Func<Vec3,Vec3> Nrm)Transforms(World.World world,SceneMaker.MeshInstance mesh,bool moves)
     {
         // When the mesh does not move, its baked LocalToWorld is used for both delegates.
         if(!moves)return(p=>mesh.LocalToWorld.TransformPoint(p),p=>mesh.LocalToWorld.TransformPoint(p));

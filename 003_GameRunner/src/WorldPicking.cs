@@ -36,14 +36,14 @@ namespace GameRunner
             // Strict less-than keeps the first entity found when two hits lie at the same
             // distance.
             foreach (var e in world.Entities)
-                if (!e.Hidden && filter(e) && Box(world, e).Hit(rig.Eye, dir, ref d) && d >= rig.Near && d < bestT)
+                if (!e.Hidden && filter(e) && Box(world, e).Hit(rig.Eye, dir, out d) && d >= rig.Near && d < bestT)
                 { best = e; bestT = d; }
             if (best == null) return null;
             double blockD = 0;
             // A blocker must be strictly nearer than the winner; one at exactly the same distance
             // does not hide it.
             foreach (var e in world.Entities)
-                if (e != best && e.Solid && e.Opaque && Box(world, e).Hit(rig.Eye, dir, ref blockD) && blockD >= rig.Near && blockD < bestT)
+                if (e != best && e.Solid && e.Opaque && Box(world, e).Hit(rig.Eye, dir, out blockD) && blockD >= rig.Near && blockD < bestT)
                     return null;
             return best;
         }
