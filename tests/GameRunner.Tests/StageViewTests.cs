@@ -154,7 +154,7 @@ public class StageViewTests
         Assert.True(built.Succeeded, string.Join("\n", built.Problems));
         using var talky = TalkyGameServices.Offline(new TalkyGameOptions("stage-tests"));
         var harness = new StageHarness(CartridgeJson.Load(built.Cart, "stage"), talky);
-        var root = harness.Create(new StageMount("root", new World.World()));
+        using var root = harness.Create(new StageMount("root", new World.World()));
         var child = root.Mount(new StageMount("screen", new World.World()));
         // The harness hands each world the cartridge's stock; these worlds take the test's.
         Place(root.World, ("screen", new Vec3(0, 1, 0)));
