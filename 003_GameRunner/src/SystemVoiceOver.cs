@@ -69,10 +69,10 @@ public sealed class SystemVoiceOver : IVoiceOver
         => _tracked.Contains(stamp) ? _speech.Progress(stamp) : null;
 
     /// <summary>Reports the adapter's speech state for a stamp.</summary>
-    public SpeechPlayback? Playback(int stamp)
+    public SpeechPlayback Playback(int stamp)
     {
         if (!Enabled)
-            return null;
+            return default;
         bool tracked = _tracked.Contains(stamp);
         return new(true, tracked, tracked ? _speech.Progress(stamp) : null, 0, tracked && _speech.Playing(stamp));
     }
@@ -120,11 +120,11 @@ public sealed class SystemVoiceOver : IVoiceOver
         if (signature == _signature)
             return;
         _signature = signature;
-        IReadOnlyList<string> male = PlatformVoicePolicy.Select(voices, _language, male: true);
-        IReadOnlyList<string> female = PlatformVoicePolicy.Select(voices, _language, male: false);
+        IReadOnlyList<string> male = PlatformVoicePolicy.Select(voices, _language, female: false);
+        IReadOnlyList<string> female = PlatformVoicePolicy.Select(voices, _language, female: true);
         // Speakers stored by Recast are recast onto the new voices; before the first Refresh the
         // caster is null and Speak falls back to DefaultVoice.
-        _caster = new(male, female, voices.Select(v => v.Id));
+        _caster = new(female, male, voices.Select(v => v.Id));
         _caster.Cast(_speakers);
     }
 }
