@@ -67,7 +67,7 @@ public sealed class SpeechDirector
                     // 12 bytes are used: 24 hex characters after "performance-".
                     string id = RequestId(speaker, text, brief);
                     _activated?.Invoke();
-                    try { picks = await _generation.AskAsync(_llm, _task, id, brief, json => Read(json, parts.Count, eligible)).ConfigureAwait(false); }
+                    try { picks = await _generation.AskAsync(_llm, _task, id, brief, json => Read(json, parts.Count, eligible), CancellationToken.None).ConfigureAwait(false); }
                     finally { _completed?.Invoke(); }
                 }
                 catch { }
