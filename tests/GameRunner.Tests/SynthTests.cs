@@ -1,3 +1,5 @@
+using World;
+
 namespace GameRunner.Tests;
 
 public sealed class SynthTests
@@ -59,4 +61,21 @@ public sealed class SynthTests
     [Fact]
     public void A_score_past_the_ceiling_is_refused_before_it_is_mixed() =>
         Assert.Throws<FormatException>(() => Synth.Render([new Note(60, 1, 0, Synth.MaxSeconds, Timbre.Organ)]));
+
+    [Fact]
+    public void A_midi_stage_clip_is_staged_as_wav_and_a_stop_a_missing_or_broken_asset_stage_nothing()
+    {
+        var path = Path.GetTempFileName();
+        var assets = new Dictionary<string, byte[]> { ["theme.mid"] = Midi(), ["broken.mid"] = Midi()[..20] };
+        Stream? Open(string name) => assets.TryGetValue(name, out var bytes) ? new MemoryStream(bytes) : null;
+        StageAudioCue Play(string asset) => StageAudio.Play(asset, "theme", "music", 1, true, 0, 0);
+
+        Assert.Equal(".wav", StageClips.Ext(Play("theme.mid")));
+        Assert.True(StageClips.Write(Open, Play("theme.mid"), path));
+        Assert.Equal(SimpleMidi.Render(Midi()).Wav(), File.ReadAllBytes(path));
+        Assert.False(StageClips.Write(Open, StageAudio.Stop("theme", "music", 1), path));
+        Assert.False(StageClips.Write(Open, Play("gone.ogg"), path));
+        Assert.False(StageClips.Write(Open, Play("broken.mid"), path));
+        File.Delete(path);
+    }
 }
