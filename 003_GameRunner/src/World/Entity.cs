@@ -10,6 +10,9 @@ public sealed class Entity(string id)
 {
     public string Id { get; } = id;
     public string Name { get; set; } = "";
+    /// <summary>How the entity reads to someone looking at it: text, or a template rendered for
+    /// the looker.</summary>
+    public string Desc { get; set; } = "";
     public Mind? Mind { get; set; }
     public bool Person { get; set; }
     public bool Animate { get; set; }
@@ -71,6 +74,9 @@ public sealed class Entity(string id)
     internal Dictionary<string, SceneValue> Data { get; } = new(StringComparer.Ordinal);
     /// <summary>Authored story state: typed scalars, lists and maps by name.</summary>
     public IReadOnlyDictionary<string, SceneValue> State => Data;
+
+    /// <summary>What the entity last sensed, by reading key (<see cref="SenseAsk.Key"/>).</summary>
+    internal Dictionary<string, SceneValue> Readings { get; } = new(StringComparer.Ordinal);
 
     /// <summary>Emotion strokes by emotion name, in the order the names were first felt.</summary>
     internal List<(string Name, List<EmotionStroke> Strokes)> Emotions { get; } = new();

@@ -17,7 +17,8 @@ public static class Scripting
     /// Cel's arithmetic plus the world's vocabulary, bound to <paramref name="world"/>:
     /// <c>state(entity, name)</c> reads a state entry (null when unset) and
     /// <c>emotion(entity, name)</c> an emotion's level now (0 when never felt). An entity is its id
-    /// or an <c>{id, name}</c> reference.
+    /// or an <c>{id, name}</c> reference. The sense functions (<c>sense("…")</c>,
+    /// <c>sense.pick("…", [...])</c>…) answer from the readings of the mind whose formula runs.
     /// </summary>
     public static FunctionRegistry Functions(World world)
     {
@@ -27,6 +28,13 @@ public static class Scripting
             Subject(world, args[0]) is { } e && e.State.TryGetValue(Cast.ToDisplayString(args[1]), out var value) ? ToCel(value) : CelValue.Null);
         registry.Add("emotion", CelType.Number, CelType.Dyn, CelType.String, args =>
             CelValue.FromNumber(Subject(world, args[0]) is { } e ? Feelings.Level(e, Cast.ToDisplayString(args[1]), world.Time) : 0));
+        foreach (var type in Senses.All)
+        {
+            var result = type.Kind switch { SenseKind.Bool => CelType.Bool, SenseKind.Degree => CelType.Number, _ => CelType.String };
+            if (type.Kind == SenseKind.Choice)
+                registry.Add(type.Function, result, CelType.String, CelType.List, args => Senses.Ask(world, type, Cast.ToDisplayString(args[0])));
+            else registry.Add(type.Function, result, CelType.String, args => Senses.Ask(world, type, Cast.ToDisplayString(args[0])));
+        }
         return world.Registry = registry;
     }
 

@@ -45,14 +45,24 @@ public static class Stage
             case "Say":
                 world.Clocks.Spoke(e.Actor, e.Seq);
                 break;
+            case "Sense":
+                if (Senses.Decode(e, out var readings, out _) && world.Get(e.Actor) is { } mind)
+                    foreach (var (key, value) in readings) mind.Readings[key] = value;
+                break;
         }
     }
 
     /// <summary>A prefab component: a map of state, wearing or emotions writes each entry; an
-    /// anchor map is the resting place the entity offers; anything else is one field. A formula or
-    /// template component is left to whoever renders it in its field scope.</summary>
+    /// anchor map is the resting place the entity offers; a description keeps its text or template;
+    /// anything else is one field. A formula or template component is left to whoever renders it in
+    /// its field scope.</summary>
     internal static void Component(World world, Entity e, string key, SceneValue value)
     {
+        if (key == "desc")
+        {
+            e.Desc = ScriptSource.Text(value);
+            return;
+        }
         if (value.Kind == SceneValueKind.Map && (value.AsMap.ContainsKey("$cel") || value.AsMap.ContainsKey("$template"))) return;
         if (key is "state" or "wearing" or "emotion" && value.Kind == SceneValueKind.Map)
             foreach (var (sub, item) in value.AsMap) Write(world, e, key + "." + sub, item, true);

@@ -22,6 +22,8 @@ public sealed class World
     public PrefabTable Prefabs { get; set; } = PrefabTable.Empty;
     /// <summary>The formula functions bound to this world, built on first use.</summary>
     internal Cel.FunctionRegistry? Registry { get; set; }
+    /// <summary>The mind whose formulas are running, which its sense functions read.</summary>
+    internal Entity? Sensing { get; set; }
     public Programs Programs { get; set; } = new();
     public IReadOnlyDictionary<string, Persona> Personas { get; set; } = new Dictionary<string, Persona>(StringComparer.Ordinal);
     public IReadOnlyDictionary<string, DuetDef> Duets { get; set; } = new Dictionary<string, DuetDef>(StringComparer.Ordinal);

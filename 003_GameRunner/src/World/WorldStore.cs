@@ -57,7 +57,7 @@ public static class WorldStore
 
     private static EntityDto Capture(Entity e) => new()
     {
-        Id = e.Id, Name = e.Name, ParentId = e.ParentId, Persona = e.Mind?.Persona,
+        Id = e.Id, Name = e.Name, Desc = e.Desc, ParentId = e.ParentId, Persona = e.Mind?.Persona,
         Person = e.Person, Animate = e.Animate, Hidden = e.Hidden, Perceivable = e.Perceivable, Takeable = e.Takeable,
         Solid = e.Solid, Opaque = e.Opaque, Collidable = e.Collidable,
         Position = Array(e.Position), Rotation = Array(e.Rotation), Scale = Array(e.Scale),
@@ -71,13 +71,14 @@ public static class WorldStore
         Controller = e.Controller, Anchor = e.Anchor, Support = e.Support, Watch = e.Watch?.Target, Seek = e.Seek,
         State = e.Data.ToDictionary(kv => kv.Key, kv => DataValues.Encode(kv.Value), StringComparer.Ordinal),
         Emotions = e.Emotions.Select(x => new EmotionDto { Name = x.Name, Strokes = x.Strokes.ToList() }).ToList(),
+        Readings = e.Readings.ToDictionary(kv => kv.Key, kv => DataValues.Encode(kv.Value), StringComparer.Ordinal),
     };
 
     private static Entity Restore(EntityDto d)
     {
         var e = new Entity(d.Id)
         {
-            Name = d.Name, ParentId = d.ParentId, Mind = d.Persona is { } persona ? new Mind(persona) : null,
+            Name = d.Name, Desc = d.Desc, ParentId = d.ParentId, Mind = d.Persona is { } persona ? new Mind(persona) : null,
             Person = d.Person, Animate = d.Animate, Hidden = d.Hidden, Perceivable = d.Perceivable, Takeable = d.Takeable,
             Solid = d.Solid, Opaque = d.Opaque, Collidable = d.Collidable,
             Position = Vector(d.Position), Rotation = Vector(d.Rotation), Scale = Vector(d.Scale),
@@ -93,6 +94,7 @@ public static class WorldStore
         foreach (var (slot, worn) in d.Wearing) e.Worn[slot] = worn;
         foreach (var (key, value) in d.State) e.Data[key] = DataValues.Decode(value);
         foreach (var emotion in d.Emotions) e.Emotions.Add((emotion.Name, emotion.Strokes.ToList()));
+        foreach (var (key, value) in d.Readings) e.Readings[key] = DataValues.Decode(value);
         return e;
     }
 
@@ -131,6 +133,7 @@ public sealed class EntityDto
 {
     public string Id { get; set; } = "";
     public string Name { get; set; } = "";
+    public string Desc { get; set; } = "";
     public string? ParentId { get; set; }
     public string? Persona { get; set; }
     public bool Person { get; set; }
@@ -173,6 +176,8 @@ public sealed class EntityDto
     public Seek? Seek { get; set; }
     public Dictionary<string, string> State { get; set; } = new(StringComparer.Ordinal);
     public List<EmotionDto> Emotions { get; set; } = new();
+    /// <summary>What the entity last sensed, each reading as encoded data.</summary>
+    public Dictionary<string, string> Readings { get; set; } = new(StringComparer.Ordinal);
 }
 
 /// <summary>One emotion's strokes.</summary>
