@@ -68,6 +68,10 @@ public static class Scripting
         }
     }
 
+    /// <summary>A formula's value; a blank formula is null.</summary>
+    internal static CelValue Value(World world, string? source, IReadOnlyDictionary<string, CelValue> scope, Site site) =>
+        string.IsNullOrWhiteSpace(source) ? CelValue.Null : Run(world, source, scope, site);
+
     /// <summary>An entity id as a formula value.</summary>
     public static CelValue Id(string id) => CelValue.FromString(id);
 
@@ -102,6 +106,17 @@ public static class Scripting
         SceneValueKind.List => CelValue.FromList(value.AsList.Select(ToCel)),
         SceneValueKind.Map => CelValue.FromMap(value.AsMap.Select(kv => KeyValuePair.Create(kv.Key, ToCel(kv.Value)))),
         _ => CelValue.Null,
+    };
+
+    /// <summary>A formula value as a scene value.</summary>
+    internal static SceneValue ToScene(CelValue value) => value.Kind switch
+    {
+        CelKind.String => SceneValue.String(value.String),
+        CelKind.Number => SceneValue.Number(value.Number),
+        CelKind.Bool => SceneValue.Bool(value.Bool),
+        CelKind.List => SceneValue.List(value.List.Select(ToScene).ToList()),
+        CelKind.Map => SceneValue.Map(value.Map.ToDictionary(kv => kv.Key, kv => ToScene(kv.Value), StringComparer.Ordinal)),
+        _ => SceneValue.Null(),
     };
 
     private static CelValue Run(World world, string source, IReadOnlyDictionary<string, CelValue> scope, Site site)

@@ -5,8 +5,10 @@ namespace World;
 
 /// <summary>
 /// Stage events: recording one and making it so. A Direct event carries entity field writes
-/// (<c>state.scene</c>, <c>pose</c>, <c>emotion.joy</c>…) as an encoded map; Outcome ends the
-/// story; Spawn places a prefab record; Say gives its speaker the floor.
+/// (<c>state.scene</c>, <c>pose</c>, <c>emotion.joy</c>…) as an encoded map, or with no actor
+/// stage writes (<c>remove</c>); Outcome ends the story; Spawn places a prefab record; Say gives its
+/// speaker the floor; Sense keeps a mind's readings; Camera cuts the view to a camera entity (empty
+/// for the player's eyes); Cinematic shows or releases a full-screen card.
 /// </summary>
 public static class Stage
 {
@@ -33,8 +35,18 @@ public static class Stage
         {
             case "Direct":
                 var fields = DataValues.Decode(e.Value);
-                if (fields.Kind == SceneValueKind.Map && world.Get(e.Actor) is { } target)
+                if (fields.Kind != SceneValueKind.Map) break;
+                if (e.Actor.Length == 0)
+                    foreach (var (field, value) in fields.AsMap) WriteStage(world, field, value);
+                else if (world.Get(e.Actor) is { } target)
                     foreach (var (field, value) in fields.AsMap) Write(world, target, field, value, false);
+                break;
+            case "Camera":
+                world.ActiveCamera = e.Value;
+                break;
+            case "Cinematic":
+                var card = CinematicCue.Parse(e.Value, world.Turn);
+                world.Cinematic = card.Release ? null : card;
                 break;
             case "Outcome":
                 world.Outcome = e.Value;
@@ -52,10 +64,10 @@ public static class Stage
         }
     }
 
-    /// <summary>A prefab component: a map of state, wearing or emotions writes each entry; an
-    /// anchor map is the resting place the entity offers; a description keeps its text or template;
-    /// anything else is one field. A formula or template component is left to whoever renders it in
-    /// its field scope.</summary>
+    /// <summary>A prefab component: a map of state, wearing or emotions writes each entry; actions
+    /// are the entity's own; an anchor map is the resting place the entity offers; a description
+    /// keeps its text or template; anything else is one field. A formula or template component is
+    /// left to whoever renders it in its field scope.</summary>
     internal static void Component(World world, Entity e, string key, SceneValue value)
     {
         if (key == "desc")
@@ -66,6 +78,7 @@ public static class Stage
         if (value.Kind == SceneValueKind.Map && (value.AsMap.ContainsKey("$cel") || value.AsMap.ContainsKey("$template"))) return;
         if (key is "state" or "wearing" or "emotion" && value.Kind == SceneValueKind.Map)
             foreach (var (sub, item) in value.AsMap) Write(world, e, key + "." + sub, item, true);
+        else if (key == "actions") e.ActionSource = value;
         else if (key == "anchor" && value.Kind == SceneValueKind.Map)
             e.Anchor = new Anchor(Text(value.AsMap, "pose"), Text(value.AsMap, "facing"), Text(value.AsMap, "watch"));
         else Write(world, e, key, value, true);
@@ -155,6 +168,16 @@ public static class Stage
                 e.Holder = e.HeldSocket = null;
                 break;
         }
+    }
+
+    /// <summary>A stage write: <c>remove</c> takes an entity out, by id or as <c>{id, tn}</c> with
+    /// its fade seconds. Other stage fields are left alone.</summary>
+    private static void WriteStage(World world, string field, SceneValue value)
+    {
+        if (field != "remove") return;
+        var id = value.Kind == SceneValueKind.Map ? Text(value.AsMap, "id") : DataValues.Text(value);
+        var seconds = value.Kind == SceneValueKind.Map && value.AsMap.TryGetValue("tn", out var tn) ? (float)tn.NumberOr(0) : 0f;
+        world.Remove(id.Trim(), seconds);
     }
 
     /// <summary>A word value; <c>none</c> and <c>stop</c> mean nothing.</summary>
