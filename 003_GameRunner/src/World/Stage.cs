@@ -28,7 +28,10 @@ public static class Stage
         return DataValues.Encode(SceneValue.Map(map));
     }
 
-    /// <summary>Makes a recorded event so. Verbs that change no world state leave it as it is.</summary>
+    /// <summary>Makes a recorded event so: a Direct writes its fields (<c>environment.*</c> to the
+    /// world's atmosphere), a Move puts its actor at the position it carries, a Turn turns it to the
+    /// yaw it carries, a built-in action is done again. Verbs that change no world state leave it
+    /// as it is.</summary>
     public static void Apply(World world, WorldEvent e)
     {
         switch (e.Verb)
@@ -36,10 +39,17 @@ public static class Stage
             case "Direct":
                 var fields = DataValues.Decode(e.Value);
                 if (fields.Kind != SceneValueKind.Map) break;
-                if (e.Actor.Length == 0)
-                    foreach (var (field, value) in fields.AsMap) WriteStage(world, field, value);
-                else if (world.Get(e.Actor) is { } target)
-                    foreach (var (field, value) in fields.AsMap) Write(world, target, field, value, false);
+                var target = world.Get(e.Actor);
+                foreach (var (field, value) in fields.AsMap)
+                    if (field.StartsWith("environment.", StringComparison.Ordinal)) world.Environment.Set(field["environment.".Length..], value);
+                    else if (e.Actor.Length == 0) WriteStage(world, field, value);
+                    else if (target != null) Write(world, target, field, value, false);
+                break;
+            case "Move" when world.Get(e.Actor) is { } mover:
+                Write(world, mover, "pos", DataValues.Decode(e.Value), false);
+                break;
+            case "Turn" when world.Get(e.Actor) is { } turner:
+                Write(world, turner, "rot", DataValues.Decode(e.Value), false);
                 break;
             case "Camera":
                 world.ActiveCamera = e.Value;
@@ -60,6 +70,9 @@ public static class Stage
             case "Sense":
                 if (Senses.Decode(e, out var readings, out _) && world.Get(e.Actor) is { } mind)
                     foreach (var (key, value) in readings) mind.Readings[key] = value;
+                break;
+            case var verb when WorldActions.IsBuiltin(verb) && e.Target is { } thing:
+                WorldActions.ApplyBuiltin(world, e.Actor, verb, thing, e.Object);
                 break;
         }
     }
