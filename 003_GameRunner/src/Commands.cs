@@ -21,7 +21,7 @@ namespace GameRunner
             // Any line that is not a slash command, or any line at all when the manifest turns
             // slash commands off, goes to the loop for the listener, and the result carries no
             // feedback and no operation.
-            return new CommandResult(loop.Submit(line, listener), feedback: "", CommandOperation.None, argument: "");
+            return new CommandResult(loop.Submit(line, listener), Feedback: "", CommandOperation.None, Argument: "");
         }
 
         private static CommandResult RunSlash(string line, GameManifest game, World.World world, TalkerLoop loop, DialogueSession session)
@@ -99,7 +99,7 @@ namespace GameRunner
             game.Actions.TryGetValue(a.Action, out var ps);
             if (WorldActions.ApplyBuiltin(world, player.Id, a.Action, a.Target.Id, a.Object?.Id))
             {
-                var ev = session.RememberPlayerAction(ps, a.Action, a.Target.Id, a.Object?.Id, extra: "");
+                var ev = session.RememberPlayerAction(ps, a.Action, a.Target.Id, a.Object?.Id, value: "");
                 loop.StartReaction(ev, ps);
                 return Done();
             }
@@ -164,12 +164,12 @@ namespace GameRunner
 
         private static CommandResult Done(string feedback = "")
         {
-            return new CommandResult(handled: true, feedback, CommandOperation.None, argument: "");
+            return new CommandResult(Accepted: true, feedback, CommandOperation.None, Argument: "");
         }
 
         private static CommandResult Op(CommandOperation operation, string argument = "")
         {
-            return new CommandResult(handled: true, feedback: "", operation, argument);
+            return new CommandResult(Accepted: true, Feedback: "", operation, argument);
         }
     }
 }

@@ -4,7 +4,6 @@ using StbImageSharp;
 using SceneMaker;
 using TalkyLlm;
 using World;
-using Camera;
 
 namespace GameRunner;
 
