@@ -31,10 +31,11 @@ public static class GoalRunner
 
     /// <summary>
     /// Moves every pursued goal on by at most one step, and lets idle minds adopt engine goals.
-    /// A tell step is handed to <paramref name="tell"/> with the speech and whom it is said to.
-    /// Returns the actions the goals performed.
+    /// A tell step, and a do step whose action is spoken, is handed to <paramref name="speak"/>
+    /// with the speech, whom it is said to, and the spoken action. Returns the actions the goals
+    /// performed.
     /// </summary>
-    internal static IReadOnlyList<WorldEvent> Tick(World world, EventLog events, Action<Entity, Speech, Entity?> tell)
+    internal static IReadOnlyList<WorldEvent> Tick(World world, EventLog events, Action<Entity, Speech, Entity?, ActionSpec?> speak)
     {
         var done = new List<WorldEvent>();
         foreach (var actor in world.Entities.Where(e => e.Mind != null).ToList())
@@ -66,13 +67,14 @@ public static class GoalRunner
                     if (world.Get(d.Target) is not { } target) continue;
                     var spec = PersonaSystem.Actions(world, actor).Concat(PersonaSystem.Actions(world, target)).FirstOrDefault(a => a.Id == d.Action);
                     if (spec == null || !ActionPlanner.CanRun(world, actor, target, spec)) continue;
-                    done.Add(ActionExec.Perform(world, events, actor, spec, target));
+                    if (ActionExec.Speaks(world, actor, spec, target, null)) speak(actor, spec.Say!, target, spec);
+                    else done.Add(ActionExec.Perform(world, events, actor, spec, target));
                     break;
                 case WaitStep w:
                     if (!Scripting.Cond(world, w.Cond, scope, new Site(actor.Id, goal.Id, "wait" + step.ToString(CultureInfo.InvariantCulture)))) continue;
                     break;
                 case TellStep t:
-                    tell(actor, t.Speech, ActionExec.Addressee(world, t.Speech, actor, null, null));
+                    speak(actor, t.Speech, ActionExec.Addressee(world, t.Speech, actor, null, null), null);
                     break;
             }
             Stage.Emit(world, events, actor.Id, "Direct", Stage.EncodeDirect([KeyValuePair.Create("state.goal_step", SceneValue.Number(step + 1))]));

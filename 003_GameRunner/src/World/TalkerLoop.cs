@@ -301,7 +301,7 @@ public sealed class TalkerLoop
         }
         if (OutcomeRules.Tick(_game.Outcomes, World, events) != null) CancelPending();
         if (_director == null && World.Outcome.Length == 0)
-            foreach (var done in GoalRunner.Tick(World, events, Tell))
+            foreach (var done in GoalRunner.Tick(World, events, Speak))
                 StartReaction(done, null);
         Turns();
         Pulse();
@@ -466,14 +466,16 @@ public sealed class TalkerLoop
         Notice?.Invoke($"{mind.Id} could not take its turn: {error?.Message ?? "cancelled"}");
     }
 
-    /// <summary>A goal's tell step becomes a turn saying it, answering the last thing the mind
-    /// witnessed.</summary>
-    private void Tell(Entity mind, Speech speech, Entity? to)
+    /// <summary>A goal's tell step, or its spoken action on <paramref name="to"/>, becomes a turn
+    /// saying it, answering the last thing the mind witnessed.</summary>
+    private void Speak(Entity mind, Speech speech, Entity? to, ActionSpec? action)
     {
         var events = Session.Events.Events;
-        var cause = events.LastOrDefault(e => e.Actor == mind.Id || e.Observers.Contains(mind.Id)) ?? events.LastOrDefault();
+        var cause = events.LastOrDefault(e => !EventVerbs.IsInternal(e.Verb) && (e.Actor == mind.Id || e.Observers.Contains(mind.Id)))
+            ?? events.LastOrDefault();
         if (cause == null) return;
-        _directed.Enqueue(new Job(mind, cause, to?.Id ?? "", Direction(mind, speech, cause, to), null, null, null, speech.Fallback, false));
+        var addressee = action == null ? to : ActionExec.Addressee(World, speech, mind, to, null);
+        _directed.Enqueue(new Job(mind, cause, addressee?.Id ?? "", Direction(mind, speech, cause, addressee), action, to, null, speech.Fallback, false));
     }
 
     /// <summary>A line's direction rendered for the mind: it may read the mind, its state and
