@@ -37,23 +37,30 @@ public class BundleLoadTests
         Assert.Same(rows[0].Bundle, CartridgeCatalog.Find(rows.Select(r => r.Bundle), "room"));
     }
 
-    [Fact]
-    public void AProloguePassWritesItsLayerThroughTheLlm()
+    /// <summary>The room with one author pass, and services whose LLM answers it with <paramref name="drama"/>.</summary>
+    static (List<DramaSource>, GameManifest, TalkyGameServices, LayerWriter) Elder(string drama, string game = "")
     {
-        var sources = FileBundles.ReadDirectory(Room).Append(new DramaSource("pass.drama", """
+        var sources = FileBundles.ReadDirectory(Room).Append(new DramaSource("pass.drama", game + """
+
             Pass start elder
             Pass label "Elder"
             Pass author "Make Mara older."
             Pass end
             """)).ToList();
-        var (_, authored) = PassRunner.Load(sources, [], "room", _ => null!);
-        var llm = new LayerWriter("Override mara name \"Mara the Elder\"");
-        using var talky = TalkyGameServices.FromEnvironment(new TalkyGameOptions("tests")
-            { ServerUrl = "http://127.0.0.1:9/", PlayerToken = "local", Transport = llm });
+        var llm = new LayerWriter(drama);
+        return (sources, PassRunner.Load(sources, [], "room", _ => null!).Game, TalkyGameServices.FromEnvironment(
+            new TalkyGameOptions("tests") { ServerUrl = "http://127.0.0.1:9/", PlayerToken = "local", Transport = llm }), llm);
+    }
+
+    [Fact]
+    public async Task AProloguePassWritesItsLayerThroughTheLlm()
+    {
+        var (sources, authored, talky, llm) = Elder("Override mara name \"Mara the Elder\"");
+        using var services = talky;
         using var preparation = new GamePreparation(sources, authored, talky, _ => null!, 7);
 
         Assert.True(PassRunner.Wanted(authored, talky));
-        var result = preparation.PrepareAsync().GetAwaiter().GetResult();
+        var result = await preparation.PrepareAsync();
 
         Assert.Equal((1, 1, "Elder"), (preparation.Completed, preparation.Total, preparation.Label));
         var layer = Assert.Single(result.Layers);
@@ -63,6 +70,23 @@ public class BundleLoadTests
         // Offline there is no LLM to author with, so a new game starts as authored.
         using var offline = TalkyGameServices.Offline(new TalkyGameOptions("tests"));
         Assert.False(PassRunner.Wanted(authored, offline));
+    }
+
+    [Fact]
+    public async Task WithAnOvertureTheLlmPassLandsWhileItPlays()
+    {
+        var (sources, authored, talky, _) = Elder("mara data.mood \"wistful\"", "Game overture goodnight");
+        using var services = talky;
+        using var preparation = new GamePreparation(sources, authored, talky, _ => null!, 7);
+
+        var gating = await preparation.PrepareAsync();
+        var progress = preparation.BeginOverture(gating);
+        var mood = progress.WaitAsync("mara", "data.mood", CancellationToken.None);
+        Assert.Equal((true, 0, false), (preparation.Overture, gating.Layers.Count, mood.IsCompleted));
+        var result = await preparation.FinishAsync(gating);
+
+        Assert.Equal("wistful", (await mood)!.AsString);
+        Assert.Equal("elder", Assert.Single(result.Layers).Pass);
     }
 
     /// <summary>The LLM server's generate route, answering every pass with one fixed layer.</summary>
