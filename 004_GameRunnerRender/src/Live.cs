@@ -1,6 +1,5 @@
 using System.Globalization;
 using Drama;
-using GameRunner.Core;
 using NLayer;
 using Silk.NET.Input;
 using Silk.NET.Maths;
