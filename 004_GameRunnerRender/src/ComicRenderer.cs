@@ -56,10 +56,10 @@ internal static class ComicRenderer {
       scales.Add(1);
     }
     var sceneScale = game.Render.SceneScale(panel.H, 1);
-    using var gpu = new Gpu(panel.W, panel.H, sceneScale, gridScale: 1);
+    using var gpu = new Gpu(panel.W, panel.H, sceneScale, msaa: 1);
     gpu.Style = game.Render.Style;               // the project's style/skybox
     using var view = new StageTreeView(gpu, session.Stage, game.Stage,
-      game.Imported.Open, StbDecode.Image, ui);
+      game.Imported.Open, StbDecode.Image, ui, null);
     view.Bind(world);
     var atmosphere = Atmosphere.Resolve(game.Environment, null);
     var aspect = (double)gpu.W / gpu.H;

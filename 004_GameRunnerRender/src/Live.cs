@@ -45,6 +45,20 @@ internal sealed class Live
         _agent = agent;
     }
 
+    /// <summary>Opens the window at the viewport size under the shell's title and plays until it closes.</summary>
+    public void Run()
+    {
+        _window = Window.Create(WindowOptions.Default with { Size = new Vector2D<int>(_viewport.W, _viewport.H), Title = _shell.Title });
+        _window.Load += OnLoad;
+        _window.Update += OnUpdate;
+        _window.Render += OnRender;
+        _window.FramebufferResize += OnResize;
+        _window.Closing += OnClosing;
+        _window.FocusChanged += OnFocusChanged;
+        _window.Run();
+        _window.Dispose();
+    }
+
     private IWindow _window = null!;
     private IKeyboard? _keyboard;
     private IMouse? _mouse;
@@ -351,7 +365,7 @@ internal sealed class Live
             _talky = TalkyGameServices.FromEnvironment(options);
             _talky.Billing.Refresh();
             _ui.Talky = _talky;
-            _voice = Narration.Build(_talky, _game);
+            _voice = Narration.Build(_talky, _game, null);
             if (_voice != null)
             {
                 _voice.Enabled = _ui.Voiceover == VoiceoverMode.Characters;
@@ -602,7 +616,7 @@ internal sealed class Live
         _assets = _game.Imported.Open;
         _audio.Assets = _assets;
         // Narration is built per manifest, so a rebuilt game needs its own voice.
-        _voice = Narration.Build(_talky, _game);
+        _voice = Narration.Build(_talky, _game, null);
         if (_voice != null)
         {
             _voice.Enabled = _ui.Voiceover == VoiceoverMode.Characters;
@@ -789,7 +803,7 @@ internal sealed class Live
     {
         _audio.Clear();
         _replay = null;
-        _watchEpisode = _watchParent = null;
+        _watchEpisode = null; _watchParent = null;
         _replayAudioSeen = 0;
         _typed = "";
         // Typing queued during the replay is discarded so it does not land in the game's input.
@@ -816,7 +830,7 @@ internal sealed class Live
         _savedWorld = null;
         _replay = null;
         _replayAudioSeen = 0;
-        _watchEpisode = _watchParent = null;
+        _watchEpisode = null; _watchParent = null;
         Continue(episode, revealed, parent, "");
         _ui.Feedback("Branched — you're live from here.");
     }
@@ -892,8 +906,7 @@ internal sealed class Live
     private void DrainVoice()
     {
         if (_voice == null) return;
-        VoiceClip clip = default;
-        while (_voice.TryDequeue(ref clip)) _audio.PlayPcm(clip.Stamp, clip.Audio);
+        while (_voice.TryDequeue(out var clip)) _audio.PlayPcm(clip!.Stamp, clip.Audio);
     }
 
     /// Plays new authored audio events. The cut list lives in the world log, so live play and
@@ -1192,7 +1205,7 @@ internal sealed class Live
         var key = _replay == null ? _ui.FrameToken(cam, uw, uh) : 0;
         if (_replay != null || !_uiReady || key != _uiToken)
         {
-            _ui.Frame(_raster, uw, uh, cam, _replay?.View());
+            _ui.Frame(_raster, uw, uh, cam, _replay?.View(false));
             gpu.UploadUi(_raster.Pixels, _raster.W, _raster.H);
             _uiToken = key;
             _uiReady = true;
