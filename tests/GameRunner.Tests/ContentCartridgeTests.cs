@@ -1,0 +1,117 @@
+using System.Text.Json.Nodes;
+using Cel;
+using Drama;
+using World;
+
+namespace GameRunner.Tests;
+
+public class ContentCartridgeTests
+{
+    /// <summary>The sample room, with any extra .drama lines, compiled as the program compiles a
+    /// cartridge.</summary>
+    static DramaCartridge Build(string extra = "")
+    {
+        var folder = Path.Combine(AppContext.BaseDirectory, "data", "room");
+        var sources = Directory.GetFiles(folder, "*.drama").Order(StringComparer.Ordinal)
+            .Select(path => new DramaSource(Path.GetFileName(path), File.ReadAllText(path)))
+            .Append(new DramaSource("zz_extra.drama", extra)).ToList();
+        var built = DramaCompiler.CompileCartridge(sources, "room");
+        Assert.True(built.Succeeded, string.Join("\n", built.Problems));
+        return built;
+    }
+
+    const string Gossip = """
+        Goal start tobin gossip
+        Goal select engine
+        Goal if state(actor, 'rumour_told') != true
+        Goal do share_rumour on player
+        Goal wait state(actor, 'rumour_told') == true
+        Goal tell mara { direction: "Tell Mara the rumour is out", fallback: "Told them, Mara." }
+        Goal end
+        """;
+
+    [Fact]
+    public void TheRoomLoadsWithItsPersonasActionsGoalsAndCues()
+    {
+        var game = CartridgeJson.Load(Build(Gossip).Canonical(), "room");
+
+        Assert.Empty(game.Problems);
+        Assert.Equal(["mara", "tobin"], game.Personas.Keys.Order());
+        var mara = game.Personas["mara"];
+        var let = Assert.Single(mara.Actions);
+        Assert.Equal(("let_room", "Let Room", "Let a room"), (let.Id, let.Verb, let.Label));
+        var effect = Assert.Single(let.Effects);
+        Assert.Equal(("state", "room_given", true, null), (effect.Field, effect.Sub, effect.Subject.IsRole, effect.Error));
+        Assert.Equal("sense.rude == true", Assert.Single(mara.Whens).Cond);
+        Assert.Equal("They say lights walk on the moor after dark.", game.Personas["tobin"].Actions[0].Say!.Fallback);
+        var goal = Assert.Single(game.Personas["tobin"].Goals);
+        Assert.Equal([typeof(DoStep), typeof(WaitStep), typeof(TellStep)], goal.Steps.Select(s => s.GetType()));
+        Assert.Equal(new DoStep("share_rumour", "player"), goal.Steps[0]);
+        Assert.Equal(["boot", "goodnight"], game.Cues.Keys.Order());
+        Assert.Equal(6, game.Cues["boot"].Lines.Count(l => l.Add != null));
+        Assert.Equal("goodnight", Assert.Single(game.Outcomes).Cue);
+        Assert.Contains("sparkle", game.Vfx.Keys);
+    }
+
+    [Fact]
+    public void FormulasCompileAndAFaultyOneIsReportedAtItsSite()
+    {
+        var game = CartridgeJson.Load(Build("""
+            Action start tobin boast
+            Action label "Boast"
+            Action score 'very loudly'
+            Action end
+            """).Canonical(), "room");
+
+        Assert.Contains(game.Problems, p => p.StartsWith("tobin.boast.score: "));
+        Assert.Single(game.Problems);
+        // The compiled condition runs against a world with the cartridge's programs.
+        var world = new World.World { Prefabs = game.Prefabs, Programs = game.Programs, Personas = game.Personas };
+        world.Spawn(new SpawnRecord("mara", null, "", null, null, null, ""));
+        var scope = new Dictionary<string, CelValue> { ["actor"] = Scripting.Id("mara") };
+        var cond = game.Personas["mara"].Actions[0].Cond;
+        Assert.True(Scripting.Cond(world, cond, scope, new Site("mara", "let_room", "cond")));
+        Assert.Equal(["The player insulted or was rude to Mara"], game.Programs.Sense("mara").Asks.Select(a => a.Ask));
+    }
+
+    [Fact]
+    public void LintPassesTheRoomAndReportsAPlantedFault()
+    {
+        Assert.Empty(CartridgeLint.Run(Build().Canonical(), "room.json", "room"));
+
+        var findings = CartridgeLint.Run(Build("""
+            Cue start haunt
+            Stage add ghost
+            Cue end
+            """).Canonical(), "room.json", "room");
+        var finding = Assert.Single(findings);
+        Assert.Equal(("cues.haunt", "no prefab named 'ghost'"), (finding.Path, finding.Message));
+    }
+
+    /// <summary>The room's compiled JSON with one edit, as a hand-written cartridge could be.</summary>
+    static string Edited(Action<JsonObject> edit)
+    {
+        var cart = JsonNode.Parse(Build(Gossip).Canonical())!.AsObject();
+        edit(cart);
+        return cart.ToJsonString();
+    }
+
+    [Fact]
+    public void AnEffectThatCannotRunIsReportedWhereItIsWritten()
+    {
+        var doc = Edited(cart => cart["personas"]!["mara"]!["actions"]![0]!["effects"]![0]!["subject"] = new JsonObject { ["role"] = "bystander" });
+        var finding = Assert.Single(CartridgeLint.Run(doc, "room.json", "room"));
+        Assert.Equal("personas.mara.actions.let_room.effects.state.room_given", finding.Path);
+        Assert.StartsWith("unknown role 'bystander'", finding.Message);
+    }
+
+    [Theory]
+    [InlineData("goals", """[{"id": "g", "steps": [{"sing": "loudly"}]}]""", "goal 'g' step 0 must be do, wait or tell")]
+    [InlineData("actions", """{"id": "a"}""", "actions must be a list of maps")]
+    [InlineData("whens", """[{"id": "w", "when": "true", "effects": {"verb": "pose"}}]""", "when 'w' effects must be a list")]
+    public void AMisshapenPersonaSectionFailsTheLoad(string section, string json, string message)
+    {
+        var doc = Edited(cart => cart["personas"]!["tobin"]![section] = JsonNode.Parse(json));
+        Assert.Equal(message, Assert.Throws<FormatException>(() => CartridgeJson.Load(doc, "room")).Message);
+    }
+}
