@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Camera;
 using Drama;
 using SceneMaker;
 using World;
@@ -47,7 +46,7 @@ public static class Comics
                 pendingCaption = ev.Value;
                 continue;
             }
-            if (SpeechFeed.BreaksPanel(ev.Verb, voiced: true))
+            if (SpeechFeed.BreaksPanel(ev.Verb, shots: true))
             {
                 Close(i);
                 if (ev.Verb == "Cinematic")
@@ -105,7 +104,7 @@ public static class Comics
 
     /// All balloons of one panel, specced against the panel's rig, with the stage's zones and the caption.
     public static ComicLettering Letters(World.World world, IReadOnlyList<UiActor> actors,
-        IReadOnlyList<(int Tick, WorldEvent Event)> lines, string caption, Rig rig, int w, int h)
+        IReadOnlyList<(int Tick, WorldEvent Event)> lines, string caption, Camera.Rig rig, int w, int h)
     {
         var specs = new List<BubbleSpec>(lines.Count);
         foreach (var (tick, ev) in lines)
@@ -121,9 +120,8 @@ public static class Comics
         // CaptionBox must use the same column formula as DrawCaption so the space reserved for
         // balloons matches the drawn caption.
         Rect[] captions = p.Caption.Length > 0 ? new[] { CaptionBox(p.Caption, p.W) } : Array.Empty<Rect>();
-        var layout = Bubbles.Layout(p.W, p.H, false);
         // Bubbles.Layout is called with false, and tails are also set to not draw solid.
-        layout.SolidTails = false;
+        var layout = Bubbles.Layout(p.W, p.H, false) with { SolidTails = false };
         return (Bubbles.Plan(p.Specs, p.W, p.H, 6, captions, layout, p.Zones).Item1, captions);
     }
 
@@ -143,12 +141,9 @@ public static class Comics
     /// A slice of a panel's balloons; only the first slice keeps the caption.
     public static ComicLettering Take(ComicLettering p, int from, int count)
     {
-        var part = p;
         // ComicLettering is copied by value here, and Specs is replaced with a new list, so the
         // source panel's balloons stay unchanged.
-        part.Specs = p.Specs.Skip(from).Take(count).ToList();
-        part.Caption = from == 0 ? p.Caption : "";
-        return part;
+        return p with { Specs = p.Specs.Skip(from).Take(count).ToList(), Caption = from == 0 ? p.Caption : "" };
     }
 
     /// Draws the caption and the balloons, each balloon inked with its speaker's (and addressee's) cast colour.
@@ -217,7 +212,7 @@ public static class Comics
     /// Whether the rig shows at least one speaker's face: in front of the lens, large enough, not turned away
     /// from the camera, and not blocked.
     public static bool Covers(World.World world, IReadOnlyList<UiActor> actors, IReadOnlyList<string> speakers,
-        Rig rig, int w, int h)
+        Camera.Rig rig, int w, int h)
     {
         foreach (string speaker in speakers)
         {
@@ -242,7 +237,7 @@ public static class Comics
     /// Deal a panel's close-up rig on its speaker: the hand picks the framing, each dolly is tried in turn until
     /// the view is clear. Narrow framings nudge the look point toward the side the speaker faces. Returns the rig
     /// and the side it was dealt from, or null when the speaker is no subject or no dolly is clear.
-    public static (Rig Rig, int Side)? Punch(World.World world, IReadOnlyList<UiActor> actors, string speaker, int hand, int side, double aspect, Rig rec)
+    public static (Camera.Rig Rig, int Side)? Punch(World.World world, IReadOnlyList<UiActor> actors, string speaker, int hand, int side, double aspect, Camera.Rig rec)
     {
         var e = world.Get(speaker);
         if (e == null || !Cinematographer.Subject(e)) return null;
@@ -281,10 +276,7 @@ public static class Comics
                 if (lenside != 0) look += axis * (0.22 * width * aspect * lenside);
             }
             if (!Cinematographer.Clear(world, speaker, eye, look)) continue;
-            var rig = rec;
-            rig.Eye = eye;
-            rig.Fwd = (look - eye).Normalized;
-            rig.FovDeg = punchFov;
+            var rig = rec with { Eye = eye, Fwd = (look - eye).Normalized, FovDeg = punchFov };
             // Report the side the placement committed to, falling back to the requested one.
             return (rig, rel.Side != 0 ? rel.Side : side);
         }
@@ -293,15 +285,11 @@ public static class Comics
 
     /// The establishing rig: the Cinematographer's wide placement for the watched subject, looking at its look
     /// point (or the subject's head, or straight ahead), at the wide field of view for the aspect.
-    public static Rig? Establish(World.World world, string watch, int side, double aspect, Rig rec)
+    public static Camera.Rig? Establish(World.World world, string watch, int side, double aspect, Camera.Rig rec)
     {
         if (Cinematographer.Wide(world, watch, side) is not { } w) return null;
         var look = w.LookAt ?? (world.Get(w.Watch) is { } wa ? world.WorldPosition(wa) + new Vec3(0, 0.55, 0) : w.Eye + new Vec3(0, 0, 1));
-        var rig = rec;
-        rig.Eye = w.Eye;
-        rig.Fwd = (look - w.Eye).Normalized;
-        rig.FovDeg = Cinematographer.WideFovFor(aspect);
-        return rig;
+        return rec with { Eye = w.Eye, Fwd = (look - w.Eye).Normalized, FovDeg = Cinematographer.WideFovFor(aspect) };
     }
 
 

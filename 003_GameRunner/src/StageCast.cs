@@ -1,5 +1,4 @@
 using System.Text.Json.Nodes;
-using Camera;
 using SceneMaker;
 using World;
 
@@ -28,7 +27,7 @@ public static class StageCast
         // The cap counts simulation frames at 60 per second times minutes; at 30 fps and 60
         // minutes the loop stops after 108000 frames even if the hold never expires.
         var limit = (int)Math.Ceiling(o.Fps * 60 * o.MaxMinutes);
-        Rig? prior = null;
+        Camera.Rig? prior = null;
         var frame = 0;
         for (; frame < limit; frame++)
         {
@@ -84,10 +83,10 @@ public static class StageCast
         return prefabs;
     }
 
-    private static bool Moved(Rig a, Rig b) =>
+    private static bool Moved(Camera.Rig a, Camera.Rig b) =>
         (a.Eye - b.Eye).Length > 1E-3 || (a.Fwd - b.Fwd).Length > 5E-4 || Math.Abs(a.FovDeg - b.FovDeg) > 0.01;
 
-    private static JsonNode Sample(int frame, Rig rig) => new JsonArray
+    private static JsonNode Sample(int frame, Camera.Rig rig) => new JsonArray
     {
         frame, Round(rig.Eye.X), Round(rig.Eye.Y), Round(rig.Eye.Z),
         Round(rig.Fwd.X), Round(rig.Fwd.Y), Round(rig.Fwd.Z), Round(rig.FovDeg),
