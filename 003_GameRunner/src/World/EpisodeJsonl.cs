@@ -8,7 +8,7 @@ namespace World;
 /// <summary>
 /// The <c>.episode.jsonl</c> form of an episode, one JSON object a line: <c>{"meta": …}</c>, then
 /// <c>{"initial": …}</c> (the starting world), then one line per record
-/// <c>{"tick", "seq", "actor", "verb", "roles", "value", "observers"}</c>, and last, when the loop
+/// <c>{"tick", "seq", "actor", "verb", "value", "roles", "observers"}</c>, and last, when the loop
 /// was in the middle of something, <c>{"continuation": …}</c>.
 /// </summary>
 public static class EpisodeJsonl
@@ -34,8 +34,8 @@ public static class EpisodeJsonl
         foreach (var record in episode.Records)
         {
             var e = record.Event;
-            text.Append(JsonSerializer.Serialize(new RecordLine(record.Tick, e.Seq, e.Actor, e.Verb,
-                new Dictionary<string, string>(e.Roles, StringComparer.Ordinal), e.Value, e.Observers.ToList()), Options)).Append('\n');
+            text.Append(JsonSerializer.Serialize(new RecordLine(record.Tick, e.Seq, e.Actor, e.Verb, e.Value,
+                new Dictionary<string, string>(e.Roles, StringComparer.Ordinal), e.Observers.ToList()), Options)).Append('\n');
         }
         if (episode.Continuation is { } continuation) Line("continuation", continuation, typeof(Continuation));
         return text.ToString();
@@ -75,6 +75,7 @@ public static class EpisodeJsonl
         return new Episode(initial ?? throw new FormatException("episode has no initial world"), records, meta, continuation);
     }
 
-    private sealed record RecordLine(int Tick, int Seq, string Actor, string Verb, Dictionary<string, string>? Roles,
-        string Value, List<string>? Observers);
+    /// <summary>A record line; an event with no roles or observers may leave them out.</summary>
+    private sealed record RecordLine(int Tick, int Seq, string Actor, string Verb, string Value,
+        Dictionary<string, string>? Roles = null, List<string>? Observers = null);
 }
