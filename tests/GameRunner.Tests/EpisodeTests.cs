@@ -6,11 +6,13 @@ namespace GameRunner.Tests;
 
 public class EpisodeTests
 {
-    /// <summary>Plays a little session onto the stock world: a greeting, a state change, the key
-    /// taken, a candle spawned, a step; the tick advancing between captures.</summary>
+    /// <summary>Plays a little session onto the stock world, its camera following two people: a
+    /// greeting, a state change, the lamp lit, the key taken, another spawned, a step; the tick
+    /// advancing between captures.</summary>
     static (World.World World, EventLog Log, EpisodeRecorder Recorder, List<string> Snapshots) Played()
     {
         var world = Stock.World();
+        world.CameraFollow = new CameraFollow { Target = "hero", Targets = ["hero", "lamp"], Framing = true, Distance = 2 };
         var log = new EventLog();
         var recorder = new EpisodeRecorder(world, log);
         var snapshots = new List<string> { Snapshot(world) };
@@ -23,6 +25,7 @@ public class EpisodeTests
         }
         At(10, () => Stage.Apply(world, log.Add("hero", "Say", EventRoles.Object("lamp"), "Evening.", ["lamp"])));
         At(20, () => Stage.Emit(world, log, "hero", "Direct", Stage.EncodeDirect([KeyValuePair.Create("state.coins", SceneValue.Number(3))])));
+        At(25, () => Stage.Emit(world, log, "lamp", "Direct", Stage.EncodeDirect([KeyValuePair.Create("light.intensity", SceneValue.Number(2))])));
         At(30, () =>
         {
             WorldActions.ApplyBuiltin(world, "hero", "Take", "key");
@@ -120,7 +123,7 @@ public class EpisodeTests
             Assert.Equal(["newer", "older", "broken" + Launch.EpisodeExtension], slots.Select(s => s.Meta.Label));
             Assert.Equal([true, true, false], slots.Select(s => s.Enabled));
             Assert.Contains("line 2", slots[2].Error);
-            Assert.Equal(5, EpisodeJsonl.Decode(files.Read(slots[0].File)).Records.Count);
+            Assert.Equal(6, EpisodeJsonl.Decode(files.Read(slots[0].File)).Records.Count);
         }
         finally { if (Directory.Exists(folder)) Directory.Delete(folder, true); }
     }
