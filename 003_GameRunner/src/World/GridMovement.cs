@@ -62,13 +62,13 @@ public sealed class GridMovement
 
     /// <summary>Walks everyone else who seeks something a step toward it: next to the entity they
     /// seek, or to a free cell picked at random when they roam. The one the player is engaged with
-    /// stands still.</summary>
+    /// finishes the step it is on and takes no other.</summary>
     public void StepNpcs(World world, float dt, EventLog log, string engagement)
     {
         foreach (var e in world.Entities.ToList())
         {
-            if (e == world.Player || e.Id == engagement || e.Hidden || !e.Person) continue;
-            if (!_motions.ContainsKey(e.Id) && e.Seek is { } seek && Goal(world, e, seek) is { } goal)
+            if (e == world.Player || e.Hidden || !e.Person) continue;
+            if (!_motions.ContainsKey(e.Id) && e.Id != engagement && e.Seek is { } seek && Goal(world, e, seek) is { } goal)
                 if (Toward(world, e, goal) is { } step) BeginStep(world, e, step.X, step.Z);
             Play(world, e, dt, log);
         }
