@@ -75,4 +75,19 @@ public sealed class VoiceNarrationTests : IDisposable
         Assert.Equal(clip.Duration, voice.Playback(7).Seconds, 6);
         Assert.Equal(new SpeechPlayback(true, true, 1.0, 0, false), voice.Playback(8));   // no voice: spoken at once
     }
+
+    [Fact]
+    public async Task The_director_cues_a_line_from_the_model_and_rests_the_next()
+    {
+        var game = Room();
+        using var talky = Talky(game);
+        var director = new SpeechDirector(talky.Llm!, game.Llm.Performance);
+
+        var first = await director.PlanAsync("mara", "Evening, traveller.");
+        var next = await director.PlanAsync("tobin", "A room, please.");
+
+        Assert.True(first.Tagged);
+        Assert.Equal("[softly] Evening, traveller.", ElevenAudioTags.Render(first, "Evening, traveller."));
+        Assert.False(next.Tagged);
+    }
 }
