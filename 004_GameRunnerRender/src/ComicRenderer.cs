@@ -89,7 +89,7 @@ internal static class ComicRenderer {
           if (Comics.Establish(world, cast[0], entry, aspect, rigHere) is { } shot) rigHere = shot;
         view.RenderSurfaces(rigHere, gpu.SceneW, gpu.SceneH);
         gpu.BeginFrame(in atmosphere);
-        view.Draw(rigHere, gpu.W, gpu.H, direction.Seconds, direction.Tick, overlays: false);
+        view.Draw(rigHere, gpu.W, gpu.H, direction.Seconds, direction.Tick, hidePlayer: false);
         gpu.EndScene();
         sheets.Add((byte[])gpu.ReadFrame().Clone());
         // One lettering per scale, in the same order as scales, laid out at the panel size divided

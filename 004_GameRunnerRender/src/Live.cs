@@ -1180,7 +1180,7 @@ internal sealed class Live
         Camera.Rig cam;
         // Title screen, or nothing loaded: a flat background with a fixed eye-height camera
         // looking down −Z.
-        if (_ui.Screen == GameScreen.Title || _game == null || _world == null)
+        if (_ui.Screen == GameScreen.Cartridge || _game == null || _world == null)
         {
             gpu.BeginFrame(Atmosphere.Flat(System.Numerics.Vector3.Zero));
             cam = new Camera.Rig(new Vec3(0.0, 1.6, 0.0), new Vec3(0.0, 0.0, -1.0), 65.0, 0.05, 200.0);

@@ -47,8 +47,9 @@ internal static class Program
                 return RunTest(boot ?? throw new ArgumentException("a game test needs a cartridge"), spec);
 
             using var portal = PortalReturn.Start();
-            using var agent = a.Agent ? new DesktopAgentBridge(a.AgentFile) : null;
-            var shell = boot is null ? ShellConfig.Default : CartridgeJson.ReadShell(System.Text.Json.Nodes.JsonNode.Parse(boot.Doc)!);
+            using var agent = !a.Agent ? null
+                : a.AgentFile is { } file ? new DesktopAgentBridge(file) : new DesktopAgentBridge(Console.In, Console.Out);
+            var shell = boot is null ? ShellConfig.Default : CartridgeJson.ReadShell(boot.Doc);
             new Live(boot, roots, a.Watch, a.Speed, a.Seed, shell, a.VoiceOver, a.Size, portal, agent, style).Run();
             return 0;
         }
