@@ -5,8 +5,10 @@ namespace World;
 
 /// <summary>
 /// Stage events: recording one and making it so. A Direct event carries entity field writes
-/// (<c>state.scene</c>, <c>pose</c>, <c>emotion.joy</c>…) as an encoded map; Outcome ends the
-/// story; Spawn places a prefab record; Say gives its speaker the floor.
+/// (<c>state.scene</c>, <c>pose</c>, <c>emotion.joy</c>…) as an encoded map, or with no actor
+/// stage writes (<c>remove</c>); Outcome ends the story; Spawn places a prefab record; Say gives its
+/// speaker the floor; Sense keeps a mind's readings; Camera cuts the view to a camera entity (empty
+/// for the player's eyes); Cinematic shows or releases a full-screen card.
 /// </summary>
 public static class Stage
 {
@@ -40,6 +42,7 @@ public static class Stage
                 var target = world.Get(e.Actor);
                 foreach (var (field, value) in fields.AsMap)
                     if (field.StartsWith("environment.", StringComparison.Ordinal)) world.Environment.Set(field["environment.".Length..], value);
+                    else if (e.Actor.Length == 0) WriteStage(world, field, value);
                     else if (target != null) Write(world, target, field, value, false);
                 break;
             case "Move" when world.Get(e.Actor) is { } mover:
@@ -47,6 +50,13 @@ public static class Stage
                 break;
             case "Turn" when world.Get(e.Actor) is { } turner:
                 Write(world, turner, "rot", DataValues.Decode(e.Value), false);
+                break;
+            case "Camera":
+                world.ActiveCamera = e.Value;
+                break;
+            case "Cinematic":
+                var card = CinematicCue.Parse(e.Value, world.Turn);
+                world.Cinematic = card.Release ? null : card;
                 break;
             case "Outcome":
                 world.Outcome = e.Value;
@@ -57,6 +67,10 @@ public static class Stage
             case "Say":
                 world.Clocks.Spoke(e.Actor, e.Seq);
                 break;
+            case "Sense":
+                if (Senses.Decode(e, out var readings, out _) && world.Get(e.Actor) is { } mind)
+                    foreach (var (key, value) in readings) mind.Readings[key] = value;
+                break;
             case var verb when WorldActions.IsBuiltin(verb) && e.Target is { } thing:
                 WorldActions.ApplyBuiltin(world, e.Actor, verb, thing, e.Object);
                 break;
@@ -64,11 +78,16 @@ public static class Stage
     }
 
     /// <summary>A prefab component: a map of state, wearing or emotions writes each entry; actions
-    /// are the entity's own; an anchor map is the resting place the entity offers; anything else is
-    /// one field. A formula or
-    /// template component is left to whoever renders it in its field scope.</summary>
+    /// are the entity's own; an anchor map is the resting place the entity offers; a description
+    /// keeps its text or template; anything else is one field. A formula or template component is
+    /// left to whoever renders it in its field scope.</summary>
     internal static void Component(World world, Entity e, string key, SceneValue value)
     {
+        if (key == "desc")
+        {
+            e.Desc = ScriptSource.Text(value);
+            return;
+        }
         if (value.Kind == SceneValueKind.Map && (value.AsMap.ContainsKey("$cel") || value.AsMap.ContainsKey("$template"))) return;
         if (key is "state" or "wearing" or "emotion" && value.Kind == SceneValueKind.Map)
             foreach (var (sub, item) in value.AsMap) Write(world, e, key + "." + sub, item, true);
@@ -162,6 +181,16 @@ public static class Stage
                 e.Holder = e.HeldSocket = null;
                 break;
         }
+    }
+
+    /// <summary>A stage write: <c>remove</c> takes an entity out, by id or as <c>{id, tn}</c> with
+    /// its fade seconds. Other stage fields are left alone.</summary>
+    private static void WriteStage(World world, string field, SceneValue value)
+    {
+        if (field != "remove") return;
+        var id = value.Kind == SceneValueKind.Map ? Text(value.AsMap, "id") : DataValues.Text(value);
+        var seconds = value.Kind == SceneValueKind.Map && value.AsMap.TryGetValue("tn", out var tn) ? (float)tn.NumberOr(0) : 0f;
+        world.Remove(id.Trim(), seconds);
     }
 
     /// <summary>A word value; <c>none</c> and <c>stop</c> mean nothing.</summary>

@@ -57,7 +57,7 @@ public static class WorldStore
 
     private static EntityDto Capture(Entity e) => new()
     {
-        Id = e.Id, Name = e.Name, ParentId = e.ParentId, Persona = e.Mind?.Persona,
+        Id = e.Id, Name = e.Name, Desc = e.Desc, ParentId = e.ParentId, Persona = e.Mind?.Persona,
         Person = e.Person, Animate = e.Animate, Hidden = e.Hidden, Perceivable = e.Perceivable, Takeable = e.Takeable,
         Solid = e.Solid, Opaque = e.Opaque, Collidable = e.Collidable,
         Position = Array(e.Position), Rotation = Array(e.Rotation), Scale = Array(e.Scale),
@@ -72,13 +72,14 @@ public static class WorldStore
         State = e.Data.ToDictionary(kv => kv.Key, kv => DataValues.Encode(kv.Value), StringComparer.Ordinal),
         Emotions = e.Emotions.Select(x => new EmotionDto { Name = x.Name, Strokes = x.Strokes.ToList() }).ToList(),
         Actions = e.ActionSource is { } actions ? DataValues.Encode(actions) : null,
+        Readings = e.Readings.ToDictionary(kv => kv.Key, kv => DataValues.Encode(kv.Value), StringComparer.Ordinal),
     };
 
     private static Entity Restore(EntityDto d)
     {
         var e = new Entity(d.Id)
         {
-            Name = d.Name, ParentId = d.ParentId, Mind = d.Persona is { } persona ? new Mind(persona) : null,
+            Name = d.Name, Desc = d.Desc, ParentId = d.ParentId, Mind = d.Persona is { } persona ? new Mind(persona) : null,
             Person = d.Person, Animate = d.Animate, Hidden = d.Hidden, Perceivable = d.Perceivable, Takeable = d.Takeable,
             Solid = d.Solid, Opaque = d.Opaque, Collidable = d.Collidable,
             Position = Vector(d.Position), Rotation = Vector(d.Rotation), Scale = Vector(d.Scale),
@@ -95,6 +96,7 @@ public static class WorldStore
         foreach (var (slot, worn) in d.Wearing) e.Worn[slot] = worn;
         foreach (var (key, value) in d.State) e.Data[key] = DataValues.Decode(value);
         foreach (var emotion in d.Emotions) e.Emotions.Add((emotion.Name, emotion.Strokes.ToList()));
+        foreach (var (key, value) in d.Readings) e.Readings[key] = DataValues.Decode(value);
         return e;
     }
 
@@ -133,6 +135,7 @@ public sealed class EntityDto
 {
     public string Id { get; set; } = "";
     public string Name { get; set; } = "";
+    public string Desc { get; set; } = "";
     public string? ParentId { get; set; }
     public string? Persona { get; set; }
     public bool Person { get; set; }
@@ -177,6 +180,8 @@ public sealed class EntityDto
     public List<EmotionDto> Emotions { get; set; } = new();
     /// <summary>The prefab's actions component as encoded data, or null.</summary>
     public string? Actions { get; set; }
+    /// <summary>What the entity last sensed, each reading as encoded data.</summary>
+    public Dictionary<string, string> Readings { get; set; } = new(StringComparer.Ordinal);
 }
 
 /// <summary>One emotion's strokes.</summary>
