@@ -47,3 +47,18 @@ public class HeadlessJuryTests
         Assert.Contains("not visibly bounded", error.Message);
     }
 }
+
+/// <summary>A design review as the generator reads it from the reviewing model.</summary>
+public class HeadlessDesignReviewTests
+{
+    [Fact]
+    public void AFailedReviewBecomesFeedbackAndABrokenOneARetryableFault()
+    {
+        var audit = CharacterDesignAudit.Read("""{ "passed": false, "findings": [ { "target": "voice", "message": "too modern" } ] }""");
+
+        Assert.False(audit.Passed);
+        Assert.Equal("- voice: too modern", audit.Feedback());
+        Assert.Contains("needs message", Assert.Throws<FormatException>(() =>
+            CharacterDesignAudit.Read("""{ "passed": true, "findings": [ { "target": "voice" } ] }""")).Message);
+    }
+}
