@@ -7,11 +7,23 @@ namespace GameRunner.Tests;
 public class CameraTests
 {
     [Fact]
-    public void A_shot_runs_from_its_start_tick_over_its_seconds()
+    public void A_shot_eases_from_one_framing_to_the_other_from_its_start_tick()
     {
-        var shot = new CameraShot { From = "a", To = "b", Seconds = 2, Start = 600 };
-        Assert.Equal([0, 0, 0.5, 1, 1], new[] { 0, 600, 660, 720, 9000 }.Select(shot.Progress));
-        Assert.Equal(1, new CameraShot { Start = 600 }.Progress(0));
+        var world = new World.World();
+        world.Spawn(new SpawnRecord("near", null, "", new Vec3(0, 2, 0), null, null, ""));
+        world.Spawn(new SpawnRecord("far", null, "", new Vec3(4, 2, 0), new Vec3(0, 90, 0), null, ""));
+        // Smooth-step over one second from tick 60, the lens widening from 40° to 80°.
+        world.Shot = new CameraShot { From = "near", To = "far", Seconds = 1, Ease = (int)Ease.SmoothStep, HasFov = true, FovFrom = 40, FovTo = 80, Start = 60 };
+
+        Camera.Rig At(int tick) => Camera.Resolve(world, null, tick);
+        Assert.Equal((0d, 40d), (At(0).Eye.X, At(60).FovDeg));
+        Assert.Equal(0.625, At(75).Eye.X, 9);
+        Assert.Equal((2d, 60d), (At(90).Eye.X, At(90).FovDeg));
+        Assert.Equal((4d, 80d), (At(500).Eye.X, At(500).FovDeg));
+        Stock.Near(new Vec3(1, 0, 0), At(500).Fwd);
+        // A shot with no length is there at once.
+        world.Shot = new CameraShot { From = "near", To = "far", Start = 60 };
+        Assert.Equal(4, At(0).Eye.X);
     }
 
     [Fact]

@@ -1,110 +1,115 @@
 using System.Text.Json;
+using Drama;
 using SceneMaker;
+using TalkyLlm;
 using World;
 
 namespace GameRunner.Tests;
 
 public class EpisodeTests
 {
-    /// <summary>Plays a little session onto the stock world, its camera following two people: a
-    /// greeting, a state change, the lamp lit, the key taken, another spawned, a step; the tick
-    /// advancing between captures.</summary>
-    static (World.World World, EventLog Log, EpisodeRecorder Recorder, List<string> Snapshots) Played()
+    /// <summary>The sample room as the program plays it: built by PlaySession (which starts the
+    /// recorder), the boot cue settled, the candle taken, a line said to Mara and answered.</summary>
+    static (GameManifest Game, PlaySession Played) Played()
     {
-        var world = Stock.World();
-        world.CameraFollow = new CameraFollow { Target = "hero", Targets = ["hero", "lamp"], Framing = true, Distance = 2 };
-        var log = new EventLog();
-        var recorder = new EpisodeRecorder(world, log);
-        var snapshots = new List<string> { Snapshot(world) };
-        void At(int tick, Action act)
-        {
-            world.Turn = tick;
-            act();
-            recorder.Capture(log, tick);
-            snapshots.Add(Snapshot(world));
-        }
-        At(10, () => Stage.Apply(world, log.Add("hero", "Say", EventRoles.Object("lamp"), "Evening.", ["lamp"])));
-        At(20, () => Stage.Emit(world, log, "hero", "Direct", Stage.EncodeDirect([KeyValuePair.Create("state.coins", SceneValue.Number(3))])));
-        At(25, () => Stage.Emit(world, log, "lamp", "Direct", Stage.EncodeDirect([KeyValuePair.Create("light.intensity", SceneValue.Number(2))])));
-        At(30, () =>
-        {
-            WorldActions.ApplyBuiltin(world, "hero", "Take", "key");
-            log.Add("hero", "Take", EventRoles.Target("key"), "", []);
-        });
-        At(40, () => Stage.Emit(world, log, "", "Spawn", new SpawnRecord("key", "key2", "", new Vec3(2, 0, 2), null, null, "").ToString()));
-        At(50, () => Stage.Apply(world, log.Add("hero", "Move", EventRoles.None, "[1,0,1]", [])));
-        return (world, log, recorder, snapshots);
+        var folder = Path.Combine(AppContext.BaseDirectory, "data", "room");
+        var sources = Directory.GetFiles(folder, "*.drama").Select(path => new DramaSource(Path.GetFileName(path), File.ReadAllText(path)));
+        var game = CartridgeJson.Load(DramaCompiler.CompileCartridge(sources, "room").Canonical(), "room");
+        var played = PlaySession.Build(game, TalkyGameServices.Offline(GameTalky.Options(game, "episode-tests")), seed: 7);
+        for (var i = 0; i < 10; i++) played.Stage.TickTree(0.5f);
+        Commands.Submit("/do take candle", "", game, played.World, played.Loop, played.Dialogue);
+        Commands.Submit("Good evening", "mara", game, played.World, played.Loop, played.Dialogue);
+        for (var i = 0; i < 40; i++) played.Stage.TickTree(0.5f);
+        return (game, played);
     }
 
-    static string Snapshot(World.World world) => JsonSerializer.Serialize(WorldStore.Capture(world));
+    static Episode Capture(PlaySession played, EpisodeMeta meta) =>
+        played.Recorder.Capture(played.Dialogue.Events, played.Loop.Turn, meta, new Continuation { Cue = "goodnight" });
 
-    static Action<World.World> Bind(World.World live) => w => w.Prefabs = live.Prefabs;
+    static Action<World.World> Bind(GameManifest game) => w => (w.Prefabs, w.Programs, w.Personas, w.Duets) = (game.Prefabs, game.Programs, game.Personas, game.Duets);
 
-    [Fact]
-    public void A_recorded_session_is_restored_from_its_file_at_any_record()
+    /// <summary>What the world is made of: its entities, records and player.</summary>
+    static string Stuff(World.World world)
     {
-        var (world, log, recorder, snapshots) = Played();
-        var meta = new EpisodeMeta { Label = "Evening", RecordedAt = "2026-01-01T10:00:00Z", Scene = "stock", Id = EpisodeMeta.NewId() };
-        var episode = EpisodeJsonl.Decode(EpisodeJsonl.Encode(recorder.Capture(log, 60, meta, new Continuation { Cue = "ending" })));
-
-        Assert.Equal(("Evening", "stock", 50), (episode.Meta.Label, episode.Meta.Scene, episode.LastTick));
-        for (var k = 0; k <= log.Events.Count; k++)
-        {
-            var state = episode.At(k, Bind(world));
-            Assert.Equal(snapshots[k], Snapshot(state.World));
-            Assert.Equal(log.Events.Take(k).Select(e => (e.Seq, e.Actor, e.Verb, e.Value, e.Target, string.Join(",", e.Observers))),
-                state.History.Events.Select(e => (e.Seq, e.Actor, e.Verb, e.Value, e.Target, string.Join(",", e.Observers))));
-            Assert.Equal(k == 0 ? 0 : episode.Records[k - 1].Tick, state.Tick);
-        }
-        Assert.Equal("ending", episode.At(episode.Records.Count, Bind(world)).Continuation?.Cue);
+        var dto = WorldStore.Capture(world);
+        return JsonSerializer.Serialize((dto.Entities, dto.Spawns, dto.Player, dto.Outcome));
     }
 
     [Fact]
-    public void A_branch_at_record_0_starts_from_the_first_world_and_records_anew()
+    public void A_played_session_is_saved_read_back_and_restored_at_a_chosen_record()
     {
-        var (world, log, recorder, snapshots) = Played();
-        var episode = recorder.Capture(log, 60, new EpisodeMeta(), new Continuation { Cue = "ending" });
+        var (game, played) = Played();
+        var log = played.Dialogue.Events;
+        var meta = new EpisodeMeta { Label = "Evening", RecordedAt = "2026-01-01T10:00:00Z", Scene = "room", Id = EpisodeMeta.NewId() };
+        var episode = EpisodeJsonl.Decode(EpisodeJsonl.Encode(Capture(played, meta)));
 
-        var state = episode.At(0, Bind(world));
-        Assert.Equal(snapshots[0], Snapshot(state.World));
+        Assert.Equal(("Evening", "room", log.Events.Count), (episode.Meta.Label, episode.Meta.Scene, episode.Records.Count));
+        var end = episode.At(episode.Records.Count, Bind(game));
+        Assert.Equal(Stuff(played.World), Stuff(end.World));
+        Assert.Equal(("goodnight", episode.LastTick), (end.Continuation?.Cue, end.Tick));
+
+        // Just before the candle is taken, and just after.
+        var take = log.Events.First(e => e.Verb == "Take").Seq;
+        Assert.Null(episode.At(take, Bind(game)).World.HeldBy("player"));
+        var after = episode.At(take + 1, Bind(game));
+        Assert.Equal("candle", after.World.HeldBy("player")?.Id);
+        Assert.Null(after.Continuation);
+        Assert.Equal(log.Events.Take(take + 1).Select(e => (e.Seq, e.Actor, e.Verb, e.Value, e.Target, string.Join(",", e.Observers))),
+            after.History.Events.Select(e => (e.Seq, e.Actor, e.Verb, e.Value, e.Target, string.Join(",", e.Observers))));
+    }
+
+    [Fact]
+    public void A_branch_at_record_0_starts_from_the_world_before_the_boot_and_records_anew()
+    {
+        var (game, played) = Played();
+        var episode = Capture(played, new EpisodeMeta());
+
+        var state = episode.At(0, Bind(game));
+        Assert.Empty(state.World.Entities);
         Assert.Empty(state.History.Events);
         Assert.Null(state.Continuation);
 
         var resumed = EpisodeRecorder.Resume(episode.Initial, state.Records, state.History);
         Assert.False(resumed.Any);
-        state.History.Add("hero", "Say", EventRoles.None, "Again.", []);
+        state.History.Add("player", "Say", EventRoles.None, "Hello?", []);
         resumed.Capture(state.History, 5);
-        Assert.Equal([(5, 0, "Again.")], resumed.Records.Select(r => (r.Tick, r.Event.Seq, r.Event.Value)));
+        Assert.Equal([(5, 0, "Hello?")], resumed.Records.Select(r => (r.Tick, r.Event.Seq, r.Event.Value)));
     }
 
     [Fact]
-    public void A_replay_holds_each_line_for_its_length_and_captions_it()
+    public void A_replay_orbits_until_its_first_cut_holds_each_line_for_its_length_and_captions_it()
     {
         var log = new EventLog();
         var records = new List<EpisodeRecord>
         {
             new(0, log.Add("hero", "Say", EventRoles.None, "Evening.", [])),
             new(900, log.Add("hero", "Direct", EventRoles.None, Stage.EncodeDirect([KeyValuePair.Create("state.coins", SceneValue.Number(3))]), [])),
+            new(960, log.Add("", "Camera", EventRoles.None, "lamp", [])),
             new(960, log.Add("hero", "Say", EventRoles.None, "Room?", [])),
         };
-        // The first line is voiced for 100 ticks; the second reads in the timing's minimum 1.5 s
-        // and lingers 1.5 s more: 180 ticks.
-        var player = new EpisodePlayer(records, e => e.Value == "Evening." ? 100 : 0, DialogueTiming.Default);
+        // At twice the pace. The first line is voiced for 100 ticks; the second reads in the
+        // timing's minimum 1.5 s and lingers 1.5 s more: 180 ticks.
+        var replay = new ReplayDirector(records, 2, e => e.Value == "Evening." ? 100 : 0, DialogueTiming.Default);
         var world = Stock.World();
+        void Frames(int n) { for (var i = 0; i < n; i++) replay.Advance(world, 1); }
 
-        Assert.Equal([0, 100, 160], Enumerable.Range(0, 3).Select(player.RevealTick));
-        Assert.Equal(340, player.TotalTicks);
-        player.Advance(99, world);
-        Assert.Equal(1, player.Revealed);
+        Frames(49);
+        Assert.Equal((98, 1), (replay.Tick, replay.Player.Revealed));
         Assert.False(world.Player!.State.ContainsKey("coins"));
-        player.Advance(100, world);
-        Assert.Equal((2, 3d), (player.Revealed, world.Player.State["coins"].AsNumber));
-        player.Advance(339, world);
-        Assert.False(player.Done);
-        player.Advance(340, world);
-        Assert.True(player.Done);
+        Frames(1);
+        Assert.Equal((2, 3d), (replay.Player.Revealed, world.Player.State["coins"].AsNumber));
+        var orbit = replay.Rig(world, world.Player, 16 / 9.0);
+        Assert.NotEqual(Camera.Resolve(world, world.Player, replay.Tick).Eye, orbit.Eye);
+
+        Frames(30);
+        Assert.Equal(("lamp", 4), (world.ActiveCamera, replay.Player.Revealed));
+        Stock.Near(world.WorldPosition(world.Get("lamp")!), replay.Rig(world, world.Player, 16 / 9.0).Eye);
+        Frames(89);
+        Assert.False(replay.Player.Done);
+        Frames(1);
+        Assert.True(replay.Player.Done);
         Assert.Equal([("hero", "Evening.", 0d, 100 / 60d), ("hero", "Room?", 160 / 60d, 340 / 60d)],
-            player.Captions().Select(c => (c.Actor, c.Text, c.Start, c.End)));
+            replay.Player.Captions().Select(c => (c.Actor, c.Text, c.Start, c.End)));
     }
 
     [Fact]
@@ -114,22 +119,22 @@ public class EpisodeTests
         try
         {
             var files = new EpisodeFiles(folder);
-            var (_, log, recorder, _) = Played();
+            var (_, played) = Played();
             foreach (var (name, at) in new[] { ("older", "2026-01-01T10:00:00Z"), ("newer", "2026-01-02T10:00:00Z") })
-                files.Write(name, EpisodeJsonl.Encode(recorder.Capture(log, 60, new EpisodeMeta { Label = name, RecordedAt = at }, null)));
+                files.Write(name, EpisodeJsonl.Encode(Capture(played, new EpisodeMeta { Label = name, RecordedAt = at })));
             files.Write("broken", "{\"meta\":{}}\nnot json\n");
 
             var slots = files.List();
             Assert.Equal(["newer", "older", "broken" + Launch.EpisodeExtension], slots.Select(s => s.Meta.Label));
             Assert.Equal([true, true, false], slots.Select(s => s.Enabled));
             Assert.Contains("line 2", slots[2].Error);
-            Assert.Equal(6, EpisodeJsonl.Decode(files.Read(slots[0].File)).Records.Count);
+            Assert.Equal(played.Dialogue.Events.Events.Count, EpisodeJsonl.Decode(files.Read(slots[0].File)).Records.Count);
         }
         finally { if (Directory.Exists(folder)) Directory.Delete(folder, true); }
     }
 
     [Theory]
-    [InlineData("{\"meta\":{}}\n{\"initial\":{}}\n{\"tick\":1,\"seq\":0,\"actor\":\"a\",\"value\":\"\",\"roles\":{},\"observers\":[]}\n", "line 3")]
+    [InlineData("{\"meta\":{}}\n{\"initial\":{}}\n{\"tick\":1,\"seq\":0,\"actor\":\"a\",\"value\":\"\"}\n", "line 3")]
     [InlineData("{\"meta\":{}}\n{\"initial\":{}}\n{\"tick\":1,\"seq\":0,\"actor\":\"a\",\"verb\":\"Say\",\"value\":\"hi\"\n", "line 3")]
     [InlineData("{\"meta\":{}}\n[1, 2]\n{\"initial\":{}}\n", "line 2")]
     [InlineData("{\"meta\":{}}\n{\"tick\":1,\"seq\":0,\"actor\":\"a\",\"verb\":\"Say\",\"value\":\"hi\"}\n", "no initial world")]

@@ -55,6 +55,12 @@ public class GridTests
         Press(movement, world, left, log);
         Press(movement, world, forward, log);
         Stock.Near(new Vec3(1, 0, 1), world.Player.Position);
+
+        // The logged steps and turns put a replayed body where this one got to.
+        var replayed = Room();
+        foreach (var e in log.Events) Stage.Apply(replayed, e);
+        Stock.Near(world.Player.Position, replayed.Player!.Position);
+        Assert.Equal(90, replayed.Player.Rotation.Y);
     }
 
     [Fact]
