@@ -27,6 +27,34 @@ public class CameraTests
     }
 
     [Fact]
+    public void A_single_is_dealt_from_the_other_side_when_a_wall_stands_in_the_way()
+    {
+        var wall = new ColliderDef(ColliderKind.Box, Vec3.Zero, new Vec3(1, 3, 1), 0);
+        var defs = new Dictionary<string, EntityDef>
+        {
+            ["mara"] = Stock.Def("mara", Vec3.Zero, components: Stock.Fields(("persona", SceneValue.String("mara")))),
+            ["east"] = Stock.Def("east", new Vec3(1, 1, 1.7), collider: wall),
+            ["west"] = Stock.Def("west", new Vec3(-1, 1, 1.7), collider: wall),
+        };
+        var world = new World.World { Prefabs = new PrefabTable(defs, new Dictionary<string, MaterialDef>(), _ => null) };
+        world.Spawn(new SpawnRecord("mara", null, "", null, null, null, ""));
+        world.Spawn(new SpawnRecord("east", null, "", null, null, null, ""));
+        var mara = world.Get("mara")!;
+        Assert.True(Cinematographer.Subject(mara));
+
+        // Thirty degrees off her facing, two metres out: the east side is walled.
+        var deal = new Cinematographer.Deal(2, 30, 0.8, 40, 40, 0, 0, false);
+        var placed = Cinematographer.Single(world, mara, deal, 1);
+        Assert.Equal(-1, placed?.Side);
+        Assert.True(Cinematographer.Clear(world, "mara", placed!.Eye, Camera.MountEye(world, mara)));
+        Assert.Null(Cinematographer.Single(world, mara, deal with { HoldSide = true }, 1));
+        world.Spawn(new SpawnRecord("west", null, "", null, null, null, ""));
+        Assert.Null(Cinematographer.Single(world, mara, deal, 1));
+        Assert.True(Cinematographer.Blocked(world, "mara", new Vec3(1, 1, 3), Camera.MountEye(world, mara)));
+        Assert.False(Cinematographer.Blocked(world, "mara", new Vec3(0, 1, 3), Camera.MountEye(world, mara)));
+    }
+
+    [Fact]
     public void Environment_writes_move_the_atmosphere_and_an_empty_value_hands_a_leaf_back()
     {
         var world = Stock.World();

@@ -113,6 +113,24 @@ public class EpisodeTests
     }
 
     [Fact]
+    public void A_recording_exports_as_a_film_cast()
+    {
+        var (game, played) = Played();
+        var episode = Capture(played, new EpisodeMeta { Scene = "room" });
+        var world = episode.Restore();
+        Bind(game)(world);
+
+        var cast = StageCast.Emit(episode, world, new StageCast.Options());
+        Assert.Equal("room", (string?)cast["scene"]);
+        Assert.True((int)cast["frames"]! > 0);
+        var entities = cast["entities"]!.AsArray().Select(e => ((string?)e!["id"], (string?)e["prefab"], (string?)e["kind"])).ToList();
+        Assert.Contains(("mara", "mara", "actor"), entities);
+        Assert.Contains(("candle", "candle", "prop"), entities);
+        Assert.Equal(played.Dialogue.Events.Events.Where(e => e is { Verb: "Say", Value.Length: > 0 }).Select(e => e.Value),
+            cast["captions"]!.AsArray().Select(c => (string?)c!["text"]));
+    }
+
+    [Fact]
     public void Save_slots_list_newest_first_and_keep_a_broken_file_listed()
     {
         var folder = Path.Combine(Path.GetTempPath(), "episodes-" + Guid.NewGuid().ToString("N"));
