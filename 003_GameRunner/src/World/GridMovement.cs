@@ -5,9 +5,9 @@ namespace World;
 /// <summary>
 /// Walking on the <see cref="Grid"/>: the player turns by a fixed angle and steps one cell at a
 /// time along where they face; people with somewhere to go (<see cref="Entity.Seek"/>) walk there
-/// cell by cell. A step or a turn plays out over time and is logged when it ends, as a Move
-/// carrying the new position or a Turn carrying the new yaw, so a replay puts the body where it
-/// got to. Solid things and other people bar the way.
+/// cell by cell. A step or a turn plays out over time and is logged when it ends, observed as an
+/// action is: a Move carrying the new position or a Turn carrying the new yaw, so a replay puts
+/// the body where it got to. Solid things and other people bar the way.
 /// </summary>
 public sealed class GridMovement
 {
@@ -21,6 +21,7 @@ public sealed class GridMovement
 
     private readonly World _world;
     private readonly double _cell, _turn;
+    private readonly IReadOnlyDictionary<string, ActionSpec> _actions;
     private readonly Dictionary<string, Motion> _motions = new(StringComparer.Ordinal);
     private Grid? _grid;
     private int _gridSeq;
@@ -28,18 +29,19 @@ public sealed class GridMovement
     private readonly Dictionary<string, (int X, int Z)> _roams = new(StringComparer.Ordinal);
     private int _roamed;
 
-    private GridMovement(World world, double cell, double turn)
+    private GridMovement(World world, double cell, double turn, IReadOnlyDictionary<string, ActionSpec> actions)
     {
         _world = world;
         _cell = cell;
         _turn = turn;
+        _actions = actions;
     }
 
     /// <summary>Movement for a world, on cells of <paramref name="cell"/> metres, turning
-    /// <paramref name="turn"/> degrees at a time. The built-in actions are the cartridge's; moving
-    /// performs none of them.</summary>
+    /// <paramref name="turn"/> degrees at a time. A Move or Turn is seen as an action is: a
+    /// cartridge's built-in action of that verb decides who notices it.</summary>
     public static GridMovement Attach(World world, double cell, double turn, IReadOnlyDictionary<string, ActionSpec> actions) =>
-        new(world, cell, turn);
+        new(world, cell, turn, actions);
 
     /// <summary>There is a stage to walk on.</summary>
     public bool Any => Floor(_world).Any;
@@ -129,11 +131,9 @@ public sealed class GridMovement
         e.Rotation = new Vec3(e.Rotation.X, m.FromYaw + (m.ToYaw - m.FromYaw) * p, e.Rotation.Z);
         if (p < 1) return;
         _motions.Remove(e.Id);
-        var observers = world.Entities.Where(o => o.Person && !o.Hidden && o != e).Select(o => o.Id);
-        if (m.Step)
-            log.Add(e.Id, "Move", EventRoles.None, DataValues.Encode(SceneValue.List([SceneValue.Number(m.To.X), SceneValue.Number(m.To.Y), SceneValue.Number(m.To.Z)])), observers);
-        else
-            log.Add(e.Id, "Turn", EventRoles.None, DataValues.Encode(SceneValue.Number(m.ToYaw)), observers);
+        var verb = m.Step ? "Move" : "Turn";
+        var value = m.Step ? SceneValue.List([SceneValue.Number(m.To.X), SceneValue.Number(m.To.Y), SceneValue.Number(m.To.Z)]) : SceneValue.Number(m.ToYaw);
+        log.Add(e.Id, verb, EventRoles.None, DataValues.Encode(value), ActionEvents.Observers(world, e, _actions.GetValueOrDefault(verb), EventRoles.None));
     }
 
     /// <summary>Another person stands in the cell or is stepping into it.</summary>
