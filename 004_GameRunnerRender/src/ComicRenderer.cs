@@ -56,10 +56,10 @@ internal static class ComicRenderer {
       scales.Add(1);
     }
     var sceneScale = game.Render.SceneScale(panel.H, 1);
-    using var gpu = new Gpu(panel.W, panel.H, sceneScale, gridScale: 1);
+    using var gpu = new Gpu(panel.W, panel.H, sceneScale, msaa: 1);
     gpu.Style = game.Render.Style;               // the project's style/skybox
     using var view = new StageTreeView(gpu, session.Stage, game.Stage,
-      game.Imported.Open, StbDecode.Image, ui);
+      game.Imported.Open, StbDecode.Image, ui, null);
     view.Bind(world);
     var atmosphere = Atmosphere.Resolve(game.Environment, null);
     var aspect = (double)gpu.W / gpu.H;
@@ -89,7 +89,7 @@ internal static class ComicRenderer {
           if (Comics.Establish(world, cast[0], entry, aspect, rigHere) is { } shot) rigHere = shot;
         view.RenderSurfaces(rigHere, gpu.SceneW, gpu.SceneH);
         gpu.BeginFrame(in atmosphere);
-        view.Draw(rigHere, gpu.W, gpu.H, direction.Seconds, direction.Tick, overlays: false);
+        view.Draw(rigHere, gpu.W, gpu.H, direction.Seconds, direction.Tick, hidePlayer: false);
         gpu.EndScene();
         sheets.Add((byte[])gpu.ReadFrame().Clone());
         // One lettering per scale, in the same order as scales, laid out at the panel size divided
