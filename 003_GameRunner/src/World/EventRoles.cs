@@ -8,7 +8,7 @@ public static class EventRoles
     /// <summary>An event aimed at an object, e.g. the listener of a line; none when there is no
     /// id.</summary>
     public static IReadOnlyDictionary<string, string> Object(string? id) =>
-        id == null ? None : new Dictionary<string, string>(StringComparer.Ordinal) { ["object"] = id };
+        string.IsNullOrEmpty(id) ? None : new Dictionary<string, string>(StringComparer.Ordinal) { ["object"] = id };
 
     public static IReadOnlyDictionary<string, string> Target(string id) =>
         new Dictionary<string, string>(StringComparer.Ordinal) { ["target"] = id };

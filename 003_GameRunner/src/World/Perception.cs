@@ -20,7 +20,7 @@ public static class Perception
     public static IReadOnlyCollection<string> Earshot(World world, string speaker, string? listener, double radius)
     {
         var heard = new List<string> { speaker };
-        if (listener != null) heard.Add(listener);
+        if (!string.IsNullOrEmpty(listener)) heard.Add(listener);
         if (world.Get(speaker) is { } source)
             foreach (var e in world.Entities)
                 if ((e.Person || e.Mind != null) && Aware(world, source, e, radius)) heard.Add(e.Id);
