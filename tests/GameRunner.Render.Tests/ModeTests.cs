@@ -1,0 +1,85 @@
+using System.Diagnostics;
+
+namespace GameRunner.Render.Tests;
+
+/// <summary>The program's modes, run as a user runs them: the built gamerunner, its arguments and
+/// environment, offline.</summary>
+public class ModeTests : IDisposable
+{
+    static readonly string Bin = AppContext.BaseDirectory;
+    static readonly string Program = Path.GetFullPath(Path.Combine(Bin, "../../../../../004_GameRunnerRender/bin",
+        new DirectoryInfo(Bin).Parent!.Name, "net10.0/gamerunner"));
+    static readonly string Room = Path.GetFullPath(Path.Combine(Bin, "../../../../data/room"));
+    readonly string _dir = Directory.CreateTempSubdirectory("modes").FullName;
+
+    public void Dispose() => Directory.Delete(_dir, true);
+
+    (int Code, string Out) Run(Dictionary<string, string> env, params string[] args)
+    {
+        var start = new ProcessStartInfo(Program) { RedirectStandardOutput = true, RedirectStandardError = true, WorkingDirectory = _dir };
+        foreach (var arg in args) start.ArgumentList.Add(arg);
+        start.Environment["ALSOFT_DRIVERS"] = "null";
+        start.Environment["TALKY_PLAYER_CACHE_DIR"] = _dir;
+        foreach (var (key, value) in env) start.Environment[key] = value;
+        using var process = Process.Start(start)!;
+        var output = process.StandardOutput.ReadToEndAsync();
+        var errors = process.StandardError.ReadToEndAsync();
+        Assert.True(process.WaitForExit(120_000), "the program did not end");
+        return (process.ExitCode, output.Result + errors.Result);
+    }
+
+    string File(string name) => Path.Combine(_dir, name);
+
+    string Spec(string verb)
+    {
+        var path = File(verb + ".json");
+        System.IO.File.WriteAllText(path, $$"""
+            {"cue":"boot","turns":1,"steps":[{"kind":"say","actor":"player","target":"mara","value":"Good evening"}],
+             "events":[{"actor":"mara","verb":"{{verb}}"}]}
+            """);
+        return path;
+    }
+
+    [Fact]
+    public void Poster_writes_a_png_of_the_asked_size()
+    {
+        var (code, _) = Run(new() { ["TALKY_POSTER"] = File("poster.png") }, Room, "--no-gateway", "--size", "320x180");
+        Assert.Equal(0, code);
+        var png = System.IO.File.ReadAllBytes(File("poster.png"));
+        Assert.Equal(320, System.Buffers.Binary.BinaryPrimitives.ReadInt32BigEndian(png.AsSpan(16)));
+        Assert.Equal(180, System.Buffers.Binary.BinaryPrimitives.ReadInt32BigEndian(png.AsSpan(20)));
+    }
+
+    [Fact]
+    public void Test_mode_passes_a_good_spec_and_fails_a_bad_one_and_comic_draws_its_episode()
+    {
+        var good = Run(new() { ["TALKY_TEST_SPEC"] = Spec("Say"), ["TALKY_TEST_EPISODE"] = File("run.jsonl") }, Room, "--no-gateway");
+        Assert.True(good.Code == 0, good.Out);
+        Assert.Contains("ok   event mara Say", good.Out);
+        var bad = Run(new() { ["TALKY_TEST_SPEC"] = Spec("Dance") }, Room, "--no-gateway");
+        Assert.Equal(1, bad.Code);
+        Assert.Contains("FAIL event mara Dance", bad.Out);
+
+        var comic = Run(new() { ["TALKY_COMIC"] = File("comic.png") }, Room, "--no-gateway", "--watch", File("run.jsonl"));
+        Assert.True(comic.Code == 0, comic.Out);
+        Assert.True(new FileInfo(File("comic.png")).Length > 0);
+        var silent = System.IO.File.ReadLines(File("run.jsonl")).Where(l => !l.Contains("\"verb\":\"Say\""));
+        System.IO.File.WriteAllLines(File("silent.jsonl"), silent);
+        Assert.Equal(1, Run(new() { ["TALKY_COMIC"] = File("silent.png") }, Room, "--no-gateway", "--watch", File("silent.jsonl")).Code);
+    }
+
+    [Fact]
+    public void Window_mode_plays_a_typed_turn_and_writes_the_episode()
+    {
+        System.IO.File.WriteAllLines(File("keys.txt"), ["Hello Mara, do you have a room?", "{wait 6}"]);
+        var (code, output) = Run(new()
+        {
+            ["TALKY_AUTOSTART"] = "1", ["TALKY_EPISODE"] = File("played.jsonl"), ["STANDIN_KEYS"] = File("keys.txt"),
+        }, Room, "--no-gateway");
+        Assert.True(code == 0, output);
+        var says = System.IO.File.ReadLines(File("played.jsonl")).Where(l => l.Contains("\"verb\":\"Say\"")).ToList();
+        var asked = says.FindIndex(l => l.Contains("\"actor\":\"player\"") && l.Contains("do you have a room?"));
+        Assert.True(asked >= 0);
+        Assert.Contains(says.Skip(asked + 1), l => l.Contains("\"actor\":\"mara\""));
+    }
+}
