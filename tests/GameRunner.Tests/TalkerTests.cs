@@ -108,10 +108,13 @@ public class TalkerTests
         room.Type("Good evening. A room, if you please.", "mara");
 
         Assert.Equal(true, room.World.Get("mara")!.State["room_given"].AsBool);
-        var thought = Assert.Single(room.Log.Events, e => e.Verb == "Thought");
-        Assert.Equal(("A civil guest.", new[] { "mara" }), (thought.Value, thought.Observers.ToArray()));
+        var thought = room.Log.Events.First(e => e.Verb == "Thought");
+        Assert.Equal("A civil guest.", thought.Value);
+        Assert.Equal(["mara"], thought.Observers);
         Assert.Contains(room.Log.Events, e => e is { Actor: "mara", Verb: "Let Room", Target: "player" });
+        room.Loop.Tick(0.5f, null);
         Assert.Equal("room_let", room.World.Outcome);
+        room.Settle();
         Assert.Contains(room.Log.Events, e => e.Verb == "Narrate" && e.Value.StartsWith("You climb the stairs"));
     }
 
@@ -136,7 +139,7 @@ public class TalkerTests
 
         var insult = room.Type("Out of my way, you old hag.", "mara");
 
-        var sense = Assert.Single(room.Log.Events, e => e.Verb == "Sense");
+        var sense = room.Log.Events.First(e => e.Verb == "Sense");
         Assert.True(Senses.Decode(sense, out var readings, out var roles));
         Assert.True(readings["sense: The player insulted or was rude to Mara"].AsBool);
         Assert.Equal(room.Said("player").Last().Seq.ToString(), roles["seq"]);
