@@ -7,9 +7,10 @@ using World;
 
 namespace GameRunner.Tests;
 
-/// <summary>The sample room played as the program plays it: a world, its dialogue session and the
-/// talker loop, the boot cue primed, the NPCs answering through the game's offline services (or a
-/// model scripted by the test).</summary>
+/// <summary>The sample room played as the program plays it: built by <see cref="PlaySession.Build"/>
+/// (which runs the boot cue) with the NPCs answering through the game's offline services; or, where
+/// the test scripts a model, a world, its dialogue session and the talker loop with the boot cue
+/// primed.</summary>
 sealed class Room
 {
     public GameManifest Game { get; }
@@ -30,11 +31,19 @@ sealed class Room
         Assert.True(built.Succeeded, string.Join("\n", built.Problems));
         Game = CartridgeJson.Load(built.Canonical(), "room");
         Talky = talky ?? TalkyGameServices.Offline(GameTalky.Options(Game, "talker-tests"));
-        World = new World.World { Prefabs = Game.Prefabs, Programs = Game.Programs, Personas = Game.Personas, Duets = Game.Duets, Seed = 7 };
-        Session = new DialogueSession(World, dialog == null ? Talky.Dialogue : _ => dialog, decision == null ? Talky.Decision : _ => decision,
-            TalkerLoop.Overhear, null, Game.Actions, Game.Llm, sense == null ? Talky.Sense : _ => sense);
-        Loop = new TalkerLoop(Game, Talky, World, Session);
-        Loop.PrimeCue(Game.Boot);
+        if (dialog == null && decision == null && sense == null)
+        {
+            var play = PlaySession.Build(Game, Talky, seed: 7);
+            (World, Session, Loop) = (play.World, play.Dialogue, play.Loop);
+        }
+        else
+        {
+            World = new World.World { Prefabs = Game.Prefabs, Programs = Game.Programs, Personas = Game.Personas, Duets = Game.Duets, Seed = 7 };
+            Session = new DialogueSession(World, dialog == null ? Talky.Dialogue : _ => dialog, decision == null ? Talky.Decision : _ => decision,
+                TalkerLoop.Overhear, null, Game.Actions, Game.Llm, sense == null ? Talky.Sense : _ => sense);
+            Loop = new TalkerLoop(Game, Talky, World, Session);
+            Loop.PrimeCue(Game.Boot);
+        }
         Settle();
     }
 
@@ -81,8 +90,15 @@ public class TalkerTests
         var greeting = Assert.Single(room.Said("mara"));
         Assert.Equal("Evening, traveller. Come in out of the wind.", greeting.Value);
         Assert.Contains("player", greeting.Observers);
+
+        // Play starts with the start cue (here the boot cue again), played live: its line is staged
+        // and, once read, its end is logged.
+        room.Loop.PrimeCue(room.Game.Start);
         for (var i = 0; i < 40; i++) room.Loop.Tick(0.5f, null);
-        Assert.Contains(room.Log.Events, e => e.Verb == "Speech End" && e.Value == greeting.Seq.ToString());
+        var again = room.Said("mara").Last();
+        Assert.NotEqual(greeting.Seq, again.Seq);
+        Assert.Contains(room.Log.Events, e => e.Verb == "Speech End" && e.Value == again.Seq.ToString());
+        Assert.Equal(5, room.World.Entities.Count(e => e.Name.Length > 0));
     }
 
     [Fact]
@@ -92,12 +108,15 @@ public class TalkerTests
 
         Assert.True(room.Type("Good evening, have you a bed?", "mara").Accepted);
 
-        var answer = room.Said("mara").Last();
+        var line = room.Said("player").Single();
+        var answer = room.Said("mara").First(e => e.Seq > line.Seq);
         Assert.Equal("(echo) Good evening, have you a bed?", answer.Value);
         Assert.Equal("player", answer.Object);
         Assert.Contains("Mara -> You: (echo) Good evening, have you a bed?", room.Session.History().Select(h => h.Text));
         Assert.Equal("mara", room.Loop.Engagement);
-        Assert.Equal((1, 1), (room.Loop.Outcomes.Attempted, room.Loop.Outcomes.Spoken));
+        // Others may take it up, for at most the brain's chain of turns without the player.
+        Assert.InRange(room.Loop.Outcomes.Attempted, 1, 1 + room.Game.Llm.Npc.ChainBudget);
+        Assert.Equal(room.Loop.Outcomes.Attempted, room.Loop.Outcomes.Spoken);
     }
 
     [Fact]
