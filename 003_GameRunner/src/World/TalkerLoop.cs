@@ -185,7 +185,8 @@ public sealed class TalkerLoop
     /// <summary>
     /// Lets whoever noticed an event react to it. Each mind that observed it runs its reactions
     /// to the event's verb whose condition holds: one without a line takes effect at once; one
-    /// with a line makes the mind a candidate to answer. The mind the event was aimed at answers
+    /// with a line makes the mind a candidate to answer (its effects, if any, take effect once the
+    /// line is said). The mind the event was aimed at answers
     /// first, else the one the action's reaction scores favour, else now and then a bystander;
     /// on a tie, whoever has held the floor least recently. Nothing answers once the chain of
     /// turns without the player has spent its budget.
@@ -196,7 +197,7 @@ public sealed class TalkerLoop
         if (cause.Actor != player && _chain >= _game.Llm.Npc.ChainBudget) return;
         var fields = Effects.CauseFields(cause);
         var causeActor = World.Get(cause.Actor);
-        var candidates = new List<(Entity Mind, ActionSpec Reaction, double Score, bool Aimed)>();
+        var candidates = new List<(Entity Mind, ActionSpec Reaction, double Score, bool Aimed, IReadOnlyDictionary<string, CelValue> Scope)>();
         foreach (var mind in cause.Observers.Select(World.Get).OfType<Entity>().Where(e => e.Mind != null && e.Id != cause.Actor && e.Id != player).ToList())
         {
             var scope = new Dictionary<string, CelValue>(StringComparer.Ordinal)
@@ -211,7 +212,7 @@ public sealed class TalkerLoop
             {
                 if (!Scripting.Cond(World, reaction.Cond, scope, new Site(mind.Id, reaction.Id, "cond"))) continue;
                 if (reaction.Say == null) ActionExec.Perform(World, Session.Events, mind, reaction, causeActor ?? mind, null, null, scope);
-                else candidates.Add((mind, reaction, score, aimed));
+                else candidates.Add((mind, reaction, score, aimed, scope));
             }
         }
         var pick = candidates
@@ -222,7 +223,10 @@ public sealed class TalkerLoop
         if (pick.Mind == null || Asked(pick.Mind.Id, cause.Seq)) return;
         if (cause.Actor != player) _chain++;
         var addressee = ActionExec.Addressee(World, pick.Reaction.Say!, pick.Mind, causeActor, null);
-        _directed.Enqueue(new Job(pick.Mind, cause, addressee?.Id ?? "", Direction(pick.Mind, pick.Reaction.Say!, cause, addressee), null, null, null, "", true));
+        // A reaction with effects of its own takes effect once its line is said.
+        var acting = pick.Reaction.Effects.Count > 0 && causeActor != null;
+        _directed.Enqueue(new Job(pick.Mind, cause, addressee?.Id ?? "", Direction(pick.Mind, pick.Reaction.Say!, cause, addressee),
+            acting ? pick.Reaction : null, acting ? causeActor : null, null, "", true) { Scope = acting ? pick.Scope : null });
     }
 
     /// <summary>Gives a mind a turn answering an event.</summary>
@@ -438,7 +442,8 @@ public sealed class TalkerLoop
         if (say != null && World.Player != null && say.Object == World.Player.Id) Engagement = job.Mind.Id;
         if (job.Speaking != null && job.Target != null && World.Get(job.Target.Id) != null)
         {
-            var acted = ActionExec.Perform(World, Session.Events, job.Mind, job.Speaking, job.Target, job.Object, line);
+            var acted = job.Scope == null ? ActionExec.Perform(World, Session.Events, job.Mind, job.Speaking, job.Target, job.Object, line)
+                : ActionExec.Perform(World, Session.Events, job.Mind, job.Speaking, job.Target, job.Object, line, job.Scope);
             StartReaction(acted, job.Speaking);
         }
         if (!job.Decides && say != null) StartReaction(say, null);
@@ -571,8 +576,8 @@ public sealed class TalkerLoop
     }
 
     /// <summary>One turn: the mind, the event it answers, whom it speaks to and the direction it
-    /// speaks from; for a spoken action the action, its target and object; the line said when the
-    /// model gives none; whether a decision follows the line.</summary>
+    /// speaks from; for a spoken action (or reaction) the action, its target and object; the line
+    /// said when the model gives none; whether a decision follows the line.</summary>
     private sealed class Job(Entity mind, WorldEvent cause, string addressee, string direction, ActionSpec? speaking, Entity? target,
         Entity? obj, string fallback, bool decides)
     {
@@ -585,6 +590,8 @@ public sealed class TalkerLoop
         public Entity? Object { get; } = obj;
         public string Fallback { get; } = fallback;
         public bool Decides { get; } = decides;
+        /// <summary>What a reaction's formulas read, for a reaction performed with its line.</summary>
+        public IReadOnlyDictionary<string, CelValue>? Scope { get; init; }
         public CancellationTokenSource Cancel { get; } = new();
         public Task<DialogueDraft>? Draft;
         public DialogueDraft? Drafted;
