@@ -45,9 +45,6 @@ public sealed class Director
 
     public CueScript Script => _script;
 
-    /// <summary>The cue's bindings, with each await's result (or error) added.</summary>
-    public IReadOnlyDictionary<string, SceneValue> Bindings => _bindings;
-
     public bool Done => _tracks.All(t => t.Finished);
 
     /// <summary>Whether a track waits on a host task.</summary>
