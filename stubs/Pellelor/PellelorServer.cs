@@ -2,7 +2,9 @@
 // (routes pellelor/v1/generate[/stream], pellelor/v1/tts[/stream], pellelor/v1/models,
 // billing/status, portal/session, players/install, players/session). The real server cannot be
 // had here. This one listens on 127.0.0.1 only and answers from each request: chat replies are a
-// "Dialog: " line made from the last user line, as the offline echo answers; a JSON-schema request
+// "Dialog: " line made from the last user line, as the offline echo answers (numbered sense
+// questions and decision options get the `N: answer` and `Thought:`/`Actions:` lines they ask for,
+// read off the scene's last line); a JSON-schema request
 // gets an object filling the schema's fields; speech is audio whose length follows the text. It
 // uses no model and charges nothing. Billing always reads unpaid (no credit, not sponsored), and
 // its portal sells nothing. Only a test's own call changes its behaviour (CreditRequired, TakeDown).
@@ -135,7 +137,7 @@ public sealed class PellelorServer : IDisposable
         if (line.Length == 0) { await SendAsync(response, 400, Error("empty_input", "No user line to answer.")); return; }
         Seen(model, surface);
         var schema = request["params"]?["response_format"]?["json_schema"]?["schema"];
-        var text = schema is not null ? Fill(schema, line)?.ToJsonString() ?? "null" : "Dialog: " + Quoted(line);
+        var text = schema is not null ? Fill(schema, line)?.ToJsonString() ?? "null" : Reply(line);
         var result = Result(request, model, surface, text, null, null);
         if (!stream) { await SendAsync(response, 200, result); return; }
         // One delta per word, each keeping its leading space, so the joined deltas are the text.
@@ -191,6 +193,55 @@ public sealed class PellelorServer : IDisposable
     }
 
     /// <summary>As the offline echo: the last quoted part, else the last line, cut at 80 characters.</summary>
+    /// <summary>
+    /// A chat reply in the form the request asks for: numbered questions get one `N: answer` each,
+    /// numbered options get a `Thought:` and the `Actions:` whose words the scene mentions, and
+    /// anything else a `Dialog:` line.
+    /// </summary>
+    private static string Reply(string line)
+    {
+        var questions = line.IndexOf("\nQuestions:\n", StringComparison.Ordinal);
+        if (questions >= 0)
+            return string.Join("\n", line[(questions + 12)..].Split('\n').Select(Numbered).OfType<(string N, string Ask)>()
+                .Select(q => q.N + ": " + Answer(q.Ask, line[..questions])));
+        var options = line.IndexOf("\nOptions:\n", StringComparison.Ordinal);
+        if (options < 0) return "Dialog: " + Quoted(line);
+        var scene = line[..options];
+        var taken = line[(options + 10)..].Split('\n').Select(Numbered).OfType<(string N, string Ask)>()
+            .Where(o => Mentions(scene, o.Ask)).Select(o => o.N).ToList();
+        return "Thought: " + Quoted(scene) + "\nActions: " + (taken.Count > 0 ? string.Join(", ", taken) : "none");
+    }
+
+    private static (string N, string Text)? Numbered(string row)
+    {
+        var dot = row.IndexOf(". ", StringComparison.Ordinal);
+        return dot > 0 && row[..dot].All(char.IsDigit) ? (row[..dot], row[(dot + 2)..]) : null;
+    }
+
+    /// <summary>An answer of the form the question names, read off the scene.</summary>
+    private static string Answer(string ask, string scene)
+    {
+        var form = ask.LastIndexOf(" — answer ", StringComparison.Ordinal);
+        var question = form < 0 ? ask : ask[..form];
+        var how = form < 0 ? "" : ask[(form + 10)..];
+        var yes = Mentions(scene, question);
+        if (how.StartsWith("yes or no", StringComparison.Ordinal)) return yes ? "yes" : "no";
+        if (how.StartsWith("with a number", StringComparison.Ordinal)) return yes ? "1" : "0";
+        if (how.StartsWith("in a few words", StringComparison.Ordinal)) return Quoted(scene);
+        var choices = how.StartsWith("with one of: ", StringComparison.Ordinal) ? how[13..].Split(", ")
+            : how.IndexOf('(') is var open and >= 0 && how.IndexOf(')') > open ? how[(open + 1)..how.IndexOf(')')].Split(", ") : [];
+        return choices.FirstOrDefault(c => scene.Contains(c, StringComparison.OrdinalIgnoreCase)) ?? (how.EndsWith("nobody") ? "nobody" : choices.FirstOrDefault() ?? "");
+    }
+
+    /// <summary>Whether the scene's last line holds a word of the text: one of four letters or
+    /// more that is not a name.</summary>
+    private static bool Mentions(string scene, string text)
+    {
+        var last = scene.TrimEnd().Split('\n')[^1];
+        return text.Split(' ', StringSplitOptions.RemoveEmptyEntries).Select(w => w.Trim('.', ',', '(', ')', '"'))
+            .Any(w => w.Length >= 4 && !char.IsUpper(w[0]) && last.Contains(w, StringComparison.OrdinalIgnoreCase));
+    }
+
     private static string Quoted(string text)
     {
         var end = text.LastIndexOf('"');
