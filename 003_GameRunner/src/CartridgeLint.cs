@@ -146,12 +146,15 @@ public static class CartridgeLint
                 {
                     ids.Add(add.Id);
                     // A cue add whose prefab is unknown still names its id, but it gets no probe;
-                    // Line reports the missing prefab.
-                    if (game.Prefabs.Defs.ContainsKey(add.Prefab) || PrefabInstancer.IsBuiltin(add.Prefab))
+                    // Line reports the missing prefab. An instance already probed (an add with no
+                    // id of its own is its prefab's) is not probed twice.
+                    string instance = add.Id is { Length: > 0 } ? add.Id : add.Prefab;
+                    if ((game.Prefabs.Defs.ContainsKey(add.Prefab) || PrefabInstancer.IsBuiltin(add.Prefab))
+                        && !prefabWorlds.Any(p => p.Prefab == instance))
                     {
                         var probe = new World.World { Prefabs = game.Prefabs, Programs = game.Programs, Personas = game.Personas };
                         probe.Spawn(new SpawnRecord(add.Prefab, add.Id, "", add.Pos, add.Rot, add.Tn, ""), holdPlayer: true);
-                        prefabWorlds.Add((add.Id, probe));
+                        prefabWorlds.Add((instance, probe));
                         foreach (Entity entity in probe.Entities) ids.Add(entity.Id);
                     }
                 }

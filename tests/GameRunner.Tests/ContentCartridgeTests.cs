@@ -101,7 +101,7 @@ public class ContentCartridgeTests
     {
         var doc = Edited(cart => cart["personas"]!["mara"]!["actions"]![0]!["effects"]![0]!["subject"] = new JsonObject { ["role"] = "bystander" });
         var finding = Assert.Single(CartridgeLint.Run(doc, "room.json", "room"));
-        Assert.Equal("personas.mara.actions.let_room.effects.state.room_given", finding.Path);
+        Assert.Equal("prefabs.mara.actions.let_room.effects.state.room_given", finding.Path);
         Assert.StartsWith("unknown role 'bystander'", finding.Message);
     }
 
