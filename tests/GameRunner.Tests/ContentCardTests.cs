@@ -29,4 +29,13 @@ public class ContentCardTests
             JuryCharacterCardValidator.Validate(Core("2"), new CharacterCard("judge", Layer), Judge));
         Assert.Contains("state.verdict must begin as a number from -1 to 1", error.Message);
     }
+
+    [Fact]
+    public void ACoreCardCompilesLintsAndStagesCleanly()
+    {
+        var card = CharacterCardValidator.Core(Core("0").Drama, "judge");
+        Assert.Equal("judge", card.Id);
+        var error = Assert.Throws<InvalidOperationException>(() => CharacterCardValidator.Core(Core("0").Drama + "\njudge watch nobody\n"));
+        Assert.Contains("unknown entity id 'nobody'", error.Message);
+    }
 }

@@ -38,7 +38,9 @@ public class ContentCartridgeTests
         Assert.Empty(game.Problems);
         Assert.Equal(["mara", "tobin"], game.Personas.Keys.Order());
         var mara = game.Personas["mara"];
-        var let = Assert.Single(mara.Actions);
+        Assert.Equal(["let_room", "answer"], mara.Actions.Select(a => a.Id));
+        Assert.Equal(("Say", true), (mara.Actions[1].On, mara.Actions[1].IsReaction));
+        var let = mara.Actions[0];
         Assert.Equal(("let_room", "Let Room", "Let a room"), (let.Id, let.Verb, let.Label));
         var effect = Assert.Single(let.Effects);
         Assert.Equal(("state", "room_given", true, null), (effect.Field, effect.Sub, effect.Subject.IsRole, effect.Error));
@@ -113,5 +115,48 @@ public class ContentCartridgeTests
     {
         var doc = Edited(cart => cart["personas"]!["tobin"]![section] = JsonNode.Parse(json));
         Assert.Equal(message, Assert.Throws<FormatException>(() => CartridgeJson.Load(doc, "room")).Message);
+    }
+
+    [Fact]
+    public void APlacedPrefabCompilesWhereTheWorldPutsIt()
+    {
+        var game = CartridgeJson.Load(Build().Canonical(), "room");
+        var world = new World.World { Prefabs = game.Prefabs };
+        world.Spawn(new SpawnRecord("table", null, "", new SceneMaker.Vec3(2, 0.4, 3), null, null, ""));
+        world.Spawn(new SpawnRecord("candle", null, "table", new SceneMaker.Vec3(0, 0.45, 0), null, null, ""));
+        world.Spawn(new SpawnRecord("empty", "mark", "", null, null, null, ""));
+
+        var candle = PrefabInstancer.Compile(world, world.Spawns[1]);
+        var at = Assert.Single(candle.Meshes).LocalToWorld.TransformPoint(SceneMaker.Vec3.Zero);
+        Assert.Equal((2, 0.85, 3), (Math.Round(at.X, 6), Math.Round(at.Y, 6), Math.Round(at.Z, 6)));
+        var mark = PrefabInstancer.Compile(world, world.Spawns[2]);
+        Assert.Equal("mark", mark.Root.Source.Id);
+        Assert.Empty(mark.Meshes);
+    }
+
+    [Fact]
+    public void APrefabsOwnActionsSurviveASnapshot()
+    {
+        var game = CartridgeJson.Load(Build("""
+            Action start candle snuff
+            Action label "Snuff the candle"
+            Target hidden true
+            Action end
+            """).Canonical(), "room");
+        var world = new World.World { Prefabs = game.Prefabs };
+        world.Spawn(new SpawnRecord("candle", null, "", null, null, null, ""));
+
+        var restored = WorldStore.Restore(WorldStore.Capture(world));
+        var snuff = Assert.Single(restored.Get("candle")!.Actions);
+        Assert.Equal(("snuff", "Snuff the candle", "hidden"), (snuff.Id, snuff.Label, snuff.Effects[0].Path));
+    }
+
+    [Fact]
+    public void TheDialogueSectionTimesLines()
+    {
+        var doc = Edited(cart => cart["dialogue"] = JsonNode.Parse("""{"lifetime": {"min": 2, "max": 4, "chars": 10, "audio": 1.5, "linger": 1}}"""));
+        var timing = CartridgeJson.Load(doc, "room").Dialogue;
+        Assert.Equal([2, 3, 4], new[] { 5, 30, 100 }.Select(timing.Read));
+        Assert.Equal(7, timing.Lifetime(30, 4));
     }
 }
