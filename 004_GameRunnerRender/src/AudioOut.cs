@@ -7,8 +7,8 @@ using World;
 namespace GameRunner.Render;
 
 /// <summary>
-/// Realises the scene's ambience mix through OpenAL — each `Load` cue a looping source faded in
-/// to its declared volume, `Unload` fading the matching sources out — and queues voicelines on
+/// Realises the scene's ambience mix through OpenAL — each `Play` cue a looping source faded in
+/// to its declared volume, `Stop` fading the matching sources out — and queues voicelines on
 /// a voice source of their own. A machine without a device, or a Linux host missing
 /// libopenal.so.1, runs silent rather than crashing — audio never takes the shell down.
 /// </summary>
@@ -121,13 +121,13 @@ internal sealed partial class AudioOut : IDisposable {
     }
   }
 
-  /// <summary>Applies one scene audio cue: Load opens a source on the decoded clip (looping as
-  /// the cue says) and fades it to its declared volume over FadeIn; Unload fades the matching
+  /// <summary>Applies one scene audio cue: Play opens a source on the decoded clip (looping as
+  /// the cue says) and fades it to its declared volume over FadeIn; Stop fades the matching
   /// sources out over FadeOut.</summary>
   public void Apply(StageAudioCue cue) {
     if (_al is null) return;
     if (cue.Op == StageAudioOp.Stop) { Stop(cue); return; }
-    // Other ops, or a Load with an empty asset name, are ignored.
+    // Other ops, or a Play with an empty asset name, are ignored.
     if (cue.Op != StageAudioOp.Play || cue.Asset.Length == 0) return;
     var clip = LoadClip(cue);
     if (clip is null) return;                    // unreadable cue asset → silence, never a crash
