@@ -342,7 +342,7 @@ internal sealed partial class AudioOut : IDisposable {
 
   // Decodes MPEG audio through NLayer to 16-bit PCM at the stream's own rate and channel count,
   // its float samples narrowed as Wav narrows them. Data with no decodable frame refuses the load.
-  private static (byte[] Data, int SampleRate, int Channels)? Mp3(byte[] b) {
+  internal static (byte[] Data, int SampleRate, int Channels)? Mp3(byte[] b) {
     try {
       using var mp3 = new MpegFile(new MemoryStream(b, writable: false));
       using var pcm = new MemoryStream();
