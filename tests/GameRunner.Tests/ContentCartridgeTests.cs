@@ -12,9 +12,7 @@ public class ContentCartridgeTests
     static DramaCartridge Build(string extra = "")
     {
         var folder = Path.Combine(AppContext.BaseDirectory, "data", "room");
-        var sources = Directory.GetFiles(folder, "*.drama").Order(StringComparer.Ordinal)
-            .Select(path => new DramaSource(Path.GetFileName(path), File.ReadAllText(path)))
-            .Append(new DramaSource("zz_extra.drama", extra)).ToList();
+        var sources = FileBundles.ReadDirectory(folder).Append(new DramaSource("zz_extra.drama", extra)).ToList();
         var built = DramaCompiler.CompileCartridge(sources, "room");
         Assert.True(built.Succeeded, string.Join("\n", built.Problems));
         return built;

@@ -13,7 +13,7 @@ public class EpisodeTests
     static (GameManifest Game, PlaySession Played) Played()
     {
         var folder = Path.Combine(AppContext.BaseDirectory, "data", "room");
-        var sources = Directory.GetFiles(folder, "*.drama").Select(path => new DramaSource(Path.GetFileName(path), File.ReadAllText(path)));
+        var sources = FileBundles.ReadDirectory(folder);
         var game = CartridgeJson.Load(DramaCompiler.CompileCartridge(sources, "room").Canonical(), "room");
         var played = PlaySession.Build(game, TalkyGameServices.Offline(GameTalky.Options(game, "episode-tests")), seed: 7);
         for (var i = 0; i < 10; i++) played.Stage.TickTree(0.5f);

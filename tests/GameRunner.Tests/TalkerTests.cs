@@ -24,9 +24,7 @@ sealed class Room
         TalkyGameServices? talky = null)
     {
         var folder = Path.Combine(AppContext.BaseDirectory, "data", "room");
-        var sources = Directory.GetFiles(folder, "*.drama").Order(StringComparer.Ordinal)
-            .Select(path => new DramaSource(Path.GetFileName(path), File.ReadAllText(path)))
-            .Append(new DramaSource("zz_extra.drama", extra));
+        var sources = FileBundles.ReadDirectory(folder).Append(new DramaSource("zz_extra.drama", extra));
         var built = DramaCompiler.CompileCartridge(sources, "room");
         Assert.True(built.Succeeded, string.Join("\n", built.Problems));
         Game = CartridgeJson.Load(built.Canonical(), "room");

@@ -26,8 +26,7 @@ public sealed class VoiceNarrationTests : IDisposable
     private static GameManifest Room()
     {
         var folder = Path.Combine(AppContext.BaseDirectory, "data", "room");
-        var built = DramaCompiler.CompileCartridge(Directory.GetFiles(folder, "*.drama").Order(StringComparer.Ordinal)
-            .Select(path => new DramaSource(Path.GetFileName(path), File.ReadAllText(path))), "room");
+        var built = DramaCompiler.CompileCartridge(FileBundles.ReadDirectory(folder), "room");
         return CartridgeJson.Load(built.Canonical(), "room");
     }
 
