@@ -14,9 +14,8 @@ public static class Ids
     /// on every machine, unlike <see cref="string.GetHashCode()"/>.</summary>
     public static ulong Hash(string value)
     {
-        var hash = 14695981039346656037UL;
-        foreach (var b in Encoding.UTF8.GetBytes(value))
-            hash = unchecked((hash ^ b) * 1099511628211UL);
-        return hash;
+        var hash = GameRunner.Fnv.Offset;
+        foreach (var b in Encoding.UTF8.GetBytes(value)) hash = GameRunner.Fnv.Add(hash, b);
+        return unchecked((ulong)hash);
     }
 }
