@@ -27,17 +27,20 @@ internal static class Program
         try
         {
             var boot = a.Scene is { } scene ? FileBundles.Open(scene, roots) : null;
-            var episode = a.Watch is { } watch ? EpisodeJsonl.Decode(File.ReadAllText(watch)) : null;
+            var poster = Environment.GetEnvironmentVariable(PosterFrame.EnvPath) is { Length: > 0 } p ? p : null;
+            var comic = Environment.GetEnvironmentVariable(Comics.EnvPath) is { Length: > 0 } c ? c : null;
+            // The still modes read the episode here; the window reads it itself.
+            var episode = (poster ?? comic) is not null && a.Watch is { } watch ? EpisodeJsonl.Decode(File.ReadAllText(watch)) : null;
             var cartridge = boot ?? (episode is null ? null
                 : CartridgeCatalog.Find(FileBundles.Discover(roots), Launch.CartridgeId(episode.Meta.Scene)));
 
-            if (Environment.GetEnvironmentVariable(PosterFrame.EnvPath) is { Length: > 0 } poster)
+            if (poster is not null)
             {
                 PosterRenderer.Render(cartridge ?? throw new ArgumentException("a poster needs a cartridge"),
                     poster, a.Size ?? PosterFrame.Viewport, a.Seed ?? 0, at: PosterFrame.At(), style: style);
                 return 0;
             }
-            if (Environment.GetEnvironmentVariable(Comics.EnvPath) is { Length: > 0 } comic && episode is not null)
+            if (comic is not null && episode is not null)
             {
                 int.TryParse(Environment.GetEnvironmentVariable(Comics.EnvCols), NumberStyles.Integer, CultureInfo.InvariantCulture, out var cols);
                 return ComicRenderer.Render(episode, cartridge ?? throw new ArgumentException("no cartridge for the episode"),
