@@ -36,10 +36,11 @@ public sealed class HeadlessPlay : IDisposable
     /// <summary>Ticks since the event log last grew.</summary>
     public int Quiet { get; private set; }
 
-    /// <summary>Asks the loop to direct <paramref name="cue"/>; an empty name queues nothing.</summary>
+    /// <summary>Asks the loop to direct <paramref name="cue"/>; an empty name queues nothing, nor
+    /// does the boot cue, which <see cref="PlaySession.Build"/> has already run.</summary>
     public void Queue(string cue)
     {
-        if (cue.Length > 0) World.QueueCue(cue);
+        if (cue.Length > 0 && cue != _game.Boot) World.QueueCue(cue);
     }
 
     /// <summary>Advances the whole stage tree by one tick and records what the log gained.</summary>

@@ -18,10 +18,10 @@ public class RoomCartridgeTests
         Assert.True(built.Succeeded, string.Join("\n", built.Problems));
         var cart = built.Cart;
         Assert.Equal("room", built.Id);
-        Assert.Equal("boot", built.Start);
+        Assert.Equal("opening", built.Start);
         Assert.Equal(["mara", "tobin"], cart["personas"]!.AsObject().Select(x => x.Key));
         Assert.Equal("player", (string)cart["prefabs"]!["player"]!["controller"]!);
-        Assert.Equal("Evening, traveller. Come in out of the wind.", (string)cart["cues"]!["boot"]!.AsArray().Last()!["mara"]!);
+        Assert.Equal("Evening, traveller. Come in out of the wind.", (string)cart["cues"]!["opening"]!.AsArray()[^2]!["mara"]!);
         var action = cart["personas"]!["mara"]!["actions"]![0]!;
         Assert.Equal("let_room", (string)action["id"]!);
         Assert.Equal("state(actor, 'room_given') != true && state(actor, 'annoyed') != true", (string)action["if"]!["$cel"]!);

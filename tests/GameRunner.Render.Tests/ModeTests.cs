@@ -34,7 +34,7 @@ public class ModeTests : IDisposable
     {
         var path = File(verb + ".json");
         System.IO.File.WriteAllText(path, $$"""
-            {"cue":"boot","turns":1,"steps":[{"kind":"say","actor":"player","target":"mara","value":"Good evening"}],
+            {"cue":"opening","turns":1,"steps":[{"kind":"say","actor":"player","target":"mara","value":"Good evening"}],
              "events":[{"actor":"mara","verb":"{{verb}}"}]}
             """);
         return path;
@@ -71,13 +71,16 @@ public class ModeTests : IDisposable
     [Fact]
     public void Window_mode_plays_a_typed_turn_and_writes_the_episode()
     {
-        System.IO.File.WriteAllLines(File("keys.txt"), ["Hello Mara, do you have a room?", "{wait 6}"]);
+        System.IO.File.WriteAllLines(File("keys.txt"), ["{wait 4}", "Hello Mara, do you have a room?", "{wait 6}"]);
         var (code, output) = Run(new()
         {
             ["TALKY_AUTOSTART"] = "1", ["TALKY_EPISODE"] = File("played.jsonl"), ["STANDIN_KEYS"] = File("keys.txt"),
         }, Room, "--no-gateway");
         Assert.True(code == 0, output);
-        var says = System.IO.File.ReadLines(File("played.jsonl")).Where(l => l.Contains("\"verb\":\"Say\"")).ToList();
+        var lines = System.IO.File.ReadLines(File("played.jsonl")).ToList();
+        Assert.Equal(6, lines.Count(l => l.Contains("\"verb\":\"Spawn\"")));
+        var says = lines.Where(l => l.Contains("\"verb\":\"Say\"")).ToList();
+        Assert.Single(says, l => l.Contains("Evening, traveller."));
         var asked = says.FindIndex(l => l.Contains("\"actor\":\"player\"") && l.Contains("do you have a room?"));
         Assert.True(asked >= 0);
         Assert.Contains(says.Skip(asked + 1), l => l.Contains("\"actor\":\"mara\""));

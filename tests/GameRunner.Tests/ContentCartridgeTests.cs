@@ -47,7 +47,7 @@ public class ContentCartridgeTests
         var goal = Assert.Single(game.Personas["tobin"].Goals);
         Assert.Equal([typeof(DoStep), typeof(WaitStep), typeof(TellStep)], goal.Steps.Select(s => s.GetType()));
         Assert.Equal(new DoStep("share_rumour", "player"), goal.Steps[0]);
-        Assert.Equal(["boot", "goodnight"], game.Cues.Keys.Order());
+        Assert.Equal(["boot", "goodnight", "opening"], game.Cues.Keys.Order());
         Assert.Equal(6, game.Cues["boot"].Lines.Count(l => l.Add != null));
         Assert.Equal("goodnight", Assert.Single(game.Outcomes).Cue);
         Assert.Contains("sparkle", game.Vfx.Keys);

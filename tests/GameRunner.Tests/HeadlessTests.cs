@@ -22,7 +22,7 @@ public class HeadlessTests
     static async Task<Episode> Simulate(GameManifest game)
     {
         using var talky = TalkyGameServices.Offline(GameTalky.Options(game, "headless-tests"));
-        return EpisodeJsonl.Decode(await Simulator.RunAsync(game, talky, new SimOptions { Script = Greet, MaxTurns = 1, Improvise = false }));
+        return EpisodeJsonl.Decode(await Simulator.RunAsync(game, talky, new SimOptions { Cue = game.Start, Script = Greet, MaxTurns = 1, Improvise = false }));
     }
 
     [Fact]
@@ -31,7 +31,8 @@ public class HeadlessTests
         var episode = await Simulate(Room());
 
         var said = episode.Records.Select(r => r.Event).Where(e => e.Verb == "Say").Select(e => (e.Actor, e.Value)).ToList();
-        Assert.Contains(("mara", "Evening, traveller. Come in out of the wind."), said);
+        Assert.Single(said, ("mara", "Evening, traveller. Come in out of the wind."));
+        Assert.Equal(6, episode.Records.Count(r => r.Event.Verb == "Spawn"));
         Assert.Contains(("player", "Good evening, have you a bed?"), said);
         Assert.Contains(("mara", "(echo) Good evening, have you a bed?"), said);
         Assert.Equal("Simulation", episode.Meta.Label);

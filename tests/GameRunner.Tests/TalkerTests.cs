@@ -10,7 +10,7 @@ namespace GameRunner.Tests;
 /// <summary>The sample room played as the program plays it: built by <see cref="PlaySession.Build"/>
 /// (which runs the boot cue) with the NPCs answering through the game's offline services; or, where
 /// the test scripts a model, a world, its dialogue session and the talker loop with the boot cue
-/// primed.</summary>
+/// primed. Then the start cue plays, as a new game starts it.</summary>
 sealed class Room
 {
     public GameManifest Game { get; }
@@ -41,7 +41,9 @@ sealed class Room
                 TalkerLoop.Overhear, null, Game.Actions, Game.Llm, sense == null ? Talky.Sense : _ => sense);
             Loop = new TalkerLoop(Game, Talky, World, Session);
             Loop.PrimeCue(Game.Boot);
+            Settle();
         }
+        Loop.PrimeCue(Game.Start);
         Settle();
     }
 
@@ -78,24 +80,19 @@ sealed class Scripted(params string[] replies) : ITalkyDialogue
 public class TalkerTests
 {
     [Fact]
-    public void TheBootCueBuildsTheRoomAndMaraGreets()
+    public void TheBootCueBuildsTheRoomAndTheStartCueGreetsOnce()
     {
         var room = new Room();
 
         Assert.Equal("player", room.World.Player?.Id);
         Assert.All(new[] { "floor", "table", "candle", "mara", "tobin" }, id => Assert.NotNull(room.World.Get(id)));
+        Assert.Equal(6, room.Log.Events.Count(e => e.Verb == "Spawn"));
         Assert.Equal("player", room.World.Get("mara")!.Watch?.Target);
+        // The start cue is played live: its line is staged and, once read, its end is logged.
         var greeting = Assert.Single(room.Said("mara"));
         Assert.Equal("Evening, traveller. Come in out of the wind.", greeting.Value);
         Assert.Contains("player", greeting.Observers);
-
-        // Play starts with the start cue (here the boot cue again), played live: its line is staged
-        // and, once read, its end is logged.
-        room.Loop.PrimeCue(room.Game.Start);
-        for (var i = 0; i < 40; i++) room.Loop.Tick(0.5f, null);
-        var again = room.Said("mara").Last();
-        Assert.NotEqual(greeting.Seq, again.Seq);
-        Assert.Contains(room.Log.Events, e => e.Verb == "Speech End" && e.Value == again.Seq.ToString());
+        Assert.Contains(room.Log.Events, e => e.Verb == "Speech End" && e.Value == greeting.Seq.ToString());
         Assert.Equal(5, room.World.Entities.Count(e => e.Name.Length > 0));
     }
 
@@ -110,7 +107,7 @@ public class TalkerTests
         var answer = room.Said("mara").First(e => e.Seq > line.Seq);
         Assert.Equal("(echo) Good evening, have you a bed?", answer.Value);
         Assert.Equal("player", answer.Object);
-        Assert.Contains("Mara -> You: (echo) Good evening, have you a bed?", room.Session.History().Select(h => h.Text));
+        Assert.Contains("Mara -> Traveller: (echo) Good evening, have you a bed?", room.Session.History().Select(h => h.Text));
         Assert.Equal("mara", room.Loop.Engagement);
         // Others may take it up, for at most the brain's chain of turns without the player.
         Assert.InRange(room.Loop.Outcomes.Attempted, 1, 1 + room.Game.Llm.Npc.ChainBudget);
