@@ -20,14 +20,14 @@ public static class CartridgeCatalog
             CartridgeHeader? header = null;
             try
             {
-                header = CartridgeJson.ReadHeader(bundle.Doc, bundle.Name);
                 // A document compiled from sources with problems may still load, so the sources
-                // are checked themselves.
+                // are checked themselves, first, so that their problem is the one shown.
                 if (bundle.Sources.Count > 0 && DramaCompiler.CompileCartridge(bundle.Sources, bundle.Name) is { Succeeded: false } failed)
                 {
                     rows.Add(new CartridgeRef(bundle, header, false, failed.Problems[0].ToString()));
                     continue;
                 }
+                header = CartridgeJson.ReadHeader(bundle.Doc, bundle.Name);
                 CartridgeJson.Load(bundle.Doc, bundle.Name, bundle.Assets);
                 rows.Add(new CartridgeRef(bundle, header, true, null));
             }

@@ -27,13 +27,13 @@ public class BundleLoadTests
         Directory.CreateDirectory(Path.Combine(root, "inn"));
         Directory.CreateDirectory(Path.Combine(root, "wreck"));
         File.Copy(Path.Combine(Room, "room.drama"), Path.Combine(root, "inn", "room.drama"));
-        File.WriteAllText(Path.Combine(root, "wreck", "wreck.drama"), "Game id wreck\nfloor box [1, 1, 1]\nCue start\n");
+        File.WriteAllText(Path.Combine(root, "wreck", "wreck.drama"), "Cue start boot\nStage narrate Hello\n");
 
         var rows = CartridgeCatalog.Catalog(FileBundles.Discover([root]));
 
         Assert.Equal([("inn", true), ("wreck", false)], rows.Select(r => (r.Bundle.Name, r.Enabled)));
         Assert.Equal(("A Room for the Night", null), (rows[0].Header!.Cartridge.Title, rows[0].Error));
-        Assert.Contains("wreck.drama", rows[1].Error);
+        Assert.StartsWith("wreck.drama:", rows[1].Error);
         Assert.Same(rows[0].Bundle, CartridgeCatalog.Find(rows.Select(r => r.Bundle), "room"));
     }
 

@@ -133,6 +133,35 @@ public class TalkerTests
     }
 
     [Fact]
+    public void ALineTypedToNobodyGoesToTheNpcThePlayerIsTalkingWith()
+    {
+        var room = new Room();
+        room.Type("Hello, pedlar.", "tobin");
+        Assert.Equal("tobin", room.Loop.Engagement);
+
+        room.Type("What news from the road?");
+
+        var line = room.Said("player").Last();
+        Assert.Equal("tobin", line.Object);
+        Assert.Contains(room.Said("tobin"), e => e.Seq > line.Seq && e.Value == "(echo) What news from the road?");
+    }
+
+    [Fact]
+    public void ACueWritesTheDescriptionOfAnEntity()
+    {
+        var room = new Room("""
+            Cue start snuffed
+            candle desc "A cold stub of tallow candle."
+            Cue end
+            """);
+
+        room.Loop.PrimeCue("snuffed");
+        room.Settle();
+
+        Assert.Equal("A cold stub of tallow candle.", room.World.Get("candle")!.Desc);
+    }
+
+    [Fact]
     public void SlashCommandsDoAndDumpAndPuppet()
     {
         var room = new Room();

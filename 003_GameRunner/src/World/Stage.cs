@@ -111,6 +111,7 @@ public static class Stage
         switch (head)
         {
             case "name": e.Name = DataValues.Text(value); break;
+            case "desc": e.Desc = DataValues.Text(value); break;
             case "hair": e.Hair = DataValues.Text(value); break;
             case "body": e.Body = DataValues.Text(value); break;
             case "portrait": e.Portrait = DataValues.Text(value); break;

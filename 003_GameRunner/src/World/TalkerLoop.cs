@@ -153,7 +153,8 @@ public sealed class TalkerLoop
     }
 
     /// <summary>
-    /// The player says a line to <paramref name="listener"/> (or to nobody). It cuts off speech
+    /// The player says a line to <paramref name="listener"/> (with none, to the engaged NPC, if
+    /// any, else to nobody). It cuts off speech
     /// still being shown, is heard by whoever is in earshot, and asks the listener, when it has a
     /// mind, to answer. False when there is nothing to say, the player has no say now, or the story
     /// is over.
@@ -171,7 +172,7 @@ public sealed class TalkerLoop
             Session.Events.Add(cut.Seq >= 0 && cut.Seq < Session.Events.Events.Count ? Session.Events.Events[cut.Seq].Actor : "",
                 "Speech End", EventRoles.None, cut.Seq.ToString(CultureInfo.InvariantCulture), Array.Empty<string>());
         }
-        var to = World.Get(listener);
+        var to = World.Get(string.IsNullOrEmpty(listener) ? Engagement : listener);
         var said = Session.RememberUser(to?.Id ?? "", text);
         if (to != null && Session.CanTalkTo(to))
         {
