@@ -1,8 +1,10 @@
 // Stands in for Silk.NET.Input (not served). The window's one keyboard stands for a person
 // typing: each line of the file or pipe named by STANDIN_KEYS is typed, one line a second, as
 // its characters and then Enter. A line such as {Escape}, {Down} or {Enter} presses that key
-// (held a tenth of a second), and {wait 5} pauses five seconds. When the input ends, the person
-// closes the window. With STANDIN_KEYS unset nobody types. Nobody uses a mouse: there is none.
+// (held a tenth of a second), and {wait 5} pauses five seconds. {click 640 360} moves the window's
+// one mouse to that point of the window and clicks its left button (held as long as a key);
+// {blur} and {focus} switch away from the window and back. When the input ends, the person
+// closes the window. With STANDIN_KEYS unset nobody types. Nobody turns the mouse's wheel.
 using System.Collections.Concurrent;
 using System.Globalization;
 using System.Numerics;
@@ -70,10 +72,18 @@ public enum Key
     SuperRight = 347
 }
 
-internal sealed record InputContext(IKeyboard Keyboard) : IInputContext
+internal sealed record InputContext(Typist Keyboard) : IInputContext
 {
     public IReadOnlyList<IKeyboard> Keyboards => [Keyboard];
-    public IReadOnlyList<IMouse> Mice => [];
+    public IReadOnlyList<IMouse> Mice => [Keyboard.Mouse];
+}
+
+internal sealed class Mouse : IMouse
+{
+    internal bool Left { get; set; }
+    public Vector2 Position { get; set; }
+    public bool IsButtonPressed(MouseButton button) => button == MouseButton.Left && Left;
+    public event Action<IMouse, ScrollWheel>? Scroll { add { } remove { } }
 }
 
 internal sealed class Typist : IKeyboard
@@ -91,6 +101,7 @@ internal sealed class Typist : IKeyboard
     public event Action<IKeyboard, Key, int>? KeyUp;
     public event Action<IKeyboard, char>? KeyChar;
     public string ClipboardText { get; set; } = "";
+    internal Mouse Mouse { get; } = new();
 
     public Typist()
     {
@@ -104,7 +115,7 @@ internal sealed class Typist : IKeyboard
     }
 
     // Called by the window once a frame, before Update, with the seconds since Run began.
-    internal void Tick(IWindow window, double now)
+    internal void Tick(StandinWindow window, double now)
     {
         if (_frames.TryDequeue(out var keys))
         {
@@ -119,13 +130,23 @@ internal sealed class Typist : IKeyboard
             _due = now + double.Parse(line[6..^1], CultureInfo.InvariantCulture);
             return;
         }
+        if (line is "{blur}" or "{focus}")
+        {
+            _frames.Enqueue(line == "{blur}" ? window.Blur : window.Focus);
+            return;
+        }
+        if (line.StartsWith("{click ", StringComparison.Ordinal) && line.EndsWith('}'))
+        {
+            var xy = line[7..^1].Split(' ').Select(n => float.Parse(n, CultureInfo.InvariantCulture)).ToArray();
+            _frames.Enqueue(() => Mouse.Position = new Vector2(xy[0], xy[1]));
+            Hold(() => Mouse.Left = true, () => Mouse.Left = false);
+            return;
+        }
         if (line.StartsWith('{') && line.EndsWith('}'))
         {
             if (!Enum.TryParse<Key>(line[1..^1], out var key) || !Enum.IsDefined(key) || key == Key.Unknown)
                 throw new InvalidDataException($"STANDIN_KEYS: no key named {line}");
-            _frames.Enqueue(() => KeyDown?.Invoke(this, key, 0));
-            for (var i = 1; i < HoldFrames; i++) _frames.Enqueue(null);
-            _frames.Enqueue(() => Up(key));
+            Hold(() => KeyDown?.Invoke(this, key, 0), () => Up(key));
             return;
         }
         // Each character goes down with its key, and that key comes up the next frame as the
@@ -140,6 +161,14 @@ internal sealed class Typist : IKeyboard
         var last = held;
         _frames.Enqueue(() => { Up(last); KeyDown?.Invoke(this, Key.Enter, 0); });
         _frames.Enqueue(() => Up(Key.Enter));
+    }
+
+    // Pressed now and released a tenth of a second later.
+    private void Hold(Action press, Action release)
+    {
+        _frames.Enqueue(press);
+        for (var i = 1; i < HoldFrames; i++) _frames.Enqueue(null);
+        _frames.Enqueue(release);
     }
 
     private void Up(Key? key)

@@ -1,9 +1,9 @@
 // Stands in for Silk.NET.Windowing (not served). A window with no screen: Run raises Load, then
 // Update and Render 60 times a second in real time until Close(), then Closing. It gains focus
-// after Load; fullscreen resizes it to the made-up screen and minimising takes its focus away,
-// each raised at the next frame as a window system would. Its native handle is a made-up X11
-// one, so Silk's WebGPUSurface.CreateWebGPUSurface runs. Its keyboard is Silk.NET.Input's
-// stand-in typist (Input.cs).
+// after Load; fullscreen resizes it to the made-up screen, and minimising or the typist's {blur}
+// takes its focus away, each raised at the next frame as a window system would. Its native handle
+// is a made-up X11 one, so Silk's WebGPUSurface.CreateWebGPUSurface runs. Its keyboard and mouse
+// are Silk.NET.Input's stand-in typist (Input.cs).
 using System.Diagnostics;
 using Silk.NET.Core.Contexts;
 using Silk.NET.Input;
@@ -90,6 +90,7 @@ internal sealed class StandinWindow(WindowOptions options) : IWindow
     public event Action? Closing;
 
     public void Focus() => _wantFocus = true;
+    internal void Blur() => _wantFocus = false;
     public void Close() => _closing = true;
 
     public void Run()
