@@ -14,7 +14,10 @@ public class ModeTests : IDisposable
 
     public void Dispose() => Directory.Delete(_dir, true);
 
-    (int Code, string Out) Run(Dictionary<string, string> env, params string[] args)
+    (int Code, string Out) Run(Dictionary<string, string> env, params string[] args) => Run(env, () => { }, args);
+
+    // meanwhile: what the user does outside the program while it runs.
+    (int Code, string Out) Run(Dictionary<string, string> env, Action meanwhile, params string[] args)
     {
         var start = new ProcessStartInfo(Program) { RedirectStandardOutput = true, RedirectStandardError = true, WorkingDirectory = _dir };
         foreach (var arg in args) start.ArgumentList.Add(arg);
@@ -24,6 +27,7 @@ public class ModeTests : IDisposable
         using var process = Process.Start(start)!;
         var output = process.StandardOutput.ReadToEndAsync();
         var errors = process.StandardError.ReadToEndAsync();
+        meanwhile();
         Assert.True(process.WaitForExit(120_000), "the program did not end");
         return (process.ExitCode, output.Result + errors.Result);
     }
@@ -84,5 +88,40 @@ public class ModeTests : IDisposable
         var asked = says.FindIndex(l => l.Contains("\"actor\":\"player\"") && l.Contains("do you have a room?"));
         Assert.True(asked >= 0);
         Assert.Contains(says.Skip(asked + 1), l => l.Contains("\"actor\":\"mara\""));
+    }
+
+    [Fact]
+    public void A_source_edited_while_the_window_is_away_is_played_when_it_comes_back()
+    {
+        var source = File("Dramatoric/room/source/room.drama");
+        Directory.CreateDirectory(Path.GetDirectoryName(source)!);
+        System.IO.File.Copy(Path.Combine(Room, "room.drama"), source);
+        System.IO.File.WriteAllLines(File("keys.txt"), ["{blur}", "{wait 5}", "{focus}", "{wait 5}"]);
+        var (code, output) = Run(new()
+        {
+            ["XDG_DATA_HOME"] = _dir, ["TALKY_EPISODE"] = File("played.jsonl"), ["STANDIN_KEYS"] = File("keys.txt"),
+        }, () =>
+        {
+            Assert.True(SpinWait.SpinUntil(() => System.IO.File.Exists(File("agent.json"))
+                && System.IO.File.ReadAllText(File("agent.json")).Contains("\"focused\":false"), 60_000));
+            System.IO.File.WriteAllText(source, System.IO.File.ReadAllText(source).Replace("Evening, traveller.", "Evening, stranger."));
+        }, Room, "--no-gateway", "--agent-file", File("agent.json"));
+        Assert.True(code == 0, output);
+        Assert.Contains(System.IO.File.ReadLines(File("played.jsonl")), l => l.Contains("\"value\":\"Evening, stranger."));
+    }
+
+    [Fact]
+    public void A_save_is_resumed_by_a_click_on_its_row_of_the_load_list()
+    {
+        var env = new Dictionary<string, string> { ["XDG_DATA_HOME"] = _dir, ["STANDIN_KEYS"] = File("keys.txt") };
+        // Escape opens the menu; Save or share..., then Save a copy.
+        System.IO.File.WriteAllLines(File("keys.txt"), ["{wait 4}", "{Escape}", "{Down}", "{Enter}", "{Enter}"]);
+        Assert.Equal(0, Run(new(env) { ["TALKY_AUTOSTART"] = "1" }, Room, "--no-gateway").Code);
+        // The start menu's Load game, then the first row of its list (1280x720).
+        System.IO.File.WriteAllLines(File("keys.txt"), ["{Down}", "{Enter}", "{click 640 275}", "{wait 2}"]);
+        Assert.Equal(0, Run(new(env) { ["TALKY_EPISODE"] = File("resumed.jsonl") }, Room, "--no-gateway").Code);
+        var saved = Directory.GetFiles(File("Dramatoric/episodes"), "*.episode.jsonl", SearchOption.AllDirectories).Single();
+        var resumed = World.EpisodeJsonl.Decode(System.IO.File.ReadAllText(File("resumed.jsonl")));
+        Assert.Equal(World.EpisodeJsonl.Decode(System.IO.File.ReadAllText(saved)).Meta.Id, resumed.Meta.Parent);
     }
 }
