@@ -166,10 +166,7 @@ public sealed class TalkyLlmClient : ITalkyStreamingLlm, ITalkyLlm, ITalkyStream
         if (response.StatusCode is 404 or 405)
             return await BufferedSpeechAsync(request, receive, cancellationToken).ConfigureAwait(false);
         EnsureStreamingSuccess(response, result, "Pellelor speech stream ended before completion.");
-        // Audio sent only inside the done result is kept and delivered once, as the generate stream
-        // does with text.
-        var bytes = audio.Count > 0 ? Join(audio) : result!.AudioBytes;
-        if (audio.Count == 0 && bytes.Length > 0) await receive(bytes, cancellationToken).ConfigureAwait(false);
+        var bytes = Join(audio);
         // Rebuilds the done result with the joined audio as base64. If the server gives no format,
         // the request's format is used.
         return new TalkyGenerateResult(result!.Id, result.RequestId, result.Status, result.Surface, result.Model,
