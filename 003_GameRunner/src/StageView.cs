@@ -569,7 +569,7 @@ public sealed class StageView : IStageView, IDisposable
 		var (_, right, up) = Camera.Basis(rig);
 		var rightV = V3(right);
 		var center = V3(_world.WorldPosition(e));
-		// Up mode tilts the card with the camera; otherwise it stays upright along world Y and
+		// Full mode tilts the card with the camera; otherwise it stays upright along world Y and
 		// only turns to face the eye.
 		var upV = s.Billboard == BillboardMode.Full ? V3(up) : Vector3.UnitY;
 		// Four corners, face toward the eye (back faces are culled).
