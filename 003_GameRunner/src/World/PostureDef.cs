@@ -2,7 +2,7 @@ namespace World;
 
 /// <summary>
 /// A supported posture: its id ("seated"), the verb, preposition and past form that narrate it
-/// ("sit", "on", "sat on"), and its weight. (Unit C extends it.)
+/// ("sit", "on", "sat on"), and its weight.
 /// </summary>
 public sealed class PostureDef(string id, string verb, string prep, string past, double weight)
 {

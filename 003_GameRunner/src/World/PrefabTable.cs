@@ -5,7 +5,7 @@ namespace World;
 
 /// <summary>
 /// The cartridge's spawnable stock: entity templates by prefab id, named materials, and the model
-/// lookup that loads an asset by name. (Unit C extends this table.)
+/// lookup that loads an asset by name.
 /// </summary>
 public sealed class PrefabTable(
     IReadOnlyDictionary<string, EntityDef> defs,
