@@ -192,7 +192,6 @@ public sealed class PellelorServer : IDisposable
         return (end >= 0 ? prompt[..end] : prompt).Trim();
     }
 
-    /// <summary>As the offline echo: the last quoted part, else the last line, cut at 80 characters.</summary>
     /// <summary>
     /// A chat reply in the form the request asks for: numbered questions get one `N: answer` each,
     /// numbered options get a `Thought:` and the `Actions:` whose words the scene mentions, and
@@ -242,6 +241,7 @@ public sealed class PellelorServer : IDisposable
             .Any(w => w.Length >= 4 && !char.IsUpper(w[0]) && last.Contains(w, StringComparison.OrdinalIgnoreCase));
     }
 
+    /// <summary>As the offline echo: the last quoted part, else the last line, cut at 80 characters.</summary>
     private static string Quoted(string text)
     {
         var end = text.LastIndexOf('"');
