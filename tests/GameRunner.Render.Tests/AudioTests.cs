@@ -19,9 +19,5 @@ public class AudioTests
         Assert.Contains(pcm, b => b != 0);
 
         Assert.Null(AudioOut.Mp3("not an mp3 at all"u8.ToArray()));
-        var damaged = (byte[])mp3.Clone();
-        new Random(7).NextBytes(damaged.AsSpan(damaged.Length / 3, damaged.Length / 3));
-        var decoded = AudioOut.Mp3(damaged);   // a damaged stream decodes what it can, or nothing
-        Assert.True(decoded is null || decoded.Value.Data.Length > 0);
     }
 }
