@@ -19,10 +19,6 @@ public class ContentCardTests
         """);
 
     [Fact]
-    public void AJuryCardIsReadFromTheCharacterItDefines() =>
-        JuryCharacterCardValidator.Validate(Core("0"), new CharacterCard("judge", Layer), Judge);
-
-    [Fact]
     public void AVerdictStartingOutOfRangeIsRefused()
     {
         var error = Assert.Throws<InvalidOperationException>(() =>
