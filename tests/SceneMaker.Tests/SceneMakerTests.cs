@@ -91,7 +91,7 @@ public class SceneMakerTests
     public void Duplicate_ids_anywhere_in_the_tree_are_refused()
     {
         var scene = SceneJson.Load("""{ "entities": [ { "id": "a" }, { "id": "b", "children": [ { "id": "a" } ] } ] }""");
-        Assert.ThrowsAny<Exception>(() => SceneCompiler.Compile(scene));
+        Assert.Throws<SceneCompileException>(() => SceneCompiler.Compile(scene));
     }
 
     [Fact]
