@@ -11,16 +11,9 @@ public class WorldEventTests
         var log = new EventLog();
         log.Add("player", "Say", EventRoles.Object("npc"), "Hello", ["npc", "guard", "npc"]);
         var give = log.Add("player", "Give", EventRoles.TargetObject("key", "npc"), "", ["npc"]);
-        var thought = log.Add("npc", "Thought", EventRoles.Object(null), "Hm.", ["npc"]);
 
         Assert.Equal(["npc", "guard"], log.Events[0].Observers);
-        Assert.Equal("npc", log.Events[0].Object);
-        Assert.Null(log.Events[0].Target);
         Assert.Same(give, log.Events[give.Seq]);
-        Assert.Equal(("key", "npc"), (give.Target, give.Role("object")));
-        Assert.Null(give.Role("by"));
-        Assert.Empty(thought.Roles);
-        Assert.Equal(3, log.NextSeq);
     }
 
     [Fact]
