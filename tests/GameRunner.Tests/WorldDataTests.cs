@@ -57,14 +57,13 @@ public class WorldDataTests
     [InlineData("""{"$template":"Hi {{name}}"}""", "Hi {{name}}", "Hi {{name}}", false)]
     [InlineData("\"plain\"", "plain", "plain", false)]
     [InlineData("2.5", "2.5", "2.5", false)]
-    [InlineData("[1]", "", "", false)]
+    [InlineData("[1]", "-", "", false)]
     public void Script_sources_read_formulas_templates_and_scalars(string data, string text, string template, bool cel)
     {
         var value = DataValues.Decode(data);
-        Assert.Equal(text, ScriptSource.Text(value));
+        Assert.Equal(text, ScriptSource.Text(value, "-"));
         Assert.Equal(template, ScriptSource.Template(value));
         Assert.Equal(cel, ScriptSource.TryCel(value, out _));
-        Assert.Equal("-", ScriptSource.Text(DataValues.Decode("null"), "-"));
     }
 
     [Fact]
