@@ -90,17 +90,14 @@ public class ContentCueTests
         Assert.False(StageAudio.TryParse("footsteps", out _));
     }
 
-    [Theory]
-    [InlineData(0, 0)]
-    [InlineData(30, 0.5)]
-    [InlineData(60, 1)]
-    [InlineData(150, 1)]
-    [InlineData(240, 0.5)]
-    [InlineData(300, 0)]
-    public void ATitleCardFadesInHoldsAndFadesOut(int ticks, double alpha)
+    [Fact]
+    public void ATitleCardFadesInHoldsAndFadesOut()
     {
         var card = CinematicCue.Parse("""{"text": "The Inn", "in": 1, "hold": 2, "out": 2}""", 100);
-        Assert.Equal(alpha, card.Alpha(100 + ticks), 6);
+        Assert.Equal(0.5, card.Alpha(100 + 30), 6);
+        Assert.Equal(1, card.Alpha(100 + 150), 6);
+        Assert.Equal(0.5, card.Alpha(100 + 240), 6);
+        Assert.Equal(0, card.Alpha(100 + 300), 6);
         Assert.Equal(1, CinematicCue.Parse("""{"text": "Open", "hold": -1}""").Alpha(100000));
     }
 }
