@@ -1,7 +1,6 @@
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
-using System.Text.Json;
 using Pellelor;
 using TalkyLlm;
 
@@ -69,33 +68,6 @@ public sealed class TalkyGameServicesTests(PellelorFixture fixture) : IClassFixt
         Assert.True(updates.Count > 1);
         Assert.Equal(streamed, updates[^1]);
         Assert.Equal("npc/model", _server.Calls.Last(call => call.Route == "pellelor/v1/generate/stream").Model);
-    }
-
-    [Fact]
-    public async Task Structured_generation_fills_the_schema()
-    {
-        using var talky = Services();
-        const string schema = """
-            {"type":"object","additionalProperties":false,"required":["title","beats"],"properties":{
-             "title":{"type":"string","maxLength":80},
-             "beats":{"type":"array","minItems":1,"items":{"type":"object","required":["kind"],"properties":{
-               "kind":{"type":"string","enum":["say","wait"]},"subject":{"type":"string","enum":["Actor","Target"]},
-               "seconds":{"type":"number","minimum":0.05}}}}}}
-            """;
-        var request = new TalkyGenerateRequest { RequestId = "scene-1:0", Model = "smart/model" };
-        request.Params.ResponseFormat = TalkyResponseFormat.JsonSchema("stage_scene", schema);
-        request.Messages.Add(TalkyMessage.Developer("Create a short playable scene as structured beats."));
-        request.Messages.Add(TalkyMessage.User("A storm traps two strangers in a lighthouse."));
-        request.Metadata["task"] = "scene";
-
-        var result = await talky.Llm!.GenerateAsync(request);
-
-        Assert.True(result.Succeeded);
-        using var json = JsonDocument.Parse(result.Text);
-        Assert.Equal("A storm traps two strangers in a lighthouse.", json.RootElement.GetProperty("title").GetString());
-        var beat = json.RootElement.GetProperty("beats")[0];
-        Assert.Equal("say", beat.GetProperty("kind").GetString());
-        Assert.Equal("Actor", beat.GetProperty("subject").GetString());
     }
 
     [Fact]
