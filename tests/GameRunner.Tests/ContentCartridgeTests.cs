@@ -31,9 +31,17 @@ public class ContentCartridgeTests
     [Fact]
     public void TheRoomLoadsWithItsPersonasActionsGoalsAndCues()
     {
-        var game = CartridgeJson.Load(Build(Gossip).Canonical(), "room");
+        var built = Build(Gossip);
+        var game = CartridgeJson.Load(built.Canonical(), "room");
 
         Assert.Empty(game.Problems);
+        Assert.Equal("opening", built.Start);
+        Assert.Equal("player", (string)built.Cart["prefabs"]!["player"]!["controller"]!);
+        Assert.Equal("Evening, traveller. Come in out of the wind.", (string)built.Cart["cues"]!["opening"]!.AsArray()[^2]!["mara"]!);
+        var action = built.Cart["personas"]!["mara"]!["actions"]![0]!;
+        Assert.Equal("state(actor, 'room_given') != true && state(actor, 'annoyed') != true", (string)action["if"]!["$cel"]!);
+        Assert.Equal("""[{"subject":{"role":"actor"},"verb":"state.room_given","args":[true]}]""", action["effects"]!.ToJsonString(DramaJson.Compact));
+        Assert.Equal("state('mara', 'room_given') == true", (string)built.Cart["outcomes"]![0]!["when"]!["$cel"]!);
         Assert.Equal(["mara", "tobin"], game.Personas.Keys.Order());
         var mara = game.Personas["mara"];
         Assert.Equal(["let_room", "answer"], mara.Actions.Select(a => a.Id));
