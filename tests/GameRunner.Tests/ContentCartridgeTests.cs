@@ -91,9 +91,13 @@ public class ContentCartridgeTests
             Cue start haunt
             Stage add ghost
             Cue end
+            Outcome start lost
+            Outcome when nosuch('mara')
+            Outcome cue goodnight
+            Outcome end
             """).Canonical(), "room.json", "room");
-        var finding = Assert.Single(findings);
-        Assert.Equal(("cues.haunt", "no prefab named 'ghost'"), (finding.Path, finding.Message));
+        Assert.Equal([("outcome.lost.when", "unknown function 'nosuch'"), ("cues.haunt", "no prefab named 'ghost'")],
+            findings.Select(f => (f.Path, f.Message)));
     }
 
     /// <summary>The room's compiled JSON with one edit, as a hand-written cartridge could be.</summary>

@@ -109,16 +109,6 @@ public class HeadlessTests
     }
 
     [Fact]
-    public void LintFindsAConditionNamingAnUnknownFunction()
-    {
-        var built = DramaCompiler.CompileCartridge([new DramaSource("room.drama", RoomDrama + "\nOutcome start lost\nOutcome when nosuch('mara')\nOutcome cue goodnight\nOutcome end\n")], "room");
-
-        var findings = CartridgeLint.Run(built.Canonical(), "room.json", "room");
-
-        Assert.Contains(findings, f => f.ToString().Contains("nosuch"));
-    }
-
-    [Fact]
     public void SpecDocListsTheScriptingFunctions()
     {
         var doc = SpecDoc.Render();
