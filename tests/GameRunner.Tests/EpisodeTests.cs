@@ -126,8 +126,8 @@ public class EpisodeTests
         var entities = cast["entities"]!.AsArray().Select(e => ((string?)e!["id"], (string?)e["prefab"], (string?)e["kind"])).ToList();
         Assert.Contains(("mara", "mara", "actor"), entities);
         Assert.Contains(("candle", "candle", "prop"), entities);
-        Assert.Equal(played.Dialogue.Events.Events.Where(e => e is { Verb: "Say", Value.Length: > 0 }).Select(e => e.Value),
-            cast["captions"]!.AsArray().Select(c => (string?)c!["text"]));
+        Assert.Equal(played.Dialogue.Events.Events.Where(e => e is { Verb: "Say", Value.Length: > 0 }).Select(e => (e.Actor, e.Value)),
+            cast["captions"]!.AsArray().Select(c => ((string)c!["actor"]!, (string)c["text"]!)));
     }
 
     [Fact]

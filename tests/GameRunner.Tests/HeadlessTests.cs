@@ -80,22 +80,6 @@ public class HeadlessTests
     }
 
     [Fact]
-    public async Task AStageCastTracksEveryActorOfTheEpisode()
-    {
-        var game = Room();
-        var episode = await Simulate(game);
-        var world = episode.Restore();
-        world.Prefabs = game.Prefabs;
-        world.Personas = game.Personas;
-
-        var cast = StageCast.Emit(episode, world, new StageCast.Options { MaxMinutes = 1 });
-
-        var mara = Assert.Single(cast["entities"]!.AsArray(), e => (string?)e!["id"] == "mara")!;
-        Assert.Equal("actor", (string?)mara["kind"]);
-        Assert.Contains(cast["captions"]!.AsArray(), c => (string?)c!["actor"] == "mara");
-    }
-
-    [Fact]
     public async Task AFreezeBakesTheScriptedRunAndItsSamples()
     {
         var game = Room();
