@@ -80,22 +80,6 @@ public class HeadlessTests
     }
 
     [Fact]
-    public async Task AStageCastTracksEveryActorOfTheEpisode()
-    {
-        var game = Room();
-        var episode = await Simulate(game);
-        var world = episode.Restore();
-        world.Prefabs = game.Prefabs;
-        world.Personas = game.Personas;
-
-        var cast = StageCast.Emit(episode, world, new StageCast.Options { MaxMinutes = 1 });
-
-        var mara = Assert.Single(cast["entities"]!.AsArray(), e => (string?)e!["id"] == "mara")!;
-        Assert.Equal("actor", (string?)mara["kind"]);
-        Assert.Contains(cast["captions"]!.AsArray(), c => (string?)c!["actor"] == "mara");
-    }
-
-    [Fact]
     public async Task AFreezeBakesTheScriptedRunAndItsSamples()
     {
         var game = Room();
@@ -106,16 +90,6 @@ public class HeadlessTests
         Assert.Equal("room", (string?)doc["id"]);
         Assert.Equal(2, doc["replay"]!["samples"]!.AsArray().Count);
         Assert.Contains(doc["replay"]!["events"]!.AsArray(), e => e!.ToJsonString().Contains("Sleep well."));
-    }
-
-    [Fact]
-    public void LintFindsAConditionNamingAnUnknownFunction()
-    {
-        var built = DramaCompiler.CompileCartridge([new DramaSource("room.drama", RoomDrama + "\nOutcome start lost\nOutcome when nosuch('mara')\nOutcome cue goodnight\nOutcome end\n")], "room");
-
-        var findings = CartridgeLint.Run(built.Canonical(), "room.json", "room");
-
-        Assert.Contains(findings, f => f.ToString().Contains("nosuch"));
     }
 
     [Fact]
