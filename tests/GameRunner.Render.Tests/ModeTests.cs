@@ -34,6 +34,9 @@ public class ModeTests : IDisposable
 
     string File(string name) => Path.Combine(_dir, name);
 
+    // The program's data directory when XDG_DATA_HOME is the test's folder.
+    string Data(string name) => Path.Combine(_dir, Path.GetFileName(TalkyLlm.TalkyEnvironment.DataDir()), name);
+
     string Spec(string verb)
     {
         var path = File(verb + ".json");
@@ -93,7 +96,7 @@ public class ModeTests : IDisposable
     [Fact]
     public void A_source_edited_while_the_window_is_away_is_played_when_it_comes_back()
     {
-        var source = File("Dramatoric/room/source/room.drama");
+        var source = Data("room/source/room.drama");
         Directory.CreateDirectory(Path.GetDirectoryName(source)!);
         System.IO.File.Copy(Path.Combine(Room, "room.drama"), source);
         System.IO.File.WriteAllLines(File("keys.txt"), ["{blur}", "{wait 5}", "{focus}", "{wait 5}"]);
@@ -120,7 +123,7 @@ public class ModeTests : IDisposable
         // The start menu's Load game, then the first row of its list (1280x720).
         System.IO.File.WriteAllLines(File("keys.txt"), ["{Down}", "{Enter}", "{click 640 275}", "{wait 2}"]);
         Assert.Equal(0, Run(new(env) { ["TALKY_EPISODE"] = File("resumed.jsonl") }, Room, "--no-gateway").Code);
-        var saved = Directory.GetFiles(File("Dramatoric/episodes"), "*.episode.jsonl", SearchOption.AllDirectories).Single();
+        var saved = Directory.GetFiles(Data("episodes"), "*.episode.jsonl", SearchOption.AllDirectories).Single();
         var resumed = World.EpisodeJsonl.Decode(System.IO.File.ReadAllText(File("resumed.jsonl")));
         Assert.Equal(World.EpisodeJsonl.Decode(System.IO.File.ReadAllText(saved)).Meta.Id, resumed.Meta.Parent);
     }
