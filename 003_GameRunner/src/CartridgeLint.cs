@@ -295,9 +295,12 @@ public static class CartridgeLint
                             foreach (CueSet set in direct.Sets) Movable(set.Field);
                     }
                 var outcomeIds = new HashSet<string>(StringComparer.Ordinal);
-                foreach (OutcomeDef outcome in game.Outcomes)
+                // Outcomes and arc cards are named by their place in the list, as the cartridge's
+                // source map records them.
+                for (int i = 0; i < game.Outcomes.Count; i++)
                 {
-                    string at = $"outcomes.{outcome.Id}";
+                    OutcomeDef outcome = game.Outcomes[i];
+                    string at = $"outcomes.{i}";
                     if (!outcomeIds.Add(outcome.Id))
                         ctx.Bad.Invoke(at, $"duplicate outcome id '{outcome.Id}'");
                     if (!game.Cues.ContainsKey(outcome.Cue))
@@ -314,7 +317,7 @@ public static class CartridgeLint
                 for (int i = 0; i < game.Arc.Count; i++)
                 {
                     ArcCard card = game.Arc[i];
-                    string at = $"arc.{card.Id}";
+                    string at = $"arc.{i}";
                     // A duplicate card id is reported, but it does not stop the next/anchor/until
                     // checks on that card.
                     if (!cardIds.Add(card.Id))

@@ -23,8 +23,12 @@ public sealed class GameTestSpec
     public IReadOnlyList<GameTestEvent> Events { get; set; } = Array.Empty<GameTestEvent>();
     public IReadOnlyList<GameTestState> State { get; set; } = Array.Empty<GameTestState>();
 
-    public static GameTestSpec Parse(string json) =>
-        JsonSerializer.Deserialize<GameTestSpec>(json, Json) ?? throw new FormatException("game test spec is null");
+    /// <summary>Malformed JSON is a <see cref="FormatException"/>, as a spec that reads as null is.</summary>
+    public static GameTestSpec Parse(string json)
+    {
+        try { return JsonSerializer.Deserialize<GameTestSpec>(json, Json) ?? throw new FormatException("game test spec is null"); }
+        catch (JsonException e) { throw new FormatException("game test spec: " + e.Message, e); }
+    }
 }
 
 /// <summary>State expected once <see cref="After"/> scripted steps have played and the story settled.</summary>

@@ -55,6 +55,9 @@ public class ModeTests : IDisposable
         var png = System.IO.File.ReadAllBytes(File("poster.png"));
         Assert.Equal(320, System.Buffers.Binary.BinaryPrimitives.ReadInt32BigEndian(png.AsSpan(16)));
         Assert.Equal(180, System.Buffers.Binary.BinaryPrimitives.ReadInt32BigEndian(png.AsSpan(20)));
+        // TALKY_CUE names the cue the poster shows TALKY_POSTER_AT seconds in.
+        var missing = Run(new() { ["TALKY_POSTER"] = File("cue.png"), ["TALKY_CUE"] = "nowhere", ["TALKY_POSTER_AT"] = "1" }, Room, "--no-gateway");
+        Assert.Equal((1, "no cue 'nowhere' in room"), (missing.Code, missing.Out.Trim()));
     }
 
     [Fact]
@@ -66,6 +69,10 @@ public class ModeTests : IDisposable
         var bad = Run(new() { ["TALKY_TEST_SPEC"] = Spec("Dance") }, Room, "--no-gateway");
         Assert.Equal(1, bad.Code);
         Assert.Contains("FAIL event mara Dance", bad.Out);
+        System.IO.File.WriteAllText(File("broken.json"), "{\"turns\":");
+        var broken = Run(new() { ["TALKY_TEST_SPEC"] = File("broken.json") }, Room, "--no-gateway");
+        Assert.Equal(1, broken.Code);
+        Assert.StartsWith("game test spec: ", broken.Out);
 
         var comic = Run(new() { ["TALKY_COMIC"] = File("comic.png") }, Room, "--no-gateway", "--watch", File("run.jsonl"));
         Assert.True(comic.Code == 0, comic.Out);

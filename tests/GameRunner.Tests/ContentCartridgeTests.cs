@@ -100,6 +100,32 @@ public class ContentCartridgeTests
             findings.Select(f => (f.Path, f.Message)));
     }
 
+    [Fact]
+    public void LintFindingsOnAnOutcomeGetTheirSourceLine()
+    {
+        var built = Build("""
+            Outcome start crossing
+            Outcome when state('mara', 'annoyed') == true
+            Outcome cue nowhere
+            Outcome end
+            """);
+
+        var finding = Assert.Single(CartridgeLint.Run(built.Canonical(), "room.json", "room", sourceMap: built.CanonicalMap()));
+
+        Assert.Equal(("zz_extra.drama", 3, "no cue named 'nowhere'"), (finding.File, finding.Line, finding.Message));
+    }
+
+    [Fact]
+    public void ATruncatedModelIsASceneLoadFinding()
+    {
+        var json = "{\"asset\":{\"version\":\"2.0\""u8.ToArray();
+        var glb = new[] { 0x46546C67u, 2u, 20u + (uint)json.Length, (uint)json.Length, 0x4E4F534Au }.SelectMany(BitConverter.GetBytes).Concat(json).ToArray();
+
+        var findings = CartridgeLint.Run(Build("statue model \"statue.glb\"").Canonical(), "room.json", "room", _ => new MemoryStream(glb));
+
+        Assert.Contains(findings, f => f.Message.StartsWith("glTF: "));
+    }
+
     /// <summary>The room's compiled JSON with one edit, as a hand-written cartridge could be.</summary>
     static string Edited(Action<JsonObject> edit)
     {

@@ -31,7 +31,10 @@ public static class Gltf
     {
         if (bytes is null) throw new ArgumentNullException(nameof(bytes));
         var json = Unwrap(bytes, out var bin);
-        if (JsonNode.Parse(json) is not JsonObject root)
+        JsonNode? node;
+        try { node = JsonNode.Parse(json); }
+        catch (System.Text.Json.JsonException e) { throw new SceneLoadException("glTF: " + e.Message); }
+        if (node is not JsonObject root)
             throw new SceneLoadException("glTF: the document is not an object");
         return new Reader(root, bin).Model();
     }
