@@ -123,7 +123,7 @@ internal sealed class Live
     /// </summary>
     private static readonly int ShotFrames = double.TryParse(Environment.GetEnvironmentVariable("TALKY_SHOT_AT"),
         NumberStyles.Float, CultureInfo.InvariantCulture, out var f) ? Math.Max(1, (int)(f * 60.0)) : 30;
-    private static readonly string? StartCue = Environment.GetEnvironmentVariable("TALKY_CUE");
+    internal static readonly string? StartCue = Environment.GetEnvironmentVariable("TALKY_CUE");
     private static readonly string? EpisodeOut = Environment.GetEnvironmentVariable("TALKY_EPISODE");
 
     /// <summary>

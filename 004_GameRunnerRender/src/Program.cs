@@ -37,7 +37,7 @@ internal static class Program
             if (poster is not null)
             {
                 PosterRenderer.Render(cartridge ?? throw new ArgumentException("a poster needs a cartridge"),
-                    poster, a.Size ?? PosterFrame.Viewport, a.Seed ?? 0, Environment.GetEnvironmentVariable("TALKY_CUE") ?? "", PosterFrame.At(), style);
+                    poster, a.Size ?? PosterFrame.Viewport, a.Seed ?? 0, Live.StartCue ?? "", PosterFrame.At(), style);
                 return 0;
             }
             if (comic is not null && episode is not null)
