@@ -24,14 +24,14 @@ public static class Cast
     };
 
     /// <summary>
-    /// A string that fails invariant parsing becomes 0, never an exception: "10,2" is rejected
-    /// because the Float style allows no thousands separator.
+    /// A string that fails invariant parsing, or names no finite number, becomes 0, never an
+    /// exception: "10,2" is rejected because the Float style allows no thousands separator.
     /// </summary>
     public static double ToNumber(CelValue value) => value.Kind switch
     {
         CelKind.Number => value.Number,
         CelKind.Bool => value.Bool ? 1 : 0,
-        CelKind.String => double.TryParse(value.String.Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out var n) ? n : 0,
+        CelKind.String => double.TryParse(value.String.Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out var n) && double.IsFinite(n) ? n : 0,
         CelKind.List => value.List.Count,
         CelKind.Map => value.Map.Count,
         _ => 0,
