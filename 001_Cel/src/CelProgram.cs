@@ -226,6 +226,11 @@ public sealed class TemplateProgram
             if (opening == null) { error = "unclosed {{ }} at " + cursor; return null!; }
 
             string open = opening.Body.Trim();
+            if (branches.Count > 0 && branches[^1].When == null)
+            {
+                error = "{{" + open + "}} follows {{else}} in the block at " + start;
+                return null!;
+            }
             CelProgram? guard = null;
             if (open.StartsWith("#if ", StringComparison.Ordinal) || open.StartsWith("elseif ", StringComparison.Ordinal))
             {
