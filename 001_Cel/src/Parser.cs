@@ -496,13 +496,17 @@ public static class Parser
             if (value.StartsWith("0x", StringComparison.Ordinal) || value.StartsWith("-0x", StringComparison.Ordinal))
             {
                 var negative = value.StartsWith("-0x", StringComparison.Ordinal);
-                var parsed = long.Parse(negative ? value[3..] : value[2..], NumberStyles.HexNumber, CultureInfo.InvariantCulture);
+                if (!long.TryParse(negative ? value[3..] : value[2..], NumberStyles.HexNumber, CultureInfo.InvariantCulture, out var parsed))
+                {
+                    return null;
+                }
+
                 return negative ? -parsed : parsed;
             }
 
             // Invariant culture keeps `.` as the decimal point in every locale: "1.5e3" gives
             // 1500.
-            return double.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out var result) ? result : null;
+            return double.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out var result) && double.IsFinite(result) ? result : null;
         }
     }
 }
