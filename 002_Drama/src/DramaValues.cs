@@ -53,7 +53,7 @@ internal static class DramaValues
             }
             else if (character == '/' && At(source, index + 1) == '/')
             {
-                for (; index < source.Length && source[index] != '\n'; index++) { }
+                for (; index + 1 < source.Length && source[index + 1] != '\n'; index++) { }
             }
             else if (character == '/' && At(source, index + 1) == '*')
             {
