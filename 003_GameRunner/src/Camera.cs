@@ -326,7 +326,7 @@ public static class Camera
         double depth = Math.Max(rig.Near, along);           // Clamped to the near plane.
         // The radius is scaled by the vertical focal length over the depth clamped to near, so a
         // sphere crossing the near plane stays finite.
-        double radiusPx = radius * fy / depth * h;
+        double radiusPx = radius * fy / depth * 0.5 * h;
         double aspect = (double)w / Math.Max(1, h);         // The same basis Project inverts, centre included.
         double cx = (Dot(r, d) * (fy / aspect) / depth * 0.5 + 0.5) * w;
         double cy = (0.5 - Dot(u, d) * fy / depth * 0.5) * h;
