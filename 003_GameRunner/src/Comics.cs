@@ -324,9 +324,9 @@ public static class Comics
     {
         int count = panels.Count;
         // Columns never exceed the panel count, so a short strip is not padded with empty slots.
-        // An empty panel list leaves cols at 0 and the row division fails.
+        // An empty panel list leaves cols at 0 and gives zero rows, so the page is bare.
         cols = cols > 0 ? Math.Min(cols, count) : Math.Min(count, 3);
-        int rows = (count + cols - 1) / cols;
+        int rows = cols > 0 ? (count + cols - 1) / cols : 0;
         int cw = pw + Border * 2, ch = ph + Border * 2;
         // Example: 3 panels of 960×540 with cols 0 give cols 3, rows 1, so the page is 2·16 +
         // 3·964 + 2·12 = 2948 by 2·16 + 544 = 576.
