@@ -165,8 +165,9 @@ public static class CueJson
     {
         if (!(node is JsonArray a) || a.Count == 0) return null;
         var n = a.Select(i => Float(Scalar(i))).ToList();
-        // Missing components are zero, so [2, 5] gives (2, 5, 0); an empty array gives null, not
-        // the origin.
+        // A pair is ground x and depth, so [2, 5] gives (2, 0, 5); other missing components are
+        // zero, and an empty array gives null, not the origin.
+        if (n.Count == 2) return new SceneMaker.Vec3(n[0], 0, n[1]);
         return new SceneMaker.Vec3(n.Count > 0 ? n[0] : 0, n.Count > 1 ? n[1] : 0, n.Count > 2 ? n[2] : 0);
     }
 
