@@ -33,8 +33,8 @@ public static class Figures
         var hat = new Vector3(0, cy, radius + 0.34f);
         var f0 = new Vector3(-off, cy - off, pz); var f1 = new Vector3(off, cy - off, pz);
         var f2 = new Vector3(off, cy + off, pz); var f3 = new Vector3(-off, cy + off, pz);
-        tris.Add((hat, f1, f0, lifted)); tris.Add((hat, f2, f1, lifted));
-        tris.Add((hat, f3, f2, lifted)); tris.Add((hat, f0, f3, lifted));
+        tris.Add((hat, f0, f1, lifted)); tris.Add((hat, f1, f2, lifted));
+        tris.Add((hat, f2, f3, lifted)); tris.Add((hat, f3, f0, lifted));
         // Eight sides give 4 triangles each, plus 4 for the marker: 36 triangles × 3 vertices × 9
         // floats = 972 floats.
         var v = new float[tris.Count * 3 * 9];
