@@ -1103,6 +1103,8 @@ namespace GameRunner
             Add(Platform.Fullscreen() ? 1 : 0);
             // Typed line.
             Text(Input);
+            // Toast text.
+            Text(_toast);
             // IME text.
             Text(_composition);
             // Caret.
