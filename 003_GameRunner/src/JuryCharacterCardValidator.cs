@@ -98,8 +98,8 @@ public static class JuryCharacterCardValidator {
             if (low >= -1 && high <= 1 && low <= high) return true;
         }
         if (Regex.IsMatch(spaceFree, "^clamp\\(.+,-1(?:\\.0+)?,1(?:\\.0+)?\\)$") ||
-            Regex.IsMatch(spaceFree, "^min\\(state\\.verdict\\+.+,1(?:\\.0+)?\\)$") ||
-            Regex.IsMatch(spaceFree, "^max\\(state\\.verdict-.+,-1(?:\\.0+)?\\)$")) return true;
+            Regex.IsMatch(spaceFree, "^min\\(state\\.verdict\\+\\d+(?:\\.\\d+)?,1(?:\\.0+)?\\)$") ||
+            Regex.IsMatch(spaceFree, "^max\\(state\\.verdict-\\d+(?:\\.\\d+)?,-1(?:\\.0+)?\\)$")) return true;
         var branches = Conditional(expression);
         // For a ternary, both branches must be bounded on their own, checked recursively.
         return branches is { } branch && Bounded(branch.Then) && Bounded(branch.Else);
