@@ -33,6 +33,7 @@ public sealed class RuntimeContent
     private readonly GameManifest _game;
     private readonly Dictionary<string, CueScript> _cues;
     private readonly Dictionary<string, RuntimeModule> _modules = new(StringComparer.Ordinal);
+    private readonly object _sync = new();
 
     public RuntimeContent(GameManifest game)
     {
@@ -76,6 +77,11 @@ public sealed class RuntimeContent
     }
 
     public RuntimeModule Install(DramaArtifact artifact)
+    {
+        lock (_sync) return InstallLocked(artifact);
+    }
+
+    private RuntimeModule InstallLocked(DramaArtifact artifact)
     {
         if (!artifact.Succeeded)
             throw new FormatException(string.Join("; ", artifact.Problems.Select(x => x.ToString())));
