@@ -55,7 +55,7 @@ public sealed class StageView : IStageView, IDisposable
 	{
 		_world = world;
 		_sync.Invalidate();
-		DropTextures();
+		DropUnusedTextures();
 		// The stored light signature belongs to the previous world; clearing it means the new
 		// world's lights are not compared against it.
 		_lightSig = 0;
@@ -126,6 +126,34 @@ public sealed class StageView : IStageView, IDisposable
 		foreach (var t in _textures.Values)
 			if (t != null) _gpu.DropTexture(t);
 		_textures.Clear();
+	}
+
+	/// <summary>Free cached textures that no mesh, sprite, actor or ghost still samples.</summary>
+	private void DropUnusedTextures()
+	{
+		var used = new HashSet<IGpuTex>();
+		void Mark(IGpuTex? t) { if (t != null) used.Add(t); }
+		void MarkActor(ActorV? a)
+		{
+			if (a?.Rig is not { } rig) return;
+			foreach (var part in rig.Gpu.Parts)
+				if (!string.IsNullOrWhiteSpace(part.Texture) && _textures.TryGetValue(part.Texture, out var t)) Mark(t);
+		}
+		foreach (var m in _meshes) Mark(m.Texture);
+		foreach (var s in _sprites) Mark(s.Texture);
+		foreach (var a in _actors) MarkActor(a);
+		foreach (var g in _fades.Ghosts)
+		{
+			foreach (var m in g.Payload.Meshes) Mark(m.Texture);
+			Mark(g.Payload.Sprite?.Texture);
+			MarkActor(g.Payload.Actor);
+		}
+		foreach (var kv in _textures.ToList())
+		{
+			if (kv.Value != null && used.Contains(kv.Value)) continue;
+			if (kv.Value != null) _gpu.DropTexture(kv.Value);
+			_textures.Remove(kv.Key);
+		}
 	}
 
 	/// <param name="hidePlayer">Leave the player's own entity undrawn, for a camera
