@@ -221,7 +221,7 @@ public sealed class VoiceOver : IVoiceOver
             while (_lines.Count > 0)
             {
                 var line = _lines.Peek();
-                if (_abandoned.Remove(line.Stamp)) { _lines.Dequeue(); continue; }
+                if (_abandoned.Remove(line.Stamp)) { _lines.Dequeue(); if (_reveals.TryGetValue(line.Stamp, out var gone)) gone.Finished = true; continue; }
                 var rev = _reveals.GetValueOrDefault(line.Stamp);
                 while (line.Next < line.Chunks.Length)
                 {
