@@ -399,7 +399,7 @@ internal static class SourceUtils
         }
         else if (System.Runtime.InteropServices.RuntimeInformation.IsOSPlatform(System.Runtime.InteropServices.OSPlatform.Windows))
         {
-            Start("notepad.exe", files);
+            foreach (string file in files) Start("notepad.exe", new[] { file });
         }
         else
         {
