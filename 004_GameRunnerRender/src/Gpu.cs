@@ -990,6 +990,14 @@ public sealed partial class Gpu : IGpu, IDisposable
     // construction and on Style/Resize changes, between frames.
     private unsafe void CreateTargets()
     {
+        if (_colorBind != null) _wgpu.BindGroupRelease(_colorBind);
+        if (_colorView != null) _wgpu.TextureViewRelease(_colorView);
+        if (_lowBind != null) _wgpu.BindGroupRelease(_lowBind);
+        if (_lowView != null) _wgpu.TextureViewRelease(_lowView);
+        _lowBind = null; _lowView = null;
+        if (_finishBind != null) _wgpu.BindGroupRelease(_finishBind);
+        if (_msColorView != null) _wgpu.TextureViewRelease(_msColorView);
+        if (_depthView != null) _wgpu.TextureViewRelease(_depthView);
         if (_color != null) _wgpu.TextureRelease(_color);
         if (_low != null) _wgpu.TextureRelease(_low);
         if (_msColor != null) _wgpu.TextureRelease(_msColor);
@@ -1035,9 +1043,18 @@ public sealed partial class Gpu : IGpu, IDisposable
             var entries = stackalloc BindGroupEntry[3];
             entries[0] = new BindGroupEntry { Binding = 0, TextureView = _lowView };
             entries[1] = new BindGroupEntry { Binding = 1, Sampler = _nearest };
-            entries[2] = new BindGroupEntry { Binding = 2, TextureView = _depthView };
+            var depthDesc = new TextureViewDescriptor
+            {
+                Format = TextureFormat.Depth24PlusStencil8, Dimension = TextureViewDimension.Dimension2D,
+                BaseMipLevel = 0, MipLevelCount = 1, BaseArrayLayer = 0, ArrayLayerCount = 1,
+                Aspect = TextureAspect.DepthOnly
+            };
+            var depthRead = _wgpu.TextureCreateView(_depth, &depthDesc);
+            entries[2] = new BindGroupEntry { Binding = 2, TextureView = depthRead };
             _finishBind = _wgpu.DeviceCreateBindGroup(_device,
                 new BindGroupDescriptor { Layout = _finishBgl, Entries = entries, EntryCount = 3 });
+            // The bind group keeps its own reference to the depth-only view.
+            _wgpu.TextureViewRelease(depthRead);
         }
     }
 
