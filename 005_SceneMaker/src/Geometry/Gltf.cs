@@ -134,7 +134,10 @@ public static class Gltf
             var scene = at >= 0 && at < scenes.Count ? scenes[at] as JsonObject : null;
             var roots = scene?["nodes"] as JsonArray;
             if (roots is null)
-                for (var i = 0; i < nodes.Count; i++) yield return i;
+                for (var i = 0; i < nodes.Count; i++)
+                {
+                    if (Parents()[i] < 0) yield return i;
+                }
             else
                 foreach (var entry in roots)
                 {
@@ -147,6 +150,7 @@ public static class Gltf
                           Mat4 driverInverse)
         {
             if (depth > MaxDepth) throw new SceneLoadException("glTF: the node tree is nested too deeply");
+            if (_world.ContainsKey(index)) return;
             var nodes = Array("nodes");
             if (nodes[index] is not JsonObject node) return;
             var world = parent * Local(node);
@@ -263,7 +267,7 @@ public static class Gltf
                 var material = Integer(primitive, "material", -1);
                 _parts.Add(new GltfPart(name, new MeshData(vertices, faces, uvs), normals,
                     BaseColor(material), Texture(material), skin, joints, weights,
-                    Morphs(primitive, meshes[mesh] as JsonObject, count),
+                    Morphs(primitive, meshes[mesh] as JsonObject, count, transform),
                     driver, driverWorld));
             }
         }
@@ -325,7 +329,7 @@ public static class Gltf
             return _parents = parents;
         }
 
-        private IReadOnlyList<GltfMorph> Morphs(JsonObject primitive, JsonObject? mesh, int count)
+        private IReadOnlyList<GltfMorph> Morphs(JsonObject primitive, JsonObject? mesh, int count, Mat4 transform)
         {
             if (primitive["targets"] is not JsonArray targets || targets.Count == 0)
                 return System.Array.Empty<GltfMorph>();
@@ -341,7 +345,8 @@ public static class Gltf
                 var p = Floats(position, 3);
                 if (p.Length / 3 != count) continue;
                 var offsets = new Vec3[count];
-                for (var i = 0; i < count; i++) offsets[i] = new Vec3(p[i * 3], p[i * 3 + 1], p[i * 3 + 2]);
+                for (var i = 0; i < count; i++)
+                    offsets[i] = transform.TransformDirection(new Vec3(p[i * 3], p[i * 3 + 1], p[i * 3 + 2]));
                 Vec3[]? normals = null;
                 var normalAccessor = Integer(target, "NORMAL", -1);
                 if (normalAccessor >= 0)
@@ -350,7 +355,8 @@ public static class Gltf
                     if (n.Length / 3 == count)
                     {
                         normals = new Vec3[count];
-                        for (var i = 0; i < count; i++) normals[i] = new Vec3(n[i * 3], n[i * 3 + 1], n[i * 3 + 2]);
+                        for (var i = 0; i < count; i++)
+                            normals[i] = transform.TransformDirection(new Vec3(n[i * 3], n[i * 3 + 1], n[i * 3 + 2]));
                     }
                 }
                 morphs.Add(new GltfMorph(name, offsets, normals));
@@ -536,7 +542,7 @@ public static class Gltf
                 var a = indices[t * 3];
                 var b = indices[t * 3 + 1];
                 var c = indices[t * 3 + 2];
-                if (a >= vertices || b >= vertices || c >= vertices)
+                if (a < 0 || b < 0 || c < 0 || a >= vertices || b >= vertices || c >= vertices)
                     throw new SceneLoadException("glTF: an index points past the end of its mesh");
                 faces[t] = new Tri(a, b, c);
             }
@@ -596,7 +602,7 @@ public static class Gltf
             if (type < components)
                 throw new SceneLoadException("glTF: an attribute has too few components");
             var component = Integer(spec, "componentType", 5126);
-            var normalized = spec["normalized"] is JsonValue n && Value(n, 0) != 0;
+            var normalized = spec["normalized"] is JsonValue n && n.TryGetValue<bool>(out var flag) && flag;
             var backed = Integer(spec, "bufferView", -1) >= 0;
             var stride = 0;
             var offset = 0;
