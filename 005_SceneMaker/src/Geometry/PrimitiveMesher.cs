@@ -225,8 +225,8 @@ namespace SceneMaker.Geometry
                 // Wrapping to 0 makes the last side quad join the last profile point back to the
                 // first.
                 var j = (i + 1) % profile.Count;
-                tris.Add(new Tri(i, j, offset + j));
-                tris.Add(new Tri(i, offset + j, offset + i));
+                tris.Add(new Tri(i, offset + j, j));
+                tris.Add(new Tri(i, offset + i, offset + j));
             }
             return new MeshData(vertices, tris, null);
         }
@@ -268,7 +268,7 @@ namespace SceneMaker.Geometry
                 {
                     var j0 = j;
                     var j1 = (j + 1) % sides;
-                    if (atCenterA) tris.Add(new Tri(ringA, ringB + j0, ringB + j1));
+                    if (atCenterA) tris.Add(new Tri(ringA, ringB + j1, ringB + j0));
                     else if (atCenterB) tris.Add(new Tri(ringA + j0, ringA + j1, ringB));
                     else { tris.Add(new Tri(ringA + j0, ringA + j1, ringB + j1)); tris.Add(new Tri(ringA + j0, ringB + j1, ringB + j0)); }
                 }
