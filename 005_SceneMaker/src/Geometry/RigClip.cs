@@ -49,8 +49,9 @@ namespace SceneMaker.Geometry
             foreach (var channel in clip.Channels)
             {
                 if (!boneOf.TryGetValue(channel.Node, out var bone)) continue;
-                // Any path that is not "rotation" or "scale" is read as translation, which
-                // includes morph-weight channels.
+                // Morph-weight channels drive nothing the skeleton can carry, so they are dropped.
+                if (channel.Path == "weights") continue;
+                // Any other path that is not "rotation" or "scale" is read as translation.
                 var path = channel.Path == "rotation" ? RigPath.Rotation : channel.Path == "scale" ? RigPath.Scale : RigPath.Translation;
                 var stride = path == RigPath.Rotation ? 4 : 3;
                 var times = new double[channel.Times.Count];
