@@ -50,7 +50,7 @@ public static class TalkyJson
         // Missing fields get defaults rather than throwing: version 1, empty ids and token, and
         // created false.
         var version = JsonRead.IntProperty(root, "version") ?? 1;
-        var requestId = JsonRead.StringProperty(root, "request_id");
+        var requestId = JsonRead.StringProperty(root, "request_id") ?? string.Empty;
         var playerId = JsonRead.StringProperty(root, "player_id") ?? string.Empty;
         var playerToken = JsonRead.StringProperty(root, "player_token") ?? string.Empty;
         var created = JsonRead.BoolProperty(root, "created") ?? false;
