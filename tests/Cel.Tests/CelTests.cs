@@ -58,6 +58,8 @@ public class CelTests
         Assert.Contains("needs a condition", unguarded);
         Assert.Null(TemplateProgram.Compile("{{#pick a}}{{#opt}}x{{/opt}}{{/pick}}{{#first a}}{{#opt mood > 1}}y{{/opt}}{{/first}}", Scope, Functions, out var mixed));
         Assert.Contains("both", mixed);
+        Assert.Null(TemplateProgram.Compile("{{#if mood > 1}}a{{else}}b{{elseif mood > 2}}c{{/if}}", Scope, Functions, out var late));
+        Assert.Contains("follows {{else}}", late);
     }
 
     [Fact]
@@ -96,6 +98,16 @@ public class CelTests
     {
         var program = CelProgram.Compile("mood / 0", Scope, Functions, CelType.Number, out _)!;
         Assert.Throws<ArgumentOutOfRangeException>(() => program.Run(Vars(1), Functions));
+    }
+
+    [Fact]
+    public void Numbers_past_a_double_or_a_long_are_refused_not_thrown()
+    {
+        Assert.Null(CelProgram.Compile("1e999 > 1", Scope, Functions, CelType.Bool, out var huge));
+        Assert.NotNull(huge);
+        Assert.Null(CelProgram.Compile("0x1FFFFFFFFFFFFFFFF > 1", Scope, Functions, CelType.Bool, out var wide));
+        Assert.NotNull(wide);
+        Assert.Equal(0, Cast.ToNumber(CelValue.FromString("1e999")));
     }
 
     [Fact]

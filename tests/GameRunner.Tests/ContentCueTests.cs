@@ -70,6 +70,10 @@ public class ContentCueTests
         Assert.Throws<FormatException>(() => Line(stage));
 
     [Fact]
+    public void AnAddedPairPositionIsGroundAndDepth() =>
+        Assert.Equal(new SceneMaker.Vec3(2, 0, 5), Line("""{"add": {"prefab": "guard", "pos": [2, 5]}}""").Add!.Pos);
+
+    [Fact]
     public void AStopReachesTheSoundItNamesOrTheWholeChannel()
     {
         // The cue travels in an Audio event, read back as the player reads it.

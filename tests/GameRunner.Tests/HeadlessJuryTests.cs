@@ -36,13 +36,15 @@ public class HeadlessJuryTests
         JuryCharacterCardValidator.Validate(new CharacterCard("mara", Core), new CharacterCard("mara", Layer("clamp(state.verdict - 0.5, -1, 1)")), entry);
     }
 
-    [Fact]
-    public void AnUnboundedVerdictWriterIsRejected()
+    [Theory]
+    [InlineData("state.verdict - 0.5")]
+    [InlineData("min(state.verdict + -2, 1)")]
+    public void AnUnboundedVerdictWriterIsRejected(string writer)
     {
         var entry = CharacterRoster.Find(Roster, "Mara");
 
         var error = Assert.Throws<InvalidOperationException>(() =>
-            JuryCharacterCardValidator.Validate(new CharacterCard("mara", Core), new CharacterCard("mara", Layer("state.verdict - 0.5")), entry));
+            JuryCharacterCardValidator.Validate(new CharacterCard("mara", Core), new CharacterCard("mara", Layer(writer)), entry));
 
         Assert.Contains("not visibly bounded", error.Message);
     }

@@ -76,6 +76,11 @@ public class SceneMakerTests
         Assert.Equal(3, part.Mesh.Vertices.Count);
         Assert.Single(part.Mesh.Triangles);
         Assert.Equal(1, part.Mesh.Vertices[1].X, 6);
+        // Without scenes only parentless nodes are roots, so a child's mesh is read once, under its parent.
+        gltf.Remove("scenes");
+        gltf["nodes"] = new JsonArray(new JsonObject { ["translation"] = new JsonArray(0, 0, 5), ["children"] = new JsonArray(1) }, new JsonObject { ["mesh"] = 0 });
+        part = Assert.Single(Gltf.Read(System.Text.Encoding.UTF8.GetBytes(gltf.ToJsonString())).Parts);
+        Assert.Equal(5, part.Mesh.Vertices[0].Z, 6);
     }
 
     [Theory]
