@@ -173,7 +173,7 @@ public sealed class StageView : IStageView, IDisposable
 		}
 
 		// Actors and meshes draw together: a mesh stroked through an actor must depth
-		// test against them (issue 275). Translucent pieces then go back to front.
+		// test against them. Translucent pieces then go back to front.
 		var actors = new List<(ActorV actor, CoreEntity? entity, float? ghostAlpha)>();
 		foreach (var a in _actors)
 			if (a.EntityId != camPlayerId)
@@ -589,7 +589,7 @@ public sealed class StageView : IStageView, IDisposable
 
 	/// <param name="ghost">A departed entity, still dissolving but already out of the
 	/// world: it is drawn from this entity rather than looked up in a world it has
-	/// left (issue 204).</param>
+	/// left.</param>
 	private void DrawSprite(SpriteV s, Camera.Rig rig, in Matrix4x4 viewProj, float? ghostAlpha, CoreEntity? ghost = null)
 	{
 		var e = ghost ?? _world.Get(s.EntityId);
