@@ -63,7 +63,7 @@ public static class Bubbles
 
     /// <summary>Pixel size of a bubble: the widest wrapped line of its measure text, its body or
     /// its name label, plus padding, the name headroom and the audio footer.</summary>
-    public static (int W, int H) Size(string text, string measure, string name, int wrapCols = 36,
+    public static (int W, int H) Size(string text, string measure, string name, int wrapCols = WrapCols,
         bool compact = false, double? audio = null, string toName = "")
     {
         // A compact bubble is only its name, with the border on each side.
@@ -165,7 +165,7 @@ public static class Bubbles
             var homeX = Math.Clamp(s.X - w / 2, layout.EdgeMargin, Math.Max(layout.EdgeMargin, vw - w - layout.EdgeMargin));
             // A compact label sits just above its anchor. A full bubble also leaves room for its
             // tail and a 2px gap.
-            var homeY = Math.Clamp(s.Compact ? s.Y - h + 2 : s.Y - h - 5 - 2, top, maxY);
+            var homeY = Math.Clamp(s.Compact ? s.Y - h + 2 : s.Y - h - TailH - 2, top, maxY);
             var fit = new Rect(homeX, homeY, w, h);
             double bestCost = double.MaxValue;
             foreach (var r in s.Compact ? new[] { new Rect(homeX, homeY, w, h) } : Candidates(s, homeX, homeY, w, h, top, maxY, vw, layout, body))
@@ -229,7 +229,7 @@ public static class Bubbles
             Place(homeX + d);
         }
         // These two x positions put the bubble just left or just right of the face with a 3px gap.
-        if (s.Face.W > 0) { Place(s.Face.X - 3 - bw); Place(s.Face.Right + 3); }
+        if (s.Face.W > 0) { Place(s.Face.X - Gap - bw); Place(s.Face.Right + Gap); }
 
         // The loop grows by 8px per round and ends once neither the raised nor the lowered row
         // fits between top and maxY.
@@ -285,7 +285,7 @@ public static class Bubbles
     /// their haloed name, centred in the rect.
     /// </summary>
     public static void Draw(Raster raster, BubbleSpec s, Rect rect, double fade,
-        Rgba? ink = null, int wrapCols = 36, IReadOnlyList<Rect>? avoid = null,
+        Rgba? ink = null, int wrapCols = WrapCols, IReadOnlyList<Rect>? avoid = null,
         Rgba? nameInk = null, Rgba? toInk = null, double tailExtent = 1,
         Rgba? background = null, Rgba? border = null)
     {
@@ -681,7 +681,7 @@ public static class Bubbles
         if (len < 1e-6) return null;
         var ux = dx / len; var uy = dy / len;
         // The cap below starts at the full length less 10px and is only ever lowered.
-        var limit = len - 10;  // keep the tail at least 10px off the mouth
+        var limit = len - MouthClear;  // keep the tail at least 10px off the mouth
         // Start and direction in the ellipse's unit frame; the first hit is where the ray enters it.
         var rx = x - face.Cx; var ry = y - face.Cy;
         // The start and direction are rotated onto the ellipse axes and scaled, so the ellipse

@@ -645,7 +645,7 @@ namespace GameRunner
                 {
                     if (!input.Click) return;
                     // Only the first four slots are shown, and only those are clickable.
-                    for (var i = 0; i < Math.Min(_slots.Count, 4); i++)
+                    for (var i = 0; i < Math.Min(_slots.Count, MaxRows); i++)
                         if (SlotRow(modal, i).Contains(_mx, _my))
                         {
                             var slot = _slots[i];
@@ -2390,7 +2390,7 @@ namespace GameRunner
             if (_slots.Count == 0)
                 DrawCentered(raster, "No saves yet", modal.CenterX, modal.Y + 110, 2, Palette.Muted);
             else
-                for (var i = 0; i < Math.Min(_slots.Count, 4); i++)
+                for (var i = 0; i < Math.Min(_slots.Count, MaxRows); i++)
                     DrawSlotRow(raster, modal, i, _slots[i]);
             DrawButton(raster, ModalButton(modal, 1), "Close", true);
         }

@@ -178,8 +178,8 @@ public static class Rigs
         float prevYaw = rig.LookYaw, prevPitch = rig.LookPitch;
         // The head eases toward a clamped target at a rate of 6 per second, so a target behind the
         // figure stops at ±65° of yaw and ±35° of pitch.
-        rig.LookYaw += (System.Math.Clamp(wantYaw, -65, LookYawLimit) - rig.LookYaw) * System.Math.Min(1, dt * 6);
-        rig.LookPitch += (System.Math.Clamp(wantPitch, -35, LookPitchLimit) - rig.LookPitch) * System.Math.Min(1, dt * 6);
+        rig.LookYaw += (System.Math.Clamp(wantYaw, -LookYawLimit, LookYawLimit) - rig.LookYaw) * System.Math.Min(1, dt * 6);
+        rig.LookPitch += (System.Math.Clamp(wantPitch, -LookPitchLimit, LookPitchLimit) - rig.LookPitch) * System.Math.Min(1, dt * 6);
         changed |= System.Math.Abs(rig.LookYaw - prevYaw) > .01f || System.Math.Abs(rig.LookPitch - prevPitch) > .01f;
 
         if (liveness) changed |= TickSaccade(rig, e, world.Time, dt);
