@@ -422,17 +422,17 @@ public static class CharacterLab
 			: height * 0.28;
 		var top = lift;
 		var seatSize = height * 0.32;
-		var postHeight = height * 0.3;
+		var seatDepth = height * 0.3;
 		var backHeight = height * 0.4;
 		var thickness = height * 0.035;
 		// Legs keep at least 0.05 of height even if the seat lies below the thickness.
 		var legHeight = Math.Max(0.05, top - thickness);
-		Box(play, "chair_seat", 0, top - thickness / 2, 0, seatSize, thickness, postHeight);
-		Box(play, "chair_back", 0, top + backHeight / 2, -postHeight / 2 + thickness / 2,
+		Box(play, "chair_seat", 0, top - thickness / 2, 0, seatSize, thickness, seatDepth);
+		Box(play, "chair_back", 0, top + backHeight / 2, -seatDepth / 2 + thickness / 2,
 			seatSize, backHeight, thickness);
 		// Legs are inset by one thickness from the seat edges.
 		var x = seatSize / 2 - thickness;
-		var z = postHeight / 2 - thickness;
+		var z = seatDepth / 2 - thickness;
 		Box(play, "chair_fl", x, legHeight / 2, z, thickness, legHeight, thickness);
 		Box(play, "chair_fr", -x, legHeight / 2, z, thickness, legHeight, thickness);
 		Box(play, "chair_bl", x, legHeight / 2, -z, thickness, legHeight, thickness);

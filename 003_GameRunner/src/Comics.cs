@@ -272,8 +272,8 @@ public static class Comics
             {
                 var away = (look - eye).Normalized;
                 var axis = new Vec3(-away.Z, 0, away.X);
-                int lenside = Math.Sign(e.Forward.X * axis.X + e.Forward.Z * axis.Z);
-                if (lenside != 0) look += axis * (0.22 * width * aspect * lenside);
+                int facing = Math.Sign(e.Forward.X * axis.X + e.Forward.Z * axis.Z);
+                if (facing != 0) look += axis * (0.22 * width * aspect * facing);
             }
             if (!Cinematographer.Clear(world, speaker, eye, look)) continue;
             var rig = rec with { Eye = eye, Fwd = (look - eye).Normalized, FovDeg = punchFov };

@@ -148,12 +148,12 @@ namespace GameRunner
 
         private static World.Entity? FindEntity(World.World world, string name)
         {
-            var name2 = Key(name);
+            var key = Key(name);
             // The first entity in world order whose id or name gives the same key wins, so a
             // duplicate key resolves to the earlier entity.
             foreach (var e in world.Entities)
             {
-                if (Key(e.Id) == name2 || Key(e.Name) == name2)
+                if (Key(e.Id) == key || Key(e.Name) == key)
                 {
                     return e;
                 }

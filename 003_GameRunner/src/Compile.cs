@@ -40,7 +40,7 @@ namespace GameRunner
                         programs.Add(formula.Source, program);
                         // A template can hold several embedded programs, and each one's tree is
                         // scanned for senses.
-                        Amplify(formula, program.Programs().Select(p => p.Ast), game, found, senses);
+                        CollectSenses(formula, program.Programs().Select(p => p.Ast), game, found, senses);
                     }
                     else
                     {
@@ -55,7 +55,7 @@ namespace GameRunner
                     if (program != null)
                     {
                         programs.Add(formula.Source, program);
-                        Amplify(formula, new[] { program.Ast }, game, found, senses);
+                        CollectSenses(formula, new[] { program.Ast }, game, found, senses);
                         continue;
                     }
 
@@ -88,7 +88,7 @@ namespace GameRunner
         ///     at all; unknown named senses, asks picked from two different choice lists
         ///     and the scanner's own messages are reported.
         /// </summary>
-        private static void Amplify(Formula formula, IEnumerable<Expr> roots, GameManifest game, List<string> found, Dictionary<string, SensePlanBuilder> senses)
+        private static void CollectSenses(Formula formula, IEnumerable<Expr> roots, GameManifest game, List<string> found, Dictionary<string, SensePlanBuilder> senses)
         {
             if (formula.SenseOwner.Length == 0)
             {

@@ -212,12 +212,12 @@ public sealed class LlmConfig
         {
             // The empty name stands for the default brain and is always first. The names of the
             // other brains come from the task keys, lowercased.
-            var out0 = new List<string> { "" };
+            var names = new List<string> { "" };
             foreach (var id in _tasks.Keys)
             {
-                if (LlmTaskIds.IsBrain(id)) { out0.Add(LlmTaskIds.BrainName(id)); }
+                if (LlmTaskIds.IsBrain(id)) { names.Add(LlmTaskIds.BrainName(id)); }
             }
-            return out0;
+            return names;
         }
     }
 }

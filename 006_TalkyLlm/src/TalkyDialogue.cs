@@ -58,13 +58,13 @@ public sealed class TalkyDialogue : ITalkyStreamingDialogue
                     // Each model attempt gets its own buffer, so a fallback never appends to a
                     // previous model's partial text. The callback always receives the full text so
                     // far, never just the delta.
-                    var text0 = new System.Text.StringBuilder();
+                    var streamed = new System.Text.StringBuilder();
                     result = await _llm.GenerateStreamingAsync(request, async (delta, ct) =>
                     {
-                        text0.Append(delta);
-                        await update(text0.ToString(), ct).ConfigureAwait(false);
+                        streamed.Append(delta);
+                        await update(streamed.ToString(), ct).ConfigureAwait(false);
                     }, cancellationToken).ConfigureAwait(false);
-                    text = text0.ToString();
+                    text = streamed.ToString();
                 }
                 else
                 {
