@@ -105,8 +105,7 @@ public static class CueJson
         // empty track id.
         if (tid.Length == 0) tid = kind;
         if (kind.Length == 0) kind = tid;
-        var track = ParseTrack(tid, raw);
-        return track;
+        return ParseTrack(tid, raw);
     }
 
     // SceneMaker.Scene.Beat emits track keys already in the right direction:

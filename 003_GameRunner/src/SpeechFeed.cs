@@ -471,9 +471,8 @@ public sealed class SpeechFeed
             {
                 sayMore = false;
             }
-            bool hush = sayMore;
             // A line retires only when it has aged past its hold and its voice no longer keeps it.
-            if (life.Age + 1e-9 >= hold && !hush) Retire(line);
+            if (life.Age + 1e-9 >= hold && !sayMore) Retire(line);
         }
     }
 }

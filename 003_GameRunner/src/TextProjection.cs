@@ -88,8 +88,7 @@ public static class TextProjection
         if (World.EventVerbs.IsInternal(e.Verb) || e.Verb == "Inside") return null;
         // Duet values carry several parts split by '|'; only the first is shown, so "Hello|Hi"
         // shows "Hello".
-        var text2 = e.Verb == "Duet" ? e.Value.Split('|')[0] : e.Value;
-        return Beat(world, e, "action", text2);
+        return Beat(world, e, "action", e.Verb == "Duet" ? e.Value.Split('|')[0] : e.Value);
     }
 
     internal static TextBeat Beat(World.World world, World.WorldEvent e, string kind, string text) =>

@@ -1792,7 +1792,7 @@ public sealed partial class Gpu : IGpu, IDisposable
         // Cleared before the map request so the wait loop below cannot see a result from an
         // earlier readback on this thread.
         _mapped = 0;
-        _wgpu.BufferMapAsync(_readback, MapMode.Read, 0, (nuint)((nuint)_bpr * (uint)_h),
+        _wgpu.BufferMapAsync(_readback, MapMode.Read, 0, (nuint)_bpr * (uint)_h,
             new PfnBufferMapCallback(new BufferMapCallback((status, _) => _mapped = status == BufferMapAsyncStatus.Success ? 1 : -1)), null);
         // BufferMapAsync only reports back while the device is polled. This blocks until the
         // callback has set _mapped to 1 or -1, so the commands submitted above are finished before
@@ -1801,7 +1801,7 @@ public sealed partial class Gpu : IGpu, IDisposable
             _native.DevicePoll(_device, true, null);
         if (_mapped < 0) throw new InvalidOperationException("wgpu: readback map failed");
 
-        var mapped = (byte*)_wgpu.BufferGetConstMappedRange(_readback, 0, (nuint)((nuint)_bpr * (uint)_h));
+        var mapped = (byte*)_wgpu.BufferGetConstMappedRange(_readback, 0, (nuint)_bpr * (uint)_h);
         // Only the first _w * 4 bytes of each padded row are pixels. This loop packs them tightly
         // into _frame, so row r starts at r * _w * 4.
         for (var row = 0; row < _h; row++)
