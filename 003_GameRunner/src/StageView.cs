@@ -128,31 +128,17 @@ public sealed class StageView : IStageView, IDisposable
 		_textures.Clear();
 	}
 
-	/// <summary>Free cached textures that no mesh, sprite, actor or ghost still samples.</summary>
+	/// <summary>Free cached textures that no mesh, sprite, figure or ghost still samples.</summary>
 	private void DropUnusedTextures()
 	{
-		var used = new HashSet<IGpuTex>();
-		void Mark(IGpuTex? t) { if (t != null) used.Add(t); }
-		void MarkActor(ActorV? a)
+		// A figure's parts name their textures, live or fading.
+		var figures = _actors.Concat(_fades.Ghosts.Select(g => g.Payload.Actor))
+			.SelectMany(a => a?.Rig?.Gpu.Parts ?? []).Select(p => p.Texture).ToHashSet();
+		foreach (var (name, t) in _textures.ToList())
 		{
-			if (a?.Rig is not { } rig) return;
-			foreach (var part in rig.Gpu.Parts)
-				if (!string.IsNullOrWhiteSpace(part.Texture) && _textures.TryGetValue(part.Texture, out var t)) Mark(t);
-		}
-		foreach (var m in _meshes) Mark(m.Texture);
-		foreach (var s in _sprites) Mark(s.Texture);
-		foreach (var a in _actors) MarkActor(a);
-		foreach (var g in _fades.Ghosts)
-		{
-			foreach (var m in g.Payload.Meshes) Mark(m.Texture);
-			Mark(g.Payload.Sprite?.Texture);
-			MarkActor(g.Payload.Actor);
-		}
-		foreach (var kv in _textures.ToList())
-		{
-			if (kv.Value != null && used.Contains(kv.Value)) continue;
-			if (kv.Value != null) _gpu.DropTexture(kv.Value);
-			_textures.Remove(kv.Key);
+			if (t != null && (Sampled(t) || figures.Contains(name))) continue;
+			if (t != null) _gpu.DropTexture(t);
+			_textures.Remove(name);
 		}
 	}
 
@@ -460,11 +446,13 @@ public sealed class StageView : IStageView, IDisposable
 		// A canvas that is still defined, or that has no texture, is left alone.
 		if (_canvasDefs.ContainsKey(id) || !_canvasTex.TryGetValue(id, out var t)) return;
 		// The texture stays while any mesh, sprite or fading ghost still samples it.
-		if (_meshes.Any(m => m.Texture == t) || _sprites.Any(s => s.Texture == t) || _fades.Ghosts.Any(g =>
-			g.Payload.Meshes.Any(m => m.Texture == t) || g.Payload.Sprite?.Texture == t)) return;
+		if (Sampled(t)) return;
 		_gpu.DropTexture(t);
 		_canvasTex.Remove(id);
 	}
+
+	private bool Sampled(IGpuTex t) => _meshes.Any(m => m.Texture == t) || _sprites.Any(s => s.Texture == t) || _fades.Ghosts.Any(g =>
+		g.Payload.Meshes.Any(m => m.Texture == t) || g.Payload.Sprite?.Texture == t);
 
 	/// <summary>Upload the pixels of every changed canvas, except those drawn by the
 	/// stage passes.</summary>
