@@ -18,7 +18,7 @@ public class ContentCartridgeTests
         return built;
     }
 
-    const string Gossip = """
+    internal const string Gossip = """
         Goal start tobin gossip
         Goal select engine
         Goal if state(actor, 'rumour_told') != true

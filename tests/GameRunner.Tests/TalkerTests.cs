@@ -210,15 +210,7 @@ public class TalkerTests
     [Fact]
     public void AGoalIsAdoptedPursuedAndFinished()
     {
-        var room = new Room("""
-            Goal start tobin gossip
-            Goal select engine
-            Goal if state(actor, 'rumour_told') != true
-            Goal do share_rumour on player
-            Goal wait state(actor, 'rumour_told') == true
-            Goal tell mara { direction: "Tell Mara the rumour is out", fallback: "Told them, Mara." }
-            Goal end
-            """);
+        var room = new Room(ContentCartridgeTests.Gossip);
 
         for (var i = 0; i < 30; i++) room.Loop.Tick(0.5f, null);
 
